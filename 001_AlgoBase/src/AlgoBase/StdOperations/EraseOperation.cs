@@ -1,0 +1,136 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Linq;
+
+using AlgoFoundation;
+using AlbeRo.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
+using ViperExceptions;
+
+namespace AlgoBase.StdOperations
+{
+    /// <summary>
+    /// Erases every block not listed in BadBlockList, in batches of 256, after write protection is
+    /// cleared.
+    /// </summary>
+    [Serializable]
+    public class EraseOperation : IRun, IOperation
+    {
+
+        #region constants
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private AlgoSpiNandPhy.IAlgoApi _api;
+        private SpiParameters _parms;
+
+        #endregion
+
+
+        #region constructors
+
+        public EraseOperation(AlgoSpiNandPhy.IAlgoApi api, SpiParameters parameters)
+        {
+            _api = api;
+            _parms = parameters;
+            Enabled = true;
+        }
+
+        public bool Optional => true;
+        private bool _enabled = true;
+        public bool Enabled { get { return _enabled; } set { _enabled = value; } }
+        public string Name => "Erase all good Blocks";
+        public bool ModifiesDevice => true;
+        public bool RunSerial => false;
+
+        #endregion
+
+        #region Functions
+
+        public void Run()
+        {
+            _api.ResetCommandInterface();
+
+            // ReSharper disable once CommentTypo
+            var resp = _api.SetFeature(0xA0, 0x00); //Remove Write Protect , DRV Strength 100%
+            if (resp.Fail)
+                throw new ViperException(ErrorCodes.ALGO_FAIL_PRG, $"Failed to remove write protection !!! ");
+
+            // Each EraseBlocks call gets one batch of this many row addresses.
+            const int blockCnt = 256;
+
+            Logger.Info($" ***** Erase the good blocks - DO {blockCnt} blocks at a time ");
+
+            var eraseCmd = new AlgoSpiNandPhy.SQspiCommandParameters(
+                "Erase Blocks",
+                (uint)AlgoSpiNandPhy.CommandCode.CMD_P4E_QIOCC_24ADDR,
+                (uint)AlgoSpiNandPhy.CmdAddrTables.ADDRESS_FOUR_BYTES,
+                AlgoSpiNandPhy.Cmd0.CMD0_CmdByte1_0F,
+                AlgoSpiNandPhy.Cmd1.CM10_CmdByte2_00,
+                AlgoSpiNandPhy.DummyBytes.DB00_DummyInts_00,
+                AlgoSpiNandPhy.DataTransferWidth.SINGLE,
+                ((uint)AlgoSpiNandPhy.Macro.DATACNT_8 | (uint)AlgoSpiNandPhy.HighPriorityOptions.H_PRIORITY |
+                 (uint)AlgoSpiNandPhy.InstructionCmdOptions.JUMP_WHEN_DONE |
+                 (uint)AlgoSpiNandPhy.InstructionCmdOptions.NEW_COMMAND),
+                (uint)AlgoSpiNandPhy.Macro.DATACNT_64 | (uint)AlgoSpiNandPhy.InstructionCmdOptions.ACTIVE_H7_CLKEN |
+                (uint)AlgoSpiNandPhy.InstructionCmdOptions.ENABLE_GPIO,
+                0);
+
+
+
+            for (uint i = 0; i < _parms.BlockCount;)
+            {
+                // A new array is used for each batch, and k counts only the good blocks put into
+                // it.
+                var rowAddr = new uint[blockCnt];
+
+                var curBlk = i;
+                uint k = 0;
+                for (; i < curBlk + blockCnt; i++)
+                {
+                    // Bad blocks are skipped without taking a slot.
+                    if (_parms.BadBlockList.Contains(i))
+                    {
+                        continue;
+                    }
+
+                    // A block's row address is its first page: block × PageCount, multiplied in 64
+                    // bits before narrowing to uint. Example: block 3 with 64 pages gives row 192.
+                    rowAddr[k++] = (uint)((ulong)i * (ulong)_parms.PageCount);
+					
+                }
+
+                // Erase the block
+                resp = _api.EraseBlocks(eraseCmd, rowAddr, 64);
+
+                // A failed batch is only logged and the loop goes on, so Run ends without an
+                // exception even when an erase fails. The log shows the batch's first block in
+                // hex.
+                if (resp.Fail)
+                {
+                    Logger.Error($" Failed to erase Block {curBlk:X4}");
+                }
+                else
+                {
+                    Logger.Info($" Successfully erased Block {curBlk:X4}");
+                }
+            }
+        }
+
+        public bool Validate(Collection<DriverValidationError> errors)
+        {
+            return false;
+        }
+
+        public virtual bool Test(Collection<DriverValidationError> errors)
+        {
+            return false;
+        }
+
+        public byte[] GetData(byte[] dat) { return null; }
+        public byte[] PutData(byte[] dat) { return null; }
+        public string Get(string msg) { return null; }
+        public string Put(string cmd) { return null; }
+        #endregion
+
+    }
+    
+}

@@ -1,0 +1,179 @@
+using System;
+using System.Collections.ObjectModel;
+using System.IO;
+using AlgoSpiNandPhy;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver.Interfaces;
+using ViperExceptions;
+using AlgoPluginManager;
+using AlgoSpiNand.BaseAlgo;
+using AlgoFoundation;
+
+namespace ObroRel.W25M
+{
+    /// <summary>
+    /// Operation that reads bad-block markers on both dies, checks that repeated reads agree, and
+    /// hands each die's list to the loaded plugin to build a block mapping.
+    /// </summary>
+    [Serializable]
+    public class AlgoW25M_CheckBadBlockMarker : IRun, IOperation, IBadBlock
+    {
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+
+        private IAlgoApi _api;
+        private VeldeZo_AlgorithmSettings _parms;
+
+        public bool Optional => false;
+
+        private bool _enabled = true;
+
+        private const string SkipBlockPluginName = "Skip Block Bad Block Method";
+        private const string NoBlocksPluginName = "No Bad Blocks Method";
+        public bool Enabled
+        {
+            get => _enabled;
+            set => _enabled = value;
+        }
+
+        public string Name => "Bad Block Mapping";
+
+        public bool ModifiesDevice => false;
+        public bool RunSerial => false;
+
+        /// <summary>Controls the execution of the bad blocks</summary>
+        [Configurable("SelectedBadBlockManagement", ConfigurationAccess.UserAlgorithmSetting, "Selected Bad Block", ConfigurationPresentation.BadBlockManagement, FileTag = "FromJobBbmAlgoPlugin.dll")]
+        public string SelectedBadBlockManagement { get; set; }
+
+        [Configurable("SerializedBadBlockSettings", ConfigurationAccess.UserAlgorithmSetting)]
+        public string SerializedBadBlockSettings { get; set; }
+
+        public uint DeviceBlockCount => (uint)_parms.BlockCount;
+
+        public AlgoW25M_CheckBadBlockMarker(IAlgoApi api, VeldeZo_AlgorithmSettings parameters)
+        {
+            _api = api;
+            _parms = parameters;
+            Enabled = true;
+        }
+
+        public void Run()
+        {
+            _api.ResetCommandInterface();
+            uint[] outputMapping;
+            uint[] outputMapping2;
+
+            //
+            // Get plugin settings.
+            // Pass them to the bbm plugin at run time.
+            //
+            string directory = "/media/card/viper";
+            var pluginFileName = Path.Combine(directory, "FromJobBbmAlgoPlugin.dll");
+
+            PluginManager.Initialize();
+            PluginManager.LoadPlugin(pluginFileName, SerializedBadBlockSettings);
+            string pluginInfo = PluginManager.GetPluginInfo();
+            // The first line of the plugin info is taken as its name, and only an exact match with
+            // the two names above picks a built-in method; any other name counts as a generic
+            // plugin.
+            string pluginName = pluginInfo.Split('\n')[0];
+            Logger.Info($"Dut:{_parms.DutId} - Bad Block plugin loaded: {pluginName}");
+            _parms.Ref.BbMappingSelection = pluginName switch
+            {
+                SkipBlockPluginName => BadBlockMethodTypes.SkipBlock,
+                NoBlocksPluginName => BadBlockMethodTypes.NoBlocks,
+                _ => BadBlockMethodTypes.Plugin,
+            };
+
+
+            // With the no-bad-blocks method the markers are never read, so the lists passed to the
+            // plugin below are whatever the settings already held.
+            if (_parms.Ref.BbMappingSelection != BadBlockMethodTypes.NoBlocks)
+            {
+                Logger.Info(string.Format("Dut:{0} - Checking Bad Block Marker: BlockCnt:{1} , Offset:{2}",
+                   _parms.DutId, _parms.BlockCount, _parms.Ref.BadBlockMarkerOffset));
+
+                SQspiCommandParameters readCommandParams = new SQspiCommandParameters("Check BB Marker", 0x313u, 0u, Cmd0.RowAddr3Byte, Cmd1.ColAddr2Byte, DummyBytes.NumDummyBytes1, DataTransferWidth.Data1NumByteDataXferCmdOnly, 0x09000100u, 0xc00Fu, _parms.Ref.BadBlockMarkerOffset);
+                SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.Die1Sel, Cmd1.Die1SelIllegal, DummyBytes.NumDummyBytes0, DataTransferWidth.Data1NumByteDataXferCmdOnly, 0x060C0300u, 0xc00Fu, 0u);
+                // The die-select data byte picks the die: 0x00 selects die 1, 0x01 selects die 2.
+                // Every later command goes to the selected die until the next select.
+                spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
+
+                // Each die is scanned three times and the results must match exactly in length and
+                // content, so an unstable marker read stops the job instead of giving a wrong
+                // bad-block list.
+                spiApiResponse spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping);
+                if (spiResponse.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, string.Format("Failed to read BB Marker - {0} !!! ", spiResponse.ResponseString));
+                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping1);
+                if (spiResponse.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, string.Format("Failed to read BB Marker - {0} !!! ", spiResponse.ResponseString));
+                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping2);
+                if (spiResponse.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, string.Format("Failed to read BB Marker - {0} !!! ", spiResponse.ResponseString));
+
+                Logger.Info(Mapping.Length == 0 ? string.Format("Dut:{0} - Die 1 - No Bad Blocks Detected:", _parms.DutId) : string.Format("Dut:{0} - Die 1 - {1}", _parms.DutId, _api.CreateStringFromBuffer("Bad Blocks Detected: ", Mapping)));
+
+                if (Mapping.Length != Mapping1.Length || Mapping.Length != Mapping2.Length)
+                    throw new ViperException(ErrorCodes.InternalCheckFailed, "BB Marker reads are inconsistent in length !!! ");
+                for (int i = 0; i < Mapping.Length; i++)
+                {
+                    if (Mapping[i] != Mapping1[i] || Mapping[i] != Mapping2[i])
+                        throw new ViperException(ErrorCodes.InternalCheckFailed, $"BB Marker reads are inconsistent at Block {i} !!! ");
+                }
+
+                // Switch to die 2 only after die 1's three reads are compared, because the same
+                // read command is reused for both dies.
+                resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x01 });
+
+                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping3);
+                if (spiResponse.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, string.Format("Failed to read BB Marker - {0} !!! ", spiResponse.ResponseString));
+                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping4);
+                if (spiResponse.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, string.Format("Failed to read BB Marker - {0} !!! ", spiResponse.ResponseString));
+                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping5);
+                if (spiResponse.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, string.Format("Failed to read BB Marker - {0} !!! ", spiResponse.ResponseString));
+
+                Logger.Info(Mapping3.Length == 0 ? string.Format("Dut:{0} - Die 2 - No Bad Blocks Detected:", _parms.DutId) : string.Format("Dut:{0} - Die 2 - {1}", _parms.DutId, _api.CreateStringFromBuffer("Bad Blocks Detected: ", Mapping3)));
+
+                if (Mapping3.Length != Mapping4.Length || Mapping3.Length != Mapping5.Length)
+                    throw new ViperException(ErrorCodes.InternalCheckFailed, "BB Marker reads are inconsistent in length !!! ");
+                for (int i = 0; i < Mapping3.Length; i++)
+                {
+                    if (Mapping3[i] != Mapping4[i] || Mapping3[i] != Mapping5[i])
+                        throw new ViperException(ErrorCodes.InternalCheckFailed, $"BB Marker reads are inconsistent at Block {i} !!! ");
+                }
+
+                //Copy bad Block lists
+                _parms.BadBlockList = new uint[Mapping.Length];
+                // Copies are stored so the settings never share arrays with the driver's output
+                // buffers.
+                Array.Copy(Mapping, _parms.BadBlockList, Mapping.Length);
+                _parms.BadBlockList2 = new uint[Mapping3.Length];
+                Array.Copy(Mapping3, _parms.BadBlockList2, Mapping3.Length);
+            }
+
+            // The plugin runs once per die with the same block count, giving separate mappings for
+            // die 1 and die 2.
+            outputMapping = PluginManager.RunPlugin((uint)_parms.BlockCount, _parms.BadBlockList);
+            _parms.BadBlockMapping = outputMapping;
+            outputMapping2 = PluginManager.RunPlugin((uint)_parms.BlockCount, _parms.BadBlockList2);
+            _parms.BadBlockMapping2 = outputMapping2;
+        }
+
+        public bool Validate(Collection<DriverValidationError> errors)
+        {
+            bool isValid = false;
+            return isValid;
+        }
+
+        public virtual bool Test(Collection<DriverValidationError> errors)
+        {
+            return false;
+        }
+
+        public byte[] GetData(byte[] dat) => null;
+
+        public byte[] PutData(byte[] dat) => null;
+
+        public string Get(string msg) => null;
+
+        public string Put(string cmd) => null;
+    }
+}

@@ -1,0 +1,155 @@
+using System;
+using System.Collections.ObjectModel;
+using AlgoBase;
+using AlgoFoundation;
+using AlgoSpiNandPhy;
+using DataIO.Logger;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
+using ViperExceptions;
+using static ViperExceptions.ViperExceptions;
+
+namespace ObroRel.W25M
+{
+    /// <summary>
+    /// Same read as the die 1 version, but the die select payload is 0x01, so it works on die 2.
+    /// </summary>
+    [Serializable]
+    internal class OtpReadOperationDie2 : IProduceData
+    {
+        private IAlgoApi _api;
+        private SpiParameters _parms;
+
+        private IMemoryRegion _currentRegion;
+        private long _size;
+        private long _otpPages;
+        private uint _startOffset;
+        private readonly SQspiCommandParameters _readCommand;
+        private readonly string _regionName;
+
+        public OtpReadOperationDie2(IAlgoApi api, SpiParameters parameters, long spareSize, long otpPages, SQspiCommandParameters readCommand, string regionName)
+        {
+            this._api = api;
+            this._parms = parameters;
+            this._readCommand = readCommand;
+            this._regionName = regionName;
+            this._size = (parameters.PageSize + spareSize) * otpPages;
+            this._otpPages = otpPages;
+
+            Enabled = true;
+        }
+
+        /// <summary>
+        /// Order: select die 2, enter OTP mode, read, leave OTP mode, reset. An exception in
+        /// between leaves die 2 in OTP mode.
+        /// </summary>
+        public void Read(IMultiSlice dataSlice)
+        {
+            Logger.Info("   DUT{0}  **** {1}  Read Operation **** - Length:0x{2:X}, NumOfSlice:0x{3:X}, SliceOffset:{4:X} ", _parms.DutId, _regionName, dataSlice.Length, dataSlice.NumberOfSlices, dataSlice.SliceOffset);
+
+            #region Select Die 2
+            SQspiCommandParameters dieCommand = new
+            SQspiCommandParameters("Select Die 2", 0xC2, 1, Cmd0.Cmd0_Default, Cmd1.Cmd1_Default, DummyBytes.DummyByte_Default, DataTransferWidth.SingleStream, 0x06100000, 0x0000C00F, 0x00);
+            // Payload 0x01 chooses die 2. The response is not checked.
+            var dieResponse = _api.WriteCmdFifoData(dieCommand, 0, new byte[] { 0x01 });
+            #endregion Select Die 2
+
+            #region Set/Get feature setting Enter OTP Mode
+            var response = _api.GetFeature(0xB0, out byte regvalue);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Get Feature at address 0xB0 !!! ");
+
+            // OR with 0x40 keeps the existing feature bits.
+            response = _api.SetFeature(0xB0, (byte)(regvalue | 0x40));
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
+
+            response = _api.GetFeature(0xB0, out byte regvalue1);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Get Feature at address 0xB0 !!! ");
+
+            // Throws unless the read-back is exactly the old value with 0x40 set.
+            if (regvalue1 != (regvalue | 0x40))
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
+            #endregion Set/Get feature setting Enter OTP Mode
+
+            var retenSectorMap = Convert.ToUInt32(_parms.Ref.NandLayout);
+            // The start page 0x02 and the page count must match the die 1 read so both dies return
+            // the same layout.
+            response = _api.ReadData(_readCommand, _parms.OtpBlockMap, 0x02, (uint)_otpPages, 1, dataSlice.Data, retenSectorMap);
+            if (response.Fail)
+            {
+                throw new ViperException(ErrorCodes.Read, $"Read: DUT{_parms.DutId} Read Error at SliceOffset: 0x{dataSlice.SliceOffset:X} - {response.ResponseString}");
+            }
+
+            #region Set/Get feature Exit OTP Mode
+            response = _api.GetFeature(0xB0, out regvalue);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Get Feature at address 0xB0 !!! ");
+
+            // AND with 0xBF clears only the 0x40 bit.
+            response = _api.SetFeature(0xB0, (byte)(regvalue & 0xBF));
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
+
+            response = _api.GetFeature(0xB0, out regvalue1);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Get Feature at address 0xB0 !!! ");
+
+            if (regvalue1 != (regvalue & 0xBF))
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
+            #endregion Set/Get feature setting Exit OTP Mode
+
+            // Called only once OTP mode has been cleared without an error.
+            _api.ResetCommandInterface();
+        }
+
+        /// <summary>
+        /// No die or mode work happens here; that all takes place inside Read.
+        /// </summary>
+        public void BeginRange(IMemoryRegion region, long startSliceIndex)
+        {
+            _currentRegion = region;
+            _startOffset = (uint)(startSliceIndex * _size);
+        }
+
+        public void EndRange()
+        {
+        }
+
+        public long SliceSize
+        {
+            get => _size;
+            set => _size = value;
+        }
+
+        public bool Validate(Collection<DriverValidationError> errors)
+        {
+            return false;
+        }
+
+        public bool Optional => true;
+
+        public bool Enabled { get; set; }
+        public string Name => "Read OTP";
+
+        public bool ModifiesDevice => false;
+
+        public virtual bool Test(Collection<DriverValidationError> errors)
+        {
+            return false;
+        }
+
+        public string Get(string msg)
+        {
+            return null;
+        }
+
+        public string Put(string cmd)
+        {
+            return null;
+        }
+
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+    }
+}
