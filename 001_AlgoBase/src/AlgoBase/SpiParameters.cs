@@ -20,12 +20,12 @@ namespace AlgoBase
             PageCount = 0;
             PageSize = 32;
             BadBlockList = new uint[] { };
-            IoVoltage = AlgoSpiNandPhy.VoltageLevel.V330;
-            ClockSpeed = AlgoSpiNandPhy.ClockFrequency.ClockSlowest;
+            IoVoltage = AlgoSpiNandPhy.VoltageLevel.V33;
+            ClockSpeed = AlgoSpiNandPhy.ClockFrequency.Mhz1;
             MfgId = 0;
             ChipId = new byte[] { 0xDE, 0xAD };
             DutId = 0;
-            JobOperation = AlgoSpiNandPhy.JobOperation.None;
+            JobOperation = AlgoSpiNandPhy.JobOperation.DefaultReadLfmSelection;
             HasResetPin = false;
         }
 

@@ -4,7 +4,7 @@ namespace AlgoSpiNand
     using AlgoBase.StdOperations;
     using AlgoFoundation;
     using AlgoSpiNandPhy;
-    using AlbeRo.Viper.DriverInterface.Driver;
+    using DataIO.Viper.DriverInterface.Driver;
     using System;
     using System.Collections;
     using System.Collections.Generic;
@@ -244,7 +244,7 @@ namespace AlgoSpiNand
             DevicePackage = "BGA24";
             AdapterListString = "110122";
             
-            InterfaceModeSelection = SpiInterfaceMode.X1;
+            InterfaceModeSelection = SpiInterfaceMode.Spi_1_1_1;
 
             BlockCount = 1024;
             PageCount = 64;
@@ -256,8 +256,8 @@ namespace AlgoSpiNand
             // gives 99999 * 2^40 + 1 * 2^32 = 109950067560939520.
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
             DriverFeature = "Basic 6/27/25 V1.0.0.0 ";
-            ClockSpeed = ClockFrequency.Freq50MHz;
-            IoVoltage = VoltageLevel.Vio330;
+            ClockSpeed = ClockFrequency.Mhz50;
+            IoVoltage = VoltageLevel.V33;
             
             PinResourceFilter = new[] { "EX1&SKIP", "EX9", "EX10", "EX11", "EX12", "EX18&SKIP"};
             
@@ -274,7 +274,7 @@ namespace AlgoSpiNand
 
 
             SkipProgrammingBlankPage = false;
-            AllowedBitErrorsPerPage = ErrorBits.Zero;
+            AllowedBitErrorsPerPage = ErrorBits.NoErrorBit;
         }
 
 

@@ -1,5 +1,4 @@
 using AlgoSpiNandPhy;
-using DataIO.Viper.Dals.Vtd93;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -9,7 +8,6 @@ using AlgoFoundation;
 using ViperExceptions;
 using DataIO.Viper.Fpga;
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.LumenX.Utilities;
 using System;
 using System.Linq;
 

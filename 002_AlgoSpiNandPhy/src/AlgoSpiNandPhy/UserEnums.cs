@@ -232,4 +232,38 @@ namespace AlgoSpiNandPhy
         V18 = 180,
         V12 = 120
     }
+
+    /// <summary>
+    /// Register numbers of the SPI NAND design in the socket FPGA, as AlgoFpgaApi maps them.
+    /// </summary>
+    public enum RegDefine
+    {
+        REG_SQSPI_CmdControl = 0,
+        REG_SQSPI_CmdBadBlkTable = 1,
+        REG_SQSPI_ColumnAddress = 2,
+        REG_SQSPI_CmdPage = 3,
+        REG_SQSPI_CmdDataPerPage = 4,
+        REG_SQSPI_TransferBlockNumberTable = 5,
+        REG_SQSPI_ClockDivider = 6,
+        REG_SQSPI_ControlReg = 7,
+        REG_SQSPI_CommandReg = 8,
+        REG_SQSPI_CmdBlkCnt = 9,
+        REG_SQSPI_ValidDataErrCount = 11,
+        REG_SQSPI_VerifyExpected = 12,
+        REG_SQSPI_VerifyActual = 13,
+        REG_SQSPI_VerifyErrorAddress = 14,
+        REG_SQSPI_CoreStatus = 15,
+        REG_SQSPI_IoDirectionCtrl = 16,
+        REG_SQSPI_IoDataCntrl = 17,
+        REG_SQSPI_StatusExpected = 18,
+        REG_SQSPI_StatusCheck = 19,
+        REG_SQSPI_TimeOut = 22,
+        REG_SQSPI_MiscDataReg = 23,
+        REG_SQSPI_WriteFifo = 24,
+        REG_SQSPI_ReadFifo = 25,
+        REG_SQSPI_FifoTransferSize = 26,
+        REG_SQSPI_FifoStatus = 27,
+        REG_SQSPI_CrcLoadValue = 28,
+        REG_SQSPI_CrcResultValue = 29
+    }
 }

@@ -4,15 +4,15 @@ using AlgoFoundation.XmlNodeUtils;
 using AlgoSpiNand;
 using AlgoSpiNand.BaseAlgo;
 using AlgoSpiNandPhy;
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Viper.DriverBase;
+using DataIO.LumenX.Utilities;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverBase;
 using System;
-using AlbeRo.Logger;
+using DataIO.Logger;
 using ViperExceptions;
 using AlgoPluginManager;
 using AlgoFoundation;
-using AlbeRo.Viper.DriverInterface;
+using DataIO.Viper.DriverInterface;
 
 //=================================================================================
 // Bad Block Marker re-check operation class
@@ -29,7 +29,7 @@ namespace ObroRel.W25M
     [Serializable]
     public class AlgoW25M_ReCheckBadBlock : IRun
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private bool _enabled = true;
         IAlgoApi _api;
         VeldeZo_AlgorithmSettings _parms;

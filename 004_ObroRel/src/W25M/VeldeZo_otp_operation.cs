@@ -6,10 +6,10 @@ using AlgoFoundation.XmlNodeUtils;
 using AlgoSpiNand;
 using AlgoSpiNand.BaseAlgo;
 using AlgoSpiNandPhy;
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Viper.DriverBase;
-using AlbeRo.Logger;
+using DataIO.LumenX.Utilities;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverBase;
+using DataIO.Logger;
 using ViperExceptions;
 
 namespace ObroRel.W25M
@@ -23,7 +23,7 @@ namespace ObroRel.W25M
 	[Serializable]
 	public class OtpBlankCheckOperationDie2 : IRepeatDataV3
 	{
-		protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+		protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 		private bool _enabled = true;
 		private SpiParameters _parms;
 		private IAlgoApi _api;
@@ -172,7 +172,7 @@ namespace ObroRel.W25M
 	[Serializable]
 	internal class OtpReadOperationDie2 : IProduceData
 	{
-		protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+		protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
 		IAlgoApi _api;
 		SpiParameters _parms;

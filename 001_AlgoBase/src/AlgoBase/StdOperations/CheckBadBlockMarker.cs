@@ -5,9 +5,9 @@ using System.Linq;
 using System.Text;
 using AlgoFoundation;
 using AlgoPluginManager;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Viper.DriverInterface.Driver.Interfaces;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver.Interfaces;
 
 using ViperExceptions;
 
@@ -24,7 +24,7 @@ namespace AlgoBase.StdOperations
 
         #region constants & types
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private AlgoSpiNandPhy.IAlgoApi _api;
         private SpiParameters _parms;
@@ -40,11 +40,11 @@ namespace AlgoBase.StdOperations
         public bool Enabled { get { return _enabled; } set { _enabled = value; } }
         public string Name => "Bad Block Mapping";
 
-        [AlbeRo.Viper.DriverInterface.Driver.Configurable("SelectedBadBlockManagement", AlbeRo.Viper.DriverInterface.Driver.ConfigurationAccess.ReadOnly,
-            "Selected Bad Block", AlbeRo.Viper.DriverInterface.Driver.ConfigurationPresentation.Combo, FileTag = "FromJobBbmAlgoPlugin.dll")]
+        [DataIO.Viper.DriverInterface.Driver.Configurable("SelectedBadBlockManagement", DataIO.Viper.DriverInterface.Driver.ConfigurationAccess.ReadOnly,
+            "Selected Bad Block", DataIO.Viper.DriverInterface.Driver.ConfigurationPresentation.Combo, FileTag = "FromJobBbmAlgoPlugin.dll")]
         public string SelectedBadBlockManagement { get; set; }
 
-        [AlbeRo.Viper.DriverInterface.Driver.Configurable("SerializedBadBlockSettings", AlbeRo.Viper.DriverInterface.Driver.ConfigurationAccess.ReadOnly)]
+        [DataIO.Viper.DriverInterface.Driver.Configurable("SerializedBadBlockSettings", DataIO.Viper.DriverInterface.Driver.ConfigurationAccess.ReadOnly)]
         public string SerializedBadBlockSettings { get; set; }
 
         public bool ModifiesDevice => false;
@@ -97,16 +97,14 @@ namespace AlgoBase.StdOperations
                 // Define parameters calculate TreadAddress
                 var readBbmCmdParameters = new AlgoSpiNandPhy.SQspiCommandParameters(
                     "Check BB Marker",
-                    (uint)AlgoSpiNandPhy.Macro.CMD_PAGE_READ,
-                    (uint)AlgoSpiNandPhy.CmdAddrTables.ADDRESS_SIX_BYTES,
-                    AlgoSpiNandPhy.Cmd0.CMD0_CmdByte1_0F,
-                    AlgoSpiNandPhy.Cmd1.CM10_CmdByte2_03,
-                    AlgoSpiNandPhy.DummyBytes.DB01_DummyInts_00,
-                    AlgoSpiNandPhy.DataTransferWidth.SINGLE,
-                    ((uint)AlgoSpiNandPhy.Macro.DATACNT_256 | (uint)AlgoSpiNandPhy.InstructionCmdOptions.NEW_COMMAND |
-                    (uint)AlgoSpiNandPhy.InstructionCmdOptions.JUMP_WHEN_DONE),
-                    (uint)AlgoSpiNandPhy.Macro.DATACNT_64 | (uint)AlgoSpiNandPhy.InstructionCmdOptions.ACTIVE_H7_CLKEN |
-                    (uint)AlgoSpiNandPhy.InstructionCmdOptions.ENABLE_GPIO,
+                    0x0313u,
+                    8u,
+                    AlgoSpiNandPhy.Cmd0.OneByte1BitAddr3Bytes1Bit,
+                    AlgoSpiNandPhy.Cmd1.OneByte1BitAddr2Bytes1Bit,
+                    AlgoSpiNandPhy.DummyBytes.Dummy1ByteWidth1Bit,
+                    AlgoSpiNandPhy.DataTransferWidth.OneBit,
+                    0x09000100u,
+                    0xC00Fu,
                     _parms.Ref.BadBlockMarkerOffset);
 
                 // The marker table is read three times. Any failed read, length difference or

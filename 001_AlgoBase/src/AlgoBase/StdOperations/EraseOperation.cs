@@ -3,8 +3,8 @@ using System.Collections.ObjectModel;
 using System.Linq;
 
 using AlgoFoundation;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Logger;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Logger;
 using ViperExceptions;
 
 namespace AlgoBase.StdOperations
@@ -18,7 +18,7 @@ namespace AlgoBase.StdOperations
     {
 
         #region constants
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private AlgoSpiNandPhy.IAlgoApi _api;
         private SpiParameters _parms;
 
@@ -61,17 +61,14 @@ namespace AlgoBase.StdOperations
 
             var eraseCmd = new AlgoSpiNandPhy.SQspiCommandParameters(
                 "Erase Blocks",
-                (uint)AlgoSpiNandPhy.CommandCode.CMD_P4E_QIOCC_24ADDR,
-                (uint)AlgoSpiNandPhy.CmdAddrTables.ADDRESS_FOUR_BYTES,
-                AlgoSpiNandPhy.Cmd0.CMD0_CmdByte1_0F,
-                AlgoSpiNandPhy.Cmd1.CM10_CmdByte2_00,
-                AlgoSpiNandPhy.DummyBytes.DB00_DummyInts_00,
-                AlgoSpiNandPhy.DataTransferWidth.SINGLE,
-                ((uint)AlgoSpiNandPhy.Macro.DATACNT_8 | (uint)AlgoSpiNandPhy.HighPriorityOptions.H_PRIORITY |
-                 (uint)AlgoSpiNandPhy.InstructionCmdOptions.JUMP_WHEN_DONE |
-                 (uint)AlgoSpiNandPhy.InstructionCmdOptions.NEW_COMMAND),
-                (uint)AlgoSpiNandPhy.Macro.DATACNT_64 | (uint)AlgoSpiNandPhy.InstructionCmdOptions.ACTIVE_H7_CLKEN |
-                (uint)AlgoSpiNandPhy.InstructionCmdOptions.ENABLE_GPIO,
+                0xD8u,
+                0x13u,
+                AlgoSpiNandPhy.Cmd0.OneByte1BitAddr3Bytes1Bit,
+                AlgoSpiNandPhy.Cmd1.NotInUse,
+                AlgoSpiNandPhy.DummyBytes.NoDummyByte,
+                AlgoSpiNandPhy.DataTransferWidth.OneBit,
+                0x08000100u,
+                0xC00Fu,
                 0);
 
 

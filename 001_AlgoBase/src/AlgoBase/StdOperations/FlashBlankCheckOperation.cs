@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoFoundation;
 using AlgoSpiNandPhy;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using Debug = System.Diagnostics.Debug;
 using ViperExceptions;
 
@@ -95,7 +95,7 @@ namespace AlgoBase.StdOperations
             uint nandLayout = Convert.ToUInt32(_parms.Ref.NandLayout);
             // On-the-fly programming uses its own verify command; every other job uses the plain
             // verify command.
-            if (_parms.JobOperation == JobOperation.OtfProgramming) //On the fly programming
+            if (_parms.JobOperation == JobOperation.RegisterProgAndVerify) //On the fly programming
                 resp = _api.BeginVerifyData(_progVerifyCommand, _parms.BadBlockMapping, (uint)slice.SliceOffset, (uint)slice.NumberOfSlices, (uint)_parms.PageCount, nandLayout);
             else
                 resp = _api.BeginVerifyData(_verifyCommand, _parms.BadBlockMapping, (uint)slice.SliceOffset, (uint)slice.NumberOfSlices, (uint)_parms.PageCount, nandLayout);

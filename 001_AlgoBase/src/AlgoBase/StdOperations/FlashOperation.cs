@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using AlgoSpiNandPhy;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 
 namespace AlgoBase.StdOperations
 {

@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoFoundation;
 using AlgoSpiNandPhy;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using Debug = System.Diagnostics.Debug;
 using ViperExceptions;
 
@@ -16,7 +16,7 @@ namespace AlgoBase.StdOperations
     [Serializable]
     public class FlashReadOperation : IProduceDataV3
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private IAlgoApi _api;
         private SpiParameters _parms;

@@ -1,6 +1,6 @@
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -16,7 +16,7 @@ namespace AlgoBase.StdOperations
     public class FlashVerifyOperation : IConsumeDataV3
     {
         #region constants
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private SpiParameters _parms;
         private AlgoSpiNandPhy.IAlgoApi _api;
         private bool initialized;
@@ -65,7 +65,7 @@ namespace AlgoBase.StdOperations
             initialized = true;
 
             // Set CRC - Set to Write, enable RIGHT Bits and Trigger to ZERO and makes 0xFFFFFFFF (out), that could be changed depending where CRC should be on .. 
-            _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DC_READ_NO_CRC_DMA);
+            _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.CrcOnRead);
         }
 
         public void BeginWrite(IMultiSlice slice)
@@ -90,14 +90,14 @@ namespace AlgoBase.StdOperations
             AlgoSpiNandPhy.spiApiResponse resp;
             // VerifyAfterSave uses progVerifyCommand, and every other job operation uses the plain
             // read command. The first FlashOperation overload passes the same command for both.
-            if (_parms.JobOperation == AlgoSpiNandPhy.JobOperation.VerifyAfterSave)
+            if (_parms.JobOperation == AlgoSpiNandPhy.JobOperation.RegisterProgAndVerify)
                 resp = _api.BeginVerifyData(_progVerifyCommand, _parms.BadBlockMapping, (uint)slice.SliceOffset, (uint)slice.NumberOfSlices, (uint)_parms.PageCount, layout);
             else
                 resp = _api.BeginVerifyData(_verifyCommand, _parms.BadBlockMapping, (uint)slice.SliceOffset, (uint)slice.NumberOfSlices, (uint)_parms.PageCount, layout);
 
             if (resp.Fail)
             {
-                _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DC_WRITE_DMA_NO_CTRL);
+                _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
                 initialized = false;
                 throw new ViperException(ErrorCodes.ALGO_FAIL_VERIFY, $"{_regionName} Verify: {slice.SliceOffset} - {resp.ResponseString}");
             }
@@ -141,7 +141,7 @@ namespace AlgoBase.StdOperations
 
                 // The CRC is reset and the flag cleared before throwing, so a later BeginRange is
                 // accepted.
-                _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DC_WRITE_DMA_NO_CTRL);
+                _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
                 initialized = false;
                 throw new ViperException(ErrorCodes.ALGO_FAIL_VERIFY, $"{_regionName} Verify {resp.ResponseString}");
             }
@@ -163,7 +163,7 @@ namespace AlgoBase.StdOperations
             long calculatedCrc = _api.GetCrcResultRegisterValue();
 
             // Reset Crc
-            _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DC_WRITE_DMA_NO_CTRL);
+            _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
 
             if (rangeCrc.Length != 0)
             {
@@ -174,7 +174,7 @@ namespace AlgoBase.StdOperations
                 {
                     // Long term, may change the error message if a 16-bits threshold is passed to hardware
                     // to determine if the CRC error is a "real" error or just an error within an allowed Greedy Error Correction threshold
-                    if (_parms.Ref.AllowedBitErrorsPerPage != AlgoSpiNandPhy.Macro.GEC_512_BIT_THRESHOLD)
+                    if (_parms.Ref.AllowedBitErrorsPerPage != AlgoSpiNandPhy.ErrorBits.NoErrorBit)
                     {
                         Logger.Info("DUT{0} - VERIFY: Error Detected in CRC32 Check - No Fail, within allowed Error Bits", _parms.DutId);
                     }

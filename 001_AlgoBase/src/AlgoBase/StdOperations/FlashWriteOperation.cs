@@ -1,6 +1,6 @@
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.ObjectModel;
 using ViperExceptions;
@@ -15,7 +15,7 @@ namespace AlgoBase.StdOperations
     public class FlashWriteOperation : IConsumeDataV3
     {
         #region constants
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private SpiParameters _parms;
         private AlgoSpiNandPhy.IAlgoApi _api;
         private bool _initialized;
@@ -64,7 +64,7 @@ namespace AlgoBase.StdOperations
             _initialized = true;
 
             // Set CRC - Set to Write, enable RIGHT Bits and Trigger to ZERO and makes 0xFFFFFFFF (out), that could be changed depending where CRC should be on .. 
-            _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DC_WRITE_NO_DMA);
+            _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.CrcOnWrite);
         }
 
         public void BeginWrite(IMultiSlice slice)
@@ -85,7 +85,7 @@ namespace AlgoBase.StdOperations
                 {
                     // The CRC is set to the same mode EndRange leaves it in, and the flag is
                     // cleared, so the next BeginRange is accepted.
-                    _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DC_WRITE_DMA_NO_CTRL);
+                    _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
                     _initialized = false;
                     throw new ViperException(ErrorCodes.ALGO_FAIL_VERIFY, $"{_regionName} Verify: Image block {curBlk} maps to physical block 0x{physBlk:X} which is out of range with current bad block scheme. This block is marked bad in the bad-block map.");
                 }
@@ -99,7 +99,7 @@ namespace AlgoBase.StdOperations
 
             if (resp.Fail)
             {
-                _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DC_WRITE_DMA_NO_CTRL);
+                _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
                 _initialized = false;
                 throw new ViperException(ErrorCodes.ALGO_FAIL_WRITE, $"{_regionName} Program: {slice.SliceOffset} - {resp.ResponseString}");
             }
@@ -111,7 +111,7 @@ namespace AlgoBase.StdOperations
             AlgoSpiNandPhy.spiApiResponse resp = _api.EndVerifyData(9000);
             if (resp.Fail)
             {
-                _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DC_WRITE_DMA_NO_CTRL);
+                _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
                 _initialized = false;
                 throw new ViperException(ErrorCodes.ALGO_FAIL_WRITE, $"{_regionName} Program {resp.ResponseString} - Status:0x{resp.ResponseValue:X8}");
             }
@@ -138,7 +138,7 @@ namespace AlgoBase.StdOperations
             var calculatedCrc = _api.GetCrcResultRegisterValue();
 
             // Reset Crc
-            _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DC_WRITE_DMA_NO_CTRL);
+            _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
 
             // An empty rangeCrc means there is no expected value, so the chip CRC is only logged.
             if (rangeCrc.Length != 0)

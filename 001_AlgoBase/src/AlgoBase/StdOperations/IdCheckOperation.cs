@@ -3,8 +3,8 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using AlgoFoundation;
 using AlgoSpiNandPhy;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using Debug = System.Diagnostics.Debug;
 using ViperExceptions;
 
@@ -18,7 +18,7 @@ namespace AlgoBase.StdOperations
     [Serializable]
     public class IdCheckOperation : IRun
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private IAlgoApi _api;
         private SpiParameters _parms;
@@ -64,7 +64,7 @@ namespace AlgoBase.StdOperations
 
             // Define command to get device ID
             SQspiCommandParameters getIdCommand = new SQspiCommandParameters(
-                "Read ID ", 0x9f, 0x20, Cmd0.Cmd0_SendCmd, Cmd1.Cmd1_NoCmd, DummyBytes.DummyBytes_0, DataTransferWidth.SpiTransferx1);
+                "Read ID ", 0x9f, 0x20, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.Dummy1ByteWidth1Bit, DataTransferWidth.OneBit);
 
 
             byte[] chip_Id;

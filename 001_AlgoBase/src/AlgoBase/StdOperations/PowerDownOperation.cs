@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoFoundation;
 using AlgoSpiNandPhy;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 namespace AlgoBase.StdOperations

@@ -2,10 +2,10 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using AlgoFoundation;
-using AlgoSpiNand.BaseAlgo;
+using static AlgoSpiNand.BaseAlgo;
 using AlgoSpiNandPhy;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 namespace AlgoBase.StdOperations
@@ -17,7 +17,7 @@ namespace AlgoBase.StdOperations
     [Serializable]
     public class ReCheckBadBlockMarker : IRun
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private IAlgoApi _api;
         private SpiParameters _parms;
@@ -51,7 +51,7 @@ namespace AlgoBase.StdOperations
 
 
                 SQspiCommandParameters readBbMarker = new SQspiCommandParameters(
-                    "Check BB Marker", 0x313, 8, Cmd0.Cmd0_20_B, Cmd1.Cmd1_20_1, DummyBytes.DummyBytes_0, DataTransferWidth.SpiTransferx1, 0x9000100, 0xC00F, _parms.Ref.BadBlockMarkerOffset);
+                    "Check BB Marker", 0x313, 8, Cmd0.OneByte1BitAddr3Bytes1Bit, Cmd1.OneByte1BitAddr2Bytes1Bit, DummyBytes.Dummy1ByteWidth1Bit, DataTransferWidth.OneBit, 0x9000100, 0xC00F, _parms.Ref.BadBlockMarkerOffset);
 
                 spiApiResponse resp;
 

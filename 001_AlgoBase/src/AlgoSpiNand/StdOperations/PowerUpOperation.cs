@@ -2,7 +2,7 @@ namespace AlgoSpiNand.StdOperations
 {
     using System;
     using System.Collections.ObjectModel;
-    using AlbeRo.Viper.DriverInterface.Driver;
+    using DataIO.Viper.DriverInterface.Driver;
     using System.Threading;
     using AlgoSpiNandPhy;
     using AlgoBase;
@@ -31,25 +31,25 @@ namespace AlgoSpiNand.StdOperations
            // leaves both at 0.
            switch (_parms.IoVoltage)
              {
-                case VoltageLevel.Vio120:
+                case VoltageLevel.V12:
                 {
                     VccVoltage = 1.2f;
                     VioVoltage = 1.2f;
                     break;
                 }
-                case VoltageLevel.Vio180:
+                case VoltageLevel.V18:
                 {
                     VccVoltage = 1.8f;
                     VioVoltage = 1.8f;
                     break;
                 }
-                case VoltageLevel.Vio250:
+                case VoltageLevel.V250:
                 {
                     VccVoltage = 2.5f;
                     VioVoltage = 2.5f;
                     break;
                 }
-                case VoltageLevel.Vio330:
+                case VoltageLevel.V33:
                 {
                     VccVoltage = 3.3f;
                     VioVoltage = 3.3f;
