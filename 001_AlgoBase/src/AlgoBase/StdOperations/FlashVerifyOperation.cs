@@ -82,6 +82,10 @@ namespace AlgoBase.StdOperations
                 // Check this block is in range
                 if (physBlk >= _parms.BlockCount)
                 {
+                    // As on the other failure paths, the CRC is reset and the flag cleared, so a
+                    // later BeginRange is accepted.
+                    _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
+                    initialized = false;
                     throw new ViperException(ErrorCodes.ALGO_FAIL_VERIFY, $"{_regionName} Verify: Image block {curBlk} maps to physical block 0x{physBlk:X} which is out of range with current bad block scheme. This block is marked bad in the bad-block map.");
                 }
             }

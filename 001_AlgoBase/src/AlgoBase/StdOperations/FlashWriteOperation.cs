@@ -87,7 +87,7 @@ namespace AlgoBase.StdOperations
                     // cleared, so the next BeginRange is accepted.
                     _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
                     _initialized = false;
-                    throw new ViperException(ErrorCodes.ALGO_FAIL_VERIFY, $"{_regionName} Verify: Image block {curBlk} maps to physical block 0x{physBlk:X} which is out of range with current bad block scheme. This block is marked bad in the bad-block map.");
+                    throw new ViperException(ErrorCodes.ALGO_FAIL_WRITE, $"{_regionName} Program: Image block {curBlk} maps to physical block 0x{physBlk:X} which is out of range with current bad block scheme. This block is marked bad in the bad-block map.");
                 }
             }
 

@@ -27,32 +27,32 @@ namespace AlgoSpiNand.StdOperations
             this._api = api;
             this._parms = parameters;
 
-           // Vcc and Vio are always set to the same level. A VoltageLevel that is not listed
-           // leaves both at 0.
+           // Vcc and Vio are always set to the same level, in mV as the API takes it. A
+           // VoltageLevel that is not listed leaves both at 0.
            switch (_parms.IoVoltage)
              {
                 case VoltageLevel.V12:
                 {
-                    VccVoltage = 1.2f;
-                    VioVoltage = 1.2f;
+                    VccVoltage = 1200f;
+                    VioVoltage = 1200f;
                     break;
                 }
                 case VoltageLevel.V18:
                 {
-                    VccVoltage = 1.8f;
-                    VioVoltage = 1.8f;
+                    VccVoltage = 1800f;
+                    VioVoltage = 1800f;
                     break;
                 }
                 case VoltageLevel.V250:
                 {
-                    VccVoltage = 2.5f;
-                    VioVoltage = 2.5f;
+                    VccVoltage = 2500f;
+                    VioVoltage = 2500f;
                     break;
                 }
                 case VoltageLevel.V33:
                 {
-                    VccVoltage = 3.3f;
-                    VioVoltage = 3.3f;
+                    VccVoltage = 3300f;
+                    VioVoltage = 3300f;
                     break;
                 }
             }
