@@ -285,7 +285,7 @@ internal class OtpReadOperation : IProduceData
 
       // Device CRC is enabled only for this read and disabled again on both the failure and
       // success paths.
-      _api.SetCrcLoadValue(0, DutCrcMode.Enabled);
+      _api.SetCrcLoadValue(0, DutCrcMode.CrcOnRead);
       spiApiResponse spiApiResponse;
       spiApiResponse = _api.GetFeature(0xB0, out byte otpEnable);
       if (spiApiResponse.Fail)
@@ -314,7 +314,7 @@ internal class OtpReadOperation : IProduceData
       {
          // The flag and CRC mode are reset before throwing so a retry is not rejected as a
          // sequence error. OTP-E stays set on this path.
-         _api.SetCrcLoadValue(0, DutCrcMode.Disabled);
+         _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
          initialized = false;
                
          throw new ViperExceptions.ViperException(ErrorCodes.ReadError,
@@ -346,7 +346,7 @@ internal class OtpReadOperation : IProduceData
       
          initialized = false;
 
-         _api.SetCrcLoadValue(0, DutCrcMode.Disabled);
+         _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
          _api.ResetCommandInterface();
       }
 

@@ -74,7 +74,7 @@ namespace ObroRel
             initialized = true;
             // The CRC measured on the device is used for the comparison, while the write operation
             // recalculates it from the data.
-            _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.UseMeasuredCrc);
+            _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.CrcOnRead);
 
             
             // Read Feature
@@ -116,7 +116,7 @@ namespace ObroRel
 
             if (apiRes.Fail)
             {
-                _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.Disabled);
+                _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
                 initialized = false; // some days we have to start again here...
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure,
                         string.Format("OTP Verify - Page: {0} - {1}",
@@ -130,7 +130,7 @@ namespace ObroRel
             spiApiResponse apiRes = _api.EndVerifyData(9000u);
             if (apiRes.Fail)
             {
-                _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.Disabled);
+                _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
                 initialized = false;
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure,
                     string.Format("{0} Verify {1}", _regionName, apiRes.ResponseString));
@@ -187,7 +187,7 @@ namespace ObroRel
 
             // Reset the state and disable the CRC so that a later range can call BeginRange again.
             initialized = false;
-            _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.Disabled);
+            _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
         }
 
         public bool Validate(Collection<DriverValidationError> errors)

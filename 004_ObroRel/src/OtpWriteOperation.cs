@@ -79,7 +79,7 @@ namespace ObroRel
             _initialized = true;
             // CRC recalculation is switched on here and switched off on every write failure and at
             // the end of the range.
-            _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.RecalculateData);
+            _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.CrcOnWrite);
 
            
 
@@ -124,7 +124,7 @@ namespace ObroRel
                     (uint)slice.NumberOfSlices, 1u, layout);
             if (apiRes.Fail)
             {
-                _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.Disabled);
+                _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
                 // On a failure the state is reset, so that a fresh BeginRange is accepted
                 // afterwards.
                 _initialized = false;
@@ -140,7 +140,7 @@ namespace ObroRel
             spiApiResponse apiRes = _api.EndVerifyData(9000u);
             if (apiRes.Fail)
             {
-                _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.Disabled);
+                _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
                 _initialized = false;
                 throw new ViperException(ErrorCodes.DriverRegionWriteFailure,
                     string.Format("{0} Program {1} - Status:0x{2:X8}", _regionName, apiRes.ResponseString,
@@ -198,7 +198,7 @@ namespace ObroRel
 
             // Reset the state and switch the CRC off so that the next range starts clean.
             _initialized = false;
-            _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.Disabled);
+            _api.SetCrcLoadValue(0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
         }
 
         public bool Validate(Collection<DriverValidationError> errors)

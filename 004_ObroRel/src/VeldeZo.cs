@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using AlgoBase;
 using AlgoBase.StdOperations;
 using AlgoFoundation;
@@ -26,8 +27,8 @@ namespace ObroRel
             Version = 81;
             AlgoFlavor = 0;
             Keywords = "SPI NAND";
-            ClockSpeed = ClockFrequency.FrequencySpeed50MHz;
-            BbMappingSelection = BadBlockMethodTypes.BbmMarkerAddress;
+            ClockSpeed = ClockFrequency.Mhz50;
+            BbMappingSelection = BadBlockMethodTypes.SkipBadBlocks;
             DeviceId = 43663;
             MemorySize = "4GBit";
             Manufacturer = ManufacturerList.Winbond;
@@ -39,12 +40,12 @@ namespace ObroRel
             AdapterListString = "110122,210122,310122";
             // Geometry is 2048 blocks of 64 pages, each 4096 main bytes plus 128 spare bytes. That
             // gives 4096 × 64 × 2048 = 512 MiB of main area, which matches the 4-Gbit size.
-            NandLayout = Layout4K128B.NandK35;
+            NandLayout = Layout4K128B.Main4096Spare128;
             BlockCount = 2048;
             PageCount = 64;
             PageSize = 4096;
             SpareSize = 128;
-            IoVoltage = VoltageLevel.Voltage180;
+            IoVoltage = VoltageLevel.V18;
             // IdCheckOperation compares the ID read from the chip against these three bytes, so a
             // mismatch here stops the job before any region runs.
             ChipId = new byte[] {0xEF, 0xDF, 0x23};
@@ -60,10 +61,10 @@ namespace ObroRel
             // count set above.
             FootNotes = FootNotes+$"\r\nPlease select the appropriate Bad Block Management Scheme for either a Write-and-Verify operation or a Verify-Only operation.\r\n\r\nFor Write-and-Verify jobs, ensure that the Erase operation is enabled to allow proper block preparation prior to programming.\r\n\r\nThe Read From Master function does not apply any Bad Block Handling method; it performs a raw NAND read and retrieves all data regions, including blocks marked as bad.\r\n\r\nWhen selecting a region variant, read the choice selection carefully for the correct desired image layout.\r\n\r\nThis device has {BlockCount} blocks, indexing from 0 to {BlockCount-1}." ;
             
-            PinResourceFilter  = new String[] {"EX1:SKIP", "EX9", "EX10", "EX11", "EX12", "EX13", "EX14", "EX15", "EX16", "EX17", "EX18" };
+            PinResourceFilter  = new String[] {"EX1&SKIP", "EX9", "EX10", "EX11", "EX12", "EX13", "EX14", "EX15", "EX16", "EX17", "EX18" };
             
             AlgoVersioning = new AlgoVersioning("spi_NAND_V01");
-            JobBceProcessEnum = JobBceProcessEraseOnly.Yes;
+            JobBceProcessEnum = JobBceProcessEraseOnly.Erase;
 
         }
 
@@ -87,15 +88,15 @@ namespace ObroRel
             // Read command: the width is octal and the dummy setting is eight cycles. The opcode
             // word and the mask values are passed through unchanged to the SPI NAND layer.
             SQspiCommandParameters readCommand = new SQspiCommandParameters("Read Octal", 0x8B13u,
-                0u, Cmd0.Cmd0Op7Cmd0OpSa32ADL ,
-                Cmd1.Cmd1NbDumBur1, DummyBytes.WinDummy8Cycle, DataTransferWidth.DataBusOctal,
+                0u, Cmd0.OneByte1BitAddr3Bytes1Bit ,
+                Cmd1.OneByte1BitAddr2Bytes1Bit, DummyBytes.Dummy1ByteWidth1Bit, DataTransferWidth.EightBit,
                 0x8000300u, 0xC00Fu, 0u);
 
             // Program command: it uses the same octal data width as the read command but has no
             // dummy bytes.
             SQspiCommandParameters writeCommand = new SQspiCommandParameters("Program Octal", 0x1082u,
-                3u, Cmd0.Cmd0OpSa32ADL,
-                Cmd1.Cmd1OpLoadProgramDataBBAndDum0, 0, DataTransferWidth.DataBusOctal,
+                3u, Cmd0.OneByte1BitAddr3Bytes1Bit,
+                Cmd1.OneByte1BitAddr2Bytes1Bit, 0, DataTransferWidth.EightBit,
                 0x80C0300u, 0xC00Fu, 0u);
 
 
@@ -112,6 +113,8 @@ namespace ObroRel
                 ClockSpeed = ClockSpeed,
                 IoVoltage = IoVoltage,
                 HasResetPin = HasResetPin,
+                // OTP pages 2..11 as in AlgoW25M; OtpReadOperation reads page 2 + slice offset.
+                OtpBlockMap = new uint[10] { 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0A, 0x0B },
                 UniqueId = new byte[32]
             };
 
@@ -141,6 +144,12 @@ namespace ObroRel
                 // A spare size of 0 limits this region to the 4096-byte main area of each page.
                 FlashMainOnly = new FlashOperation("Flash - Main Only", regionFeature, SpiNandApi, Parameters, 0, readCommand, writeCommand);
                 MemoryRegions.Add(FlashMainOnly);
+
+                // One slice per OTP page, one page per OtpBlockMap entry.
+                OtpAll = new VeldeZo_OtpRegion("OTP - Full Memory", regionFeature, SpiNandApi, Parameters, Parameters.OtpBlockMap.Length, SpareSize, readCommand, writeCommand);
+                MemoryRegions.Add(OtpAll);
+                OtpMain = new VeldeZo_OtpRegion("OTP - Main Only", regionFeature, SpiNandApi, Parameters, Parameters.OtpBlockMap.Length, 0, readCommand, writeCommand);
+                MemoryRegions.Add(OtpMain);
             }
 
 
@@ -153,14 +162,29 @@ namespace ObroRel
             // markers are scanned, so a wrong part is rejected before anything else is touched.
             PreRegionOperations.Add(new AlgoBase.StdOperations.IdCheckOperation(SpiNandApi,Parameters));
             PreRegionOperations.Add(new VeldeZo_UniqueId(SpiNandApi, Parameters));
+            // 0x18 = ECC-E + BUF, the value AlgoW25M_ClearRegisters writes to 0xB0.
+            PreRegionOperations.Add(new VeldeZo_ClearRegisters(SpiNandApi, Parameters, 0x18));
             PreRegionOperations.Add(new AlgoBase.StdOperations.CheckBadBlockMarker(SpiNandApi, Parameters));
+            PreRegionOperations.Add(new VeldeZo_CheckOtpLock(SpiNandApi, Parameters));
+            PreRegionOperations.Add(new VeldeZo_EccDisable(SpiNandApi, Parameters));
 
             // Markers are scanned again after the regions run, so that blocks which went bad
             // during the job are caught.
             PostRegionOperations.Add(new AlgoBase.StdOperations.ReCheckBadBlockMarker(SpiNandApi, Parameters));
+            PostRegionOperations.Add(new VeldeZo_Registers(SpiNandApi, Parameters));
 
             EraseOperation = new AlgoBase.StdOperations.EraseOperation(SpiNandApi, Parameters);
 
+        }
+
+        /// <summary>
+        /// Runs the Validate of every pre- and post-region operation (e.g. the SR1 lock rule of
+        /// VeldeZo_Registers).
+        /// </summary>
+        public override bool Validate(ref Collection<DriverValidationError> errors)
+        {
+            return ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2,
+                                      PostRegionOperations, PostRegionOperationsSet2);
         }
     }
 

@@ -62,7 +62,7 @@ namespace ObroRel
 
             switch (_parms.JobOperation)
             {
-                case JobOperation.Program:
+                case JobOperation.RegisterProgAndVerify:
                     // Fail-safe erase Status register with ECC Disabled
                     // 最安全の方法として Status Registerを0x00にする。
                     spir = _api.SetFeature(0xA0, 0);
@@ -82,10 +82,10 @@ namespace ObroRel
                     break;
 
                 // Verify-only jobs and jobs with no operation leave feature 0xA0 unchanged.
-                case JobOperation.ProgramVerify:
+                case JobOperation.RegisterVerifyOnly:
                     break;
 
-                case JobOperation.None:
+                case JobOperation.DefaultReadLfmSelection:
                     break;
             }
 

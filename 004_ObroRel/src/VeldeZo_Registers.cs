@@ -72,7 +72,7 @@ namespace ObroRel
             spiApiResponse r;
             switch (_parms.JobOperation)
             {
-                case JobOperation.UpdateRegister:
+                case JobOperation.RegisterProgAndVerify:
                 {
                     r = _api.GetFeature(0xB0, out byte regVal);
                     if (r.Fail)
@@ -109,8 +109,8 @@ namespace ObroRel
               
                       // Program Execute commits the lock bit set in 0xB0. No data is sent, and the
                       // address argument is 0.
-                      SQspiCommandParameters exec = new SQspiCommandParameters("Program Execute", 16, 3, Cmd0.OneByteAddress, 0,
-                          DummyBytes.NoDummyBytes, DataTransferWidth.SingleBit, 0x60C0300, 0xc00f, 0);
+                      SQspiCommandParameters exec = new SQspiCommandParameters("Program Execute", 16, 3, Cmd0.OneByte1BitAddr3Bytes1Bit, 0,
+                          DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x60C0300, 0xc00f, 0);
                       r = _api.WriteCmdFifoData(exec, 0, new byte[0] );
                       if(r.Fail)
                           throw new ViperExceptions.ViperException(ErrorCodes.WriteError, "Failed to Send Program Execute !!! ");
@@ -147,13 +147,13 @@ namespace ObroRel
 
                     break;
                 }
-                case JobOperation.VerifyRegister:
+                case JobOperation.RegisterVerifyOnly:
                 {
                     VerifyRegister();
 
                     break;
                 }
-                case JobOperation.Read:
+                case JobOperation.DefaultReadLfmSelection:
                 {
                     r = _api.GetFeature(0xB0, out byte regVal);
                     if (r.Fail)

@@ -4,12 +4,9 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using AlgoBase;
 using AlgoFoundation;
-using AlgoPhy;
 using AlgoSpiNand;
-using AlgoSpiNand.BaseAlgo;
 using AlgoSpiNand.StdOperations;
 using AlgoSpiNandPhy;
-using DataIO.LumenX.Utilities;
 using DataIO.Viper.DriverBase;
 using DataIO.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
@@ -56,7 +53,7 @@ namespace ObroRel.W25M
 
             // Device deatils
 
-            ClockSpeed = AlgoSpiNandPhy.ClockFrequency.FourtyMHz;
+            ClockSpeed = AlgoSpiNandPhy.ClockFrequency.Mhz25;
             DeviceId = 0x10109;
             MemorySize = "2GBit";
             Manufacturer = ManufacturerList.Winbond;
@@ -64,12 +61,12 @@ namespace ObroRel.W25M
             PartNamesString = "W25M02GVSFIT";
             DevicePackage = "SO16";       
             AdapterListString = "130106";
-            NandLayout = AlgoSpiNandPhy.Layout2K64B.Layout2176B;
+            NandLayout = AlgoSpiNandPhy.Layout2K64B.Main2048Spare64;
             BlockCount = 1024;
             PageCount = 64;
             PageSize = 2048;
             SpareSize = 64;
-            IoVoltage = AlgoSpiNandPhy.VoltageLevel.ThreeThirty;
+            IoVoltage = AlgoSpiNandPhy.VoltageLevel.V33;
             ChipId = new byte[3] { 0xEF,0xAB,0x21 };
             // These values are only for customer important data. SA doesnt modify.
             BadBlockMarkerOffset = (uint) PageSize;
@@ -105,7 +102,7 @@ namespace ObroRel.W25M
 
             AlgoVersioning = new AlgoVersioning("spi_NAND_V01");
             
-            JobBceProcessEnum = JobBceProcess.WriteVerifyErase;
+            JobBceProcessEnum = JobBceProcess.Erase;
         }
 
         /// <summary>
@@ -126,19 +123,19 @@ namespace ObroRel.W25M
                 "Read QUAD",  // Name for read operation
                 0x6B13, // Linear Array Operation Parameters
                 0x00, // Offset to Address within command sequence
-                Cmd0.CmdSke6Len1, // Cmd0 
-                Cmd1.AdrLen3Skd8, // Cmd1
-                DummyBytes._Dummy1, //  "Read Cache x4 8*Dummy clocks"
-                DataTransferWidth.Width4, 150995200, 0xC00F, 0x00
+                Cmd0.OneByte1BitAddr3Bytes1Bit, // Cmd0 
+                Cmd1.OneByte1BitAddr2Bytes1Bit, // Cmd1
+                DummyBytes.Dummy1ByteWidth1Bit, //  "Read Cache x4 8*Dummy clocks"
+                DataTransferWidth.FourBit, 150995200, 0xC00F, 0x00
             );
             SQspiCommandParameters programQuadOp = new SQspiCommandParameters(
                 "Program QUAD",  // Name for program operation
                 0x1032, // Linear Array Operation Parameters
                 0x03, // Offset to Address within command sequence
-                Cmd0.CmdSke2, // command bytes to go over the line -- not muxed
-                Cmd1.AdrLen2Skd0, //address bytes -- muxed
-                DummyBytes._NoDummy, //dummies
-                DataTransferWidth.Width4, 202113792, 0xC00F, 0x00              
+                Cmd0.OneByte1BitAddr3Bytes1Bit, // command bytes to go over the line -- not muxed
+                Cmd1.OneByte1BitAddr2Bytes1Bit, //address bytes -- muxed
+                DummyBytes.NoDummyByte, //dummies
+                DataTransferWidth.FourBit, 202113792, 0xC00F, 0x00              
             );
 
             // Each bad block map holds one entry per block, 1024 each, with one map per die.
@@ -190,6 +187,26 @@ namespace ObroRel.W25M
                 "Flash Die 2 - Main Only (ECC Enabled)", options4, SpiNandApi,
                 Parameters, 0, readQuadOp, programQuadOp);
             MemoryRegions.Add(FlashDie2MainOnly);
+
+            // The OTP regions follow as indices 4 to 7 in the order CheckForOtpData and
+            // AlgoW25M_CheckOtpLock expect: 4 and 6 are die 1, 5 and 7 are die 2. Each spans the
+            // OtpBlockMap pages and uses the same DMA limits as the flash regions above.
+            OtpDie1All = new AlgoW25M_OtpRegionDie1(
+                $"OTP Die 1 - Full Memory - Spare {SpareSize}", options1, SpiNandApi,
+                Parameters, Parameters.OtpBlockMap.Length, SpareSize, readQuadOp, programQuadOp);
+            MemoryRegions.Add(OtpDie1All);
+            OtpDie2All = new AlgoW25M_OtpRegionDie2(
+                $"OTP Die 2 - Full Memory - Spare {SpareSize}", options3, SpiNandApi,
+                Parameters, Parameters.OtpBlockMap.Length, SpareSize, readQuadOp, programQuadOp);
+            MemoryRegions.Add(OtpDie2All);
+            OtpDie1Main = new AlgoW25M_OtpRegionDie1(
+                "OTP Die 1 - Main Only", options2, SpiNandApi,
+                Parameters, Parameters.OtpBlockMap.Length, 0, readQuadOp, programQuadOp);
+            MemoryRegions.Add(OtpDie1Main);
+            OtpDie2Main = new AlgoW25M_OtpRegionDie2(
+                "OTP Die 2 - Main Only", options4, SpiNandApi,
+                Parameters, Parameters.OtpBlockMap.Length, 0, readQuadOp, programQuadOp);
+            MemoryRegions.Add(OtpDie2Main);
 
             PowerUp = new AlgoSpiNand.StdOperations.PowerUpOperation(SpiNandApi, Parameters);
             PowerDown = new AlgoBase.StdOperations.PowerDownOperation(SpiNandApi, Parameters);
@@ -251,7 +268,7 @@ namespace ObroRel.W25M
             if (type == ExecutionFlowType.PrimaryFlow)
             {
                 // Set the internal job selection
-                Parameters.JobOperation = (jobProcess == 0) ? JobOperation.WriteAndVerifyBlank : JobOperation.WriteAndVerify;
+                Parameters.JobOperation = (jobProcess == 0) ? JobOperation.RegisterProgAndVerify : JobOperation.RegisterVerifyOnly;
 
                 // Pre Steps
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Sequence, PreRegionOperations[0])); // Check ID
@@ -264,6 +281,7 @@ namespace ObroRel.W25M
                     operationQueue.Enqueue(new DriverOperation(DriverOperationType.Sequence, PreRegionOperations[5])); // Set Bad Block Mapping 
                 }
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Sequence, PreRegionOperations[3])); // Check Bad Block Marker
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Sequence, PreRegionOperations[4])); // Check OTP Lock
                 int jobEnum = Convert.ToInt32(JobBceProcessEnum);
                 // With mode 4 the bad block map is backed up before the erase below is queued, so
                 // the backup runs first.
@@ -349,10 +367,10 @@ namespace ObroRel.W25M
 
             {
 
-                Parameters.JobOperation = JobOperation.ReadFromMaster;
-                // The auxiliary flow always uses the bad block mapping method, whatever the user
-                // selected.
-                BbMappingSelection = BadBlockMethodTypes.BadBlockMapping;
+                Parameters.JobOperation = JobOperation.DefaultReadLfmSelection;
+                // The auxiliary flow always uses no bad block mapping (a raw read, see FootNotes),
+                // whatever the user selected.
+                BbMappingSelection = BadBlockMethodTypes.None;
                 // This Read From Master is only for MemorySubRegion.Whole type.
                 // Jobs with Vendor bad block use MemorySubRegion.MainOnly now.
               
@@ -382,16 +400,16 @@ namespace ObroRel.W25M
                         {
                             case "Layout2K64B":
                                 // The full-memory regions read the whole page plus spare layout.
-                                NandLayout = AlgoSpiNandPhy.Layout2K64B.Layout2176B;
+                                NandLayout = AlgoSpiNandPhy.Layout2K64B.Main2048Spare64;
                                 break;
                             case "Layout2K128B":
-                                NandLayout = AlgoSpiNandPhy.Layout2K128B.Layout2176B;
+                                NandLayout = AlgoSpiNandPhy.Layout2K128B.Main2048Spare128;
                                 break;
                             case "Layout4K128B":
-                                NandLayout = AlgoSpiNandPhy.Layout4K128B.Layout4352B;
+                                NandLayout = AlgoSpiNandPhy.Layout4K128B.Main4096Spare128;
                                 break;
                             case "Layout4K256B":
-                                NandLayout = AlgoSpiNandPhy.Layout4K256B.Layout4352B;
+                                NandLayout = AlgoSpiNandPhy.Layout4K256B.Main4096Spare256;
                                 break;
                             default:
                                 throw new ViperException(ErrorCodes.FeatureNotSupported,
@@ -407,16 +425,16 @@ namespace ObroRel.W25M
                         {
                             case "Layout2K64B":
                                 // The main-only regions read without the spare bytes.
-                                NandLayout = AlgoSpiNandPhy.Layout2K64B.MainOnly;
+                                NandLayout = AlgoSpiNandPhy.Layout2K64B.Main2048NoSpare;
                                 break;
                             case "Layout2K128B":
-                                NandLayout = AlgoSpiNandPhy.Layout2K128B.MainOnly;
+                                NandLayout = AlgoSpiNandPhy.Layout2K128B.Main2048NoSpare;
                                 break;
                             case "Layout4K128B":
-                                NandLayout = AlgoSpiNandPhy.Layout4K128B.MainOnly;
+                                NandLayout = AlgoSpiNandPhy.Layout4K128B.Main4096NoSpare;
                                 break;
                             case "Layout4K256B":
-                                NandLayout = AlgoSpiNandPhy.Layout4K256B.MainOnly;
+                                NandLayout = AlgoSpiNandPhy.Layout4K256B.Main4096NoSpare;
                                 break;
                             default:
                                 throw new ViperException(ErrorCodes.FeatureNotSupported,
@@ -431,16 +449,16 @@ namespace ObroRel.W25M
                         switch (NandLayout.GetType().Name)
                         {
                             case "Layout2K64B":
-                                NandLayout = AlgoSpiNandPhy.Layout2K64B.Layout2176B;
+                                NandLayout = AlgoSpiNandPhy.Layout2K64B.Main2048Spare64;
                                 break;
                             case "Layout2K128B":
-                                NandLayout = AlgoSpiNandPhy.Layout2K128B.Layout2176B;
+                                NandLayout = AlgoSpiNandPhy.Layout2K128B.Main2048Spare128;
                                 break;
                             case "Layout4K128B":
-                                NandLayout = AlgoSpiNandPhy.Layout4K128B.Layout4352B;
+                                NandLayout = AlgoSpiNandPhy.Layout4K128B.Main4096Spare128;
                                 break;
                             case "Layout4K256B":
-                                NandLayout = AlgoSpiNandPhy.Layout4K256B.Layout4352B;
+                                NandLayout = AlgoSpiNandPhy.Layout4K256B.Main4096Spare256;
                                 break;
                             default:
                                 throw new ViperException(ErrorCodes.FeatureNotSupported,
@@ -455,16 +473,16 @@ namespace ObroRel.W25M
                         switch (NandLayout.GetType().Name)
                         {
                             case "Layout2K64B":
-                                NandLayout = AlgoSpiNandPhy.Layout2K64B.MainOnly;
+                                NandLayout = AlgoSpiNandPhy.Layout2K64B.Main2048NoSpare;
                                 break;
                             case "Layout2K128B":
-                                NandLayout = AlgoSpiNandPhy.Layout2K128B.MainOnly;
+                                NandLayout = AlgoSpiNandPhy.Layout2K128B.Main2048NoSpare;
                                 break;
                             case "Layout4K128B":
-                                NandLayout = AlgoSpiNandPhy.Layout4K128B.MainOnly;
+                                NandLayout = AlgoSpiNandPhy.Layout4K128B.Main4096NoSpare;
                                 break;
                             case "Layout4K256B":
-                                NandLayout = AlgoSpiNandPhy.Layout4K256B.MainOnly;
+                                NandLayout = AlgoSpiNandPhy.Layout4K256B.Main4096NoSpare;
                                 break;
                             default:
                                 throw new ViperException(ErrorCodes.FeatureNotSupported,
@@ -499,6 +517,9 @@ namespace ObroRel.W25M
             // returned value.
             bool isValid = ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2,
                                               PostRegionOperations, PostRegionOperationsSet2);
+
+            // Sets OtpDataFlags from the selected OTP regions (4 to 7) for AlgoW25M_CheckOtpLock.
+            CheckForOtpData(MemoryRanges);
 
             if (ErrorCheckImageSelectionAndMemoryRegion(MemoryRanges))
             {

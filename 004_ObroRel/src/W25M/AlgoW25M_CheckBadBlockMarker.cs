@@ -7,7 +7,7 @@ using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface.Driver.Interfaces;
 using ViperExceptions;
 using AlgoPluginManager;
-using AlgoSpiNand.BaseAlgo;
+using static AlgoSpiNand.BaseAlgo;
 using AlgoFoundation;
 
 namespace ObroRel.W25M
@@ -80,21 +80,21 @@ namespace ObroRel.W25M
             Logger.Info($"Dut:{_parms.DutId} - Bad Block plugin loaded: {pluginName}");
             _parms.Ref.BbMappingSelection = pluginName switch
             {
-                SkipBlockPluginName => BadBlockMethodTypes.SkipBlock,
-                NoBlocksPluginName => BadBlockMethodTypes.NoBlocks,
-                _ => BadBlockMethodTypes.Plugin,
+                SkipBlockPluginName => BadBlockMethodTypes.SkipBadBlocks,
+                NoBlocksPluginName => BadBlockMethodTypes.None,
+                _ => BadBlockMethodTypes.SkipBadBlocksMp,
             };
 
 
             // With the no-bad-blocks method the markers are never read, so the lists passed to the
             // plugin below are whatever the settings already held.
-            if (_parms.Ref.BbMappingSelection != BadBlockMethodTypes.NoBlocks)
+            if (_parms.Ref.BbMappingSelection != BadBlockMethodTypes.None)
             {
                 Logger.Info(string.Format("Dut:{0} - Checking Bad Block Marker: BlockCnt:{1} , Offset:{2}",
                    _parms.DutId, _parms.BlockCount, _parms.Ref.BadBlockMarkerOffset));
 
-                SQspiCommandParameters readCommandParams = new SQspiCommandParameters("Check BB Marker", 0x313u, 0u, Cmd0.RowAddr3Byte, Cmd1.ColAddr2Byte, DummyBytes.NumDummyBytes1, DataTransferWidth.Data1NumByteDataXferCmdOnly, 0x09000100u, 0xc00Fu, _parms.Ref.BadBlockMarkerOffset);
-                SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.Die1Sel, Cmd1.Die1SelIllegal, DummyBytes.NumDummyBytes0, DataTransferWidth.Data1NumByteDataXferCmdOnly, 0x060C0300u, 0xc00Fu, 0u);
+                SQspiCommandParameters readCommandParams = new SQspiCommandParameters("Check BB Marker", 0x313u, 0u, Cmd0.OneByte1BitAddr3Bytes1Bit, Cmd1.OneByte1BitAddr2Bytes1Bit, DummyBytes.Dummy1ByteWidth1Bit, DataTransferWidth.OneBit, 0x09000100u, 0xc00Fu, _parms.Ref.BadBlockMarkerOffset);
+                SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
                 // The die-select data byte picks the die: 0x00 selects die 1, 0x01 selects die 2.
                 // Every later command goes to the selected die until the next select.
                 spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });

@@ -50,7 +50,7 @@ namespace ObroRel.W25M
             // back with any value without failing the check.
             byte mask = 0x5F;
 
-            SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.Die1Sel, Cmd1.Die1SelIllegal, DummyBytes.NumDummyBytes0, DataTransferWidth.Data1NumByteDataXferCmdOnly, 0x060C0300u, 0xc00Fu, 0u);
+            SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
 
             //Select Die 1 for Status Registers
             spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
@@ -98,7 +98,7 @@ namespace ObroRel.W25M
             // bits in it unchanged.
             switch (_parms.JobOperation)
             {
-                case JobOperation.Program:
+                case JobOperation.RegisterProgAndVerify:
                     //Select die 1
                     resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
                     //Clear SR1 (Locks) on die1
@@ -130,12 +130,6 @@ namespace ObroRel.W25M
 
 
                     Logger.Info($"Status Register 1 Die 2: 0x{readSr2:X2}");
-                    break;
-
-                case JobOperation.AreaTest:
-                    break;
-
-                case JobOperation.Retention:
                     break;
             }
         }

@@ -46,7 +46,7 @@ namespace ObroRel.W25M
             var EccEnable = 0x10;
 
             // Disable ECC only mode
-            SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.Die1Sel, Cmd1.Die1SelIllegal, DummyBytes.NumDummyBytes0, DataTransferWidth.Data1NumByteDataXferCmdOnly, 0x060C0300u, 0xc00Fu, 0u);
+            SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
 
 
             //Select Die 1 for Status Registers

@@ -58,10 +58,13 @@ namespace ObroRel.W25M
             // 24 bit (3byte) row address
             // For W25N, it is 16 bit command and 24 bit dummy
             // No Data toggle
-            SQspiCommandParameters sqsc = new SQspiCommandParameters("Erase Blocks", 0xD8u, 0x13u, Cmd0.RowAddr3Byte, Cmd1.Die1SelIllegal, DummyBytes.NumDummyBytes0, DataTransferWidth.Data1NumByteDataXferCmdOnly, 0x08000100u, 0xc00Fu, 0u);
+            SQspiCommandParameters sqsc = new SQspiCommandParameters("Erase Blocks", 0xD8u, 0x13u, Cmd0.OneByte1BitAddr3Bytes1Bit, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x08000100u, 0xc00Fu, 0u);
             // Die Select Command, opcode 0xC2
             // data byte 0x00 selects Die 1, 0x01 selects Die 2, No DataToggle
-            SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.Die1Sel, Cmd1.Die1SelIllegal, DummyBytes.NumDummyBytes0, DataTransferWidth.Data1NumByteDataXferCmdOnly, 0x060C0300u, 0xc00Fu, 0u);
+            SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
+            // Die Select Command, data byte 0x00 for Die 1
+            // No Data toggle
+            spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
             // set feature Command for WEL
             // 8 bit command
             // 8 bit addr, 8 bit data, No data Toggle
@@ -69,9 +72,6 @@ namespace ObroRel.W25M
             // Register 0xA0 is written to zero for each die after selecting it, because the dies
             // keep separate protection state.
             if (sar.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to remove write protection !!! ");
-            // Die Select Command, data byte 0x00 for Die 1
-            // No Data toggle
-            spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
             // The block counter can run past BlockCount in the last batch: with 1000 blocks the
             // fourth batch covers blocks 768 to 1023.
             uint blockid = 0;       // block counter that follows what API is programming to the device; it is not bounded by _parms.blockcount

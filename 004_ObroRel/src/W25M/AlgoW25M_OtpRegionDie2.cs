@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using DataIO.LumenX.Utilities;
 using AlgoBase;
 using AlgoFoundation;
-using AlgoSpiMpc.Win_MD9_use;
 using AlgoSpiNandPhy;
 using DataIO.Logger;
 using DataIO.Viper.DriverBase.Driver;
@@ -16,7 +14,7 @@ namespace ObroRel.W25M
 
     /// <summary>
     /// Region for the OTP pages of die 2; the operations it registers all select die 2. It derives
-    /// from MemoryRegionV4, not V3 as the die 1 region does.
+    /// from MemoryRegionV4, as the die 1 region does.
     /// </summary>
     public class AlgoW25M_OtpRegionDie2 : MemoryRegion
     {

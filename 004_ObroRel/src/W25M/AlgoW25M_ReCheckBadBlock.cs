@@ -1,10 +1,8 @@
 using System.Collections.ObjectModel;
 using AlgoBase;
-using AlgoFoundation.XmlNodeUtils;
 using AlgoSpiNand;
-using AlgoSpiNand.BaseAlgo;
+using static AlgoSpiNand.BaseAlgo;
 using AlgoSpiNandPhy;
-using DataIO.LumenX.Utilities;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverBase;
 using System;
@@ -49,20 +47,20 @@ namespace ObroRel.W25M
         public void Run()
         {
             // The check is skipped when bad blocks are managed with the Bbe method.
-            if (_parms.Ref.BbMappingSelection == BadBlockMethodTypes.Bbe)
+            if (_parms.Ref.BbMappingSelection == BadBlockMethodTypes.None)
                 return;
             _api.ResetCommandInterface();
 
             // Select Die 1
             var dieselect =
-                   new SQspiCommandParameters("Select Die", 0xc2, 1, Cmd0.Upper8, Cmd1.None, DummyBytes.None, DataTransferWidth.One, 0x060C0300, 0xC00F, 0);
+                   new SQspiCommandParameters("Select Die", 0xc2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300, 0xC00F, 0);
             // A zero data byte selects die 1, and 0x01 selects die 2 further down.
             var s = _api.WriteCmdFifoData(dieselect, 0, new byte[1]);
 
             Logger.Info($"Dut:{_parms.DutId} - Re-Checking Bad Block Marker... Offset:{_parms.Ref.BadBlockMarkerOffset}");
 
             // Bad block check  - MUST READ ALL FOR EACH READ NOW... 
-            var command = new SQspiCommandParameters("Check BB Marker", 0x313, 8, (Cmd0)0x30000 | Cmd0.Upper8, Cmd1.Dual3B, (DummyBytes)(1 << 24), DataTransferWidth.One, 0x09000100, 0xC00F, _parms.Ref.BadBlockMarkerOffset);
+            var command = new SQspiCommandParameters("Check BB Marker", 0x313, 8, Cmd0.OneByte1BitAddr3Bytes1Bit, Cmd1.OneByte1BitAddr2Bytes1Bit, (DummyBytes)(1 << 24), DataTransferWidth.OneBit, 0x09000100, 0xC00F, _parms.Ref.BadBlockMarkerOffset);
             uint[] blocks;
             s = _api.ReadBbMarker(command, (uint)_parms.BlockCount, (uint)_parms.PageCount, out blocks);
             if (s.Fail) throw new ViperException(ErrorCodes.SpiAlgorithmReadError, $"Failed to read BB Marker - {s.ResponseString} !!! ");

@@ -8,17 +8,15 @@ using DataIO.Viper.DriverInterface.Driver;
 using AlgoFoundation;
 using Newtonsoft.Json;
 using AlgoPluginManager;
-using AlgoFoundation.Driver;
 using System.Linq;
 using System.ComponentModel;
-using AlgoFoundation.Exceptions;
 using AlgoSpiNandPhy;
 using ViperExceptions;
 
 namespace ObroRel.W25M
 {
     [Serializable]
-    public class AlgoW25M_Registers : Driver.IRun, Driver.IOperation
+    public class AlgoW25M_Registers : IRun, IOperation
     {
         protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
 
@@ -130,27 +128,27 @@ namespace ObroRel.W25M
             {
                 #region DO operation
 
-                case JobOperation.Do:
+                case JobOperation.RegisterProgAndVerify:
                     {
                         // The die-select command carries one data byte: 0x00 picks Die 1 and 0x01
                         // picks Die 2. Every feature access that follows goes to the die selected
                         // last, so each block has to start with its own select.
-                        SQspiCommandParameters par = new SQspiCommandParameters(name: "Select Die 1", cmd0: 0xC2, addrBytes: 1, cmd1: (Cmd0)0x100, cmd2: (Cmd1)0, dummyByteType: (DummyBytes)0, dataWidth: (DataTransferWidth)1, deviceHandle: 101450496U, opcodeInfo: 49167U, extInfo: 0U);
-                        var response = _api.WriteCmdFifoData(Parameters: par, offset: 0, dataValue: new byte[] { 0x00 });
+                        SQspiCommandParameters par = new SQspiCommandParameters(operation: "Select Die 1", instr: 0xC2, control: 1, cmd0: Cmd0.OneByte1BitNoAddr, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
+                        var response = _api.WriteCmdFifoData(command: par, address: 0, data: new byte[] { 0x00 });
 
                         // The OTP setting is written on every Do run, including when it is
                         // Unprotected (0x00).
-                        var getResponse = _api.SetFeature(regAddr: 0xB0, val: (byte)OtpLockDie1);
+                        var getResponse = _api.SetFeature(address: 0xB0, data: (byte)OtpLockDie1);
                         if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Set OTP-L at address 0xB0 Die 1!!! ");
 
                         // Program Execute is sent with no data bytes, right after the value is
                         // written to 0xB0. The read-back of 0xB0 below depends on this order.
-                        par = new SQspiCommandParameters(name: "Program Execute", cmd0: 0x10, addrBytes: 3, cmd1: (Cmd0)0x030100, cmd2: (Cmd1)0, dummyByteType: (DummyBytes)0, dataWidth: (DataTransferWidth)1, deviceHandle: 101450496U, opcodeInfo: 49167U, extInfo: 0U); ;
+                        par = new SQspiCommandParameters(operation: "Program Execute", instr: 0x10, control: 3, cmd0: Cmd0.OneByte1BitAddr3Bytes1Bit, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U); ;
 
-                        getResponse = _api.WriteCmdFifoData(Parameters: par, offset: 0, dataValue: System.Array.Empty<byte>());
+                        getResponse = _api.WriteCmdFifoData(command: par, address: 0, data: System.Array.Empty<byte>());
                         if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Send Program Execute Die 1!!! ");
 
-                        getResponse = _api.GetFeature(regAddr: 0xB0, val: out byte regValue);
+                        getResponse = _api.GetFeature(address: 0xB0, data: out byte regValue);
                         if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 1!!! ");
 
                         // Only bit 0x80 of 0xB0 is compared against the OTP setting, so the other
@@ -168,10 +166,10 @@ namespace ObroRel.W25M
                         // fixed at whatever value it held.
                         if (Sr1LockDie1 == StatusRegisterProtection.Locked)//Locked 
                         {
-                            getResponse = _api.SetFeature(regAddr: 0xA0, val: StatusRegisterDie1);
+                            getResponse = _api.SetFeature(address: 0xA0, data: StatusRegisterDie1);
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Write Status Register 1 Die 1!!! ");
 
-                            getResponse = _api.GetFeature(regAddr: 0xA0, val: out byte regValue1);
+                            getResponse = _api.GetFeature(address: 0xA0, data: out byte regValue1);
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Read Status Register 1 Die 1!!! ");
 
                             Logger.Info($"Status Register 1 Die 1: 0x{regValue1:X2} ");
@@ -180,17 +178,17 @@ namespace ObroRel.W25M
 
                             // The whole enum value is written to 0xB0, but afterwards only bit
                             // 0x20 is checked. For example, Locked (0x60) masked gives 0x20.
-                            getResponse = _api.SetFeature(regAddr: 0xB0, val: (byte)Sr1LockDie1);
+                            getResponse = _api.SetFeature(address: 0xB0, data: (byte)Sr1LockDie1);
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Set SR1-L at address 0xB0 Die 1!!! ");
 
                             // A second Program Execute follows the SR1-L write to 0xB0, in the
                             // same way the OTP-L write is followed by one. The read-back below is
                             // taken after that command.
-                            par = new SQspiCommandParameters(name: "Program Execute", cmd0: 0x10, addrBytes: 3, cmd1: (Cmd0)0x030100, cmd2: (Cmd1)0, dummyByteType: (DummyBytes)0, dataWidth: (DataTransferWidth)1, deviceHandle: 101450496U, opcodeInfo: 49167U, extInfo: 0U);
-                            getResponse = _api.WriteCmdFifoData(Parameters: par, offset: 0, dataValue: System.Array.Empty<byte>());
+                            par = new SQspiCommandParameters(operation: "Program Execute", instr: 0x10, control: 3, cmd0: Cmd0.OneByte1BitAddr3Bytes1Bit, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
+                            getResponse = _api.WriteCmdFifoData(command: par, address: 0, data: System.Array.Empty<byte>());
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Send Program Execute Die 1!!! ");
 
-                            getResponse = _api.GetFeature(regAddr: 0xB0, val: out byte regValue2);
+                            getResponse = _api.GetFeature(address: 0xB0, data: out byte regValue2);
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 1!!! ");
 
                             Logger.Info($"Feature value from Address 0xB0 Die 1: 0x{regValue2:X2} ");
@@ -202,14 +200,14 @@ namespace ObroRel.W25M
                         else
                         {
                             //Unlocked
-                            getResponse = _api.GetFeature(regAddr: 0xA0, val: out byte regValue1);
+                            getResponse = _api.GetFeature(address: 0xA0, data: out byte regValue1);
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Read Status Register 1 Die 1!!! ");
 
                             Logger.Info($"Status Register 1 Die 1: 0x{regValue1:X2} ");
 
                             if (regValue1 != StatusRegisterDie1) throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FEATURE_FAILED, $"Failed to Verify Status Register 1 Die 1- Expected: 0x{StatusRegisterDie1:X2} - Actual: {regValue1:X2} !!! ");
 
-                            getResponse = _api.GetFeature(regAddr: 0xB0, val: out byte regValue2);
+                            getResponse = _api.GetFeature(address: 0xB0, data: out byte regValue2);
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 1!!! ");
                             
                             Logger.Info($"Feature value from Address 0xB0 Die 1: 0x{regValue2:X2} ");
@@ -219,17 +217,17 @@ namespace ObroRel.W25M
 
                         // Everything below repeats the Die 1 sequence for Die 2, using the Die 2
                         // settings and the same rules.
-                        par = new SQspiCommandParameters(name: "Select Die 2", cmd0: 0xC2, addrBytes: 1, cmd1: (Cmd0)0x100, cmd2: (Cmd1)0, dummyByteType: (DummyBytes)0, dataWidth: (DataTransferWidth)1, deviceHandle: 101450496U, opcodeInfo: 49167U, extInfo: 0U);
-                        response = _api.WriteCmdFifoData(Parameters: par, offset: 0, dataValue: new byte[] { 0x01 });
+                        par = new SQspiCommandParameters(operation: "Select Die 2", instr: 0xC2, control: 1, cmd0: Cmd0.OneByte1BitNoAddr, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
+                        response = _api.WriteCmdFifoData(command: par, address: 0, data: new byte[] { 0x01 });
 
-                        getResponse = _api.SetFeature(regAddr: 0xB0, val: (byte)OtpLockDie2);
+                        getResponse = _api.SetFeature(address: 0xB0, data: (byte)OtpLockDie2);
                         if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Set OTP-L at address 0xB0 Die 2!!! ");
 
-                        par = new SQspiCommandParameters(name: "Program Execute", cmd0: 0x10, addrBytes: 3, cmd1: (Cmd0)0x030100, cmd2: (Cmd1)0, dummyByteType: (DummyBytes)0, dataWidth: (DataTransferWidth)1, deviceHandle: 101450496U, opcodeInfo: 49167U, extInfo: 0U); 
-                        getResponse = _api.WriteCmdFifoData(Parameters: par, offset: 0, dataValue: System.Array.Empty<byte>());
+                        par = new SQspiCommandParameters(operation: "Program Execute", instr: 0x10, control: 3, cmd0: Cmd0.OneByte1BitAddr3Bytes1Bit, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U); 
+                        getResponse = _api.WriteCmdFifoData(command: par, address: 0, data: System.Array.Empty<byte>());
                         if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Send Program Execute Die 2!!! ");
 
-                        getResponse = _api.GetFeature(regAddr: 0xB0, val: out byte regValue3);
+                        getResponse = _api.GetFeature(address: 0xB0, data: out byte regValue3);
                         if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 2!!! ");
 
                         if (((byte)(regValue3 & 0x80)) != ((byte)OtpLockDie2 & 0x80)) throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FEATURE_FAILED, $"Failed to Verify OTP-L value at address 0xB0 Die 2- Expected: 0x{((byte)OtpLockDie2) & 0x80:X2} - Actual: {regValue3 & 0x80:X2} !!! ");
@@ -242,10 +240,10 @@ namespace ObroRel.W25M
                         // same reason as on Die 1.
                         if (Sr1LockDie2 == StatusRegisterProtection.Locked)//Locked 
                         {
-                            getResponse = _api.SetFeature(regAddr: 0xA0, val: StatusRegisterDie2);
+                            getResponse = _api.SetFeature(address: 0xA0, data: StatusRegisterDie2);
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Write Status Register 1 Die 2!!! ");
 
-                            getResponse = _api.GetFeature(regAddr: 0xA0, val: out byte regValue4);
+                            getResponse = _api.GetFeature(address: 0xA0, data: out byte regValue4);
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Read Status Register 1 Die 2!!! ");
 
 
@@ -253,14 +251,14 @@ namespace ObroRel.W25M
 
                             if (regValue4 != StatusRegisterDie2) throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FEATURE_FAILED, $"Failed to Verify Status Register 1 Die 2- Expected: 0x{StatusRegisterDie2:X2} - Actual: {regValue4:X2} !!! ");
 
-                            getResponse = _api.SetFeature(regAddr: 0xB0, val: (byte)Sr1LockDie2);
+                            getResponse = _api.SetFeature(address: 0xB0, data: (byte)Sr1LockDie2);
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Set SR1-L at address 0xB0 Die 2!!! ");
 
-                            par = new SQspiCommandParameters(name: "Program Execute", cmd0: 0x10, addrBytes: 3, cmd1: (Cmd0)0x030100, cmd2: (Cmd1)0, dummyByteType: (DummyBytes)0, dataWidth: (DataTransferWidth)1, deviceHandle: 101450496U, opcodeInfo: 49167U, extInfo: 0U);
-                            getResponse = _api.WriteCmdFifoData(Parameters: par, offset: 0, dataValue: System.Array.Empty<byte>());
+                            par = new SQspiCommandParameters(operation: "Program Execute", instr: 0x10, control: 3, cmd0: Cmd0.OneByte1BitAddr3Bytes1Bit, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
+                            getResponse = _api.WriteCmdFifoData(command: par, address: 0, data: System.Array.Empty<byte>());
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Send Program Execute Die 2!!! ");
 
-                            getResponse = _api.GetFeature(regAddr: 0xB0, val: out byte regValue5);
+                            getResponse = _api.GetFeature(address: 0xB0, data: out byte regValue5);
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 2!!! ");
 
                             Logger.Info($"Feature value from Address 0xB0 Die 2: 0x{regValue5:X2} ");
@@ -270,14 +268,14 @@ namespace ObroRel.W25M
                         else
                         {
                             //Unlocked
-                            getResponse = _api.GetFeature(regAddr: 0xA0, val: out byte regValue4);
+                            getResponse = _api.GetFeature(address: 0xA0, data: out byte regValue4);
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Read Status Register 1 Die 2!!! ");
 
                             Logger.Info($"Status Register 1 Die 2: 0x{regValue4:X2} ");
 
                             if (regValue4 != StatusRegisterDie2) throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FEATURE_FAILED, $"Failed to Verify Status Register 1 Die 2- Expected: 0x{StatusRegisterDie2:X2} - Actual: {regValue4:X2} !!! ");
 
-                            getResponse = _api.GetFeature(regAddr: 0xB0, val: out byte regValue5);
+                            getResponse = _api.GetFeature(address: 0xB0, data: out byte regValue5);
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 2!!! ");
 
                             Logger.Info($"Feature value from Address 0xB0 Die 2: 0x{regValue5:X2} ");
@@ -294,7 +292,7 @@ namespace ObroRel.W25M
                 // Verify writes nothing. It checks the OTP bit, the SR1 lock bit and the full
                 // value of register 0xA0 on each die, in die order, and stops at the first
                 // mismatch.
-                case JobOperation.Verify:
+                case JobOperation.RegisterVerifyOnly:
 
                     VerifyRegisterDie1();
                     VerifyRegisterDie2();
@@ -307,30 +305,30 @@ namespace ObroRel.W25M
 
                 // Debug only reads and logs registers 0xB0 and 0xA0 on both dies. It compares
                 // nothing, so the only failures it reports are failed reads.
-                case JobOperation.Debug:
+                case JobOperation.DefaultReadLfmSelection:
                     {
-                        SQspiCommandParameters par = new SQspiCommandParameters(name: "Select Die 1", cmd0: 0xC2, addrBytes: 1, cmd1: (Cmd0)0x100, cmd2: (Cmd1)0, dummyByteType: (DummyBytes)0, dataWidth: (DataTransferWidth)1, deviceHandle: 101450496U, opcodeInfo: 49167U, extInfo: 0U);
-                        var response = _api.WriteCmdFifoData(Parameters: par, offset: 0, dataValue: new byte[] { 0x00 });
+                        SQspiCommandParameters par = new SQspiCommandParameters(operation: "Select Die 1", instr: 0xC2, control: 1, cmd0: Cmd0.OneByte1BitNoAddr, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
+                        var response = _api.WriteCmdFifoData(command: par, address: 0, data: new byte[] { 0x00 });
 
-                        var getResponse = _api.GetFeature(regAddr: 0xB0, val: out byte regValue);
+                        var getResponse = _api.GetFeature(address: 0xB0, data: out byte regValue);
                         if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 1!!! ");
 
                         Logger.Info($"Feature Value from Address 0xB0 Die 1: 0x{regValue:X2} ");
 
-                        var getResponse1 = _api.GetFeature(regAddr: 0xA0, val: out byte regValue1);
+                        var getResponse1 = _api.GetFeature(address: 0xA0, data: out byte regValue1);
                         if (getResponse1.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Read Status Register 1 Die 1!!! ");
 
                         Logger.Info($"Status Register 1 Die 1: 0x{regValue1:X2} ");
 
-                        par = new SQspiCommandParameters(name: "Select Die 2", cmd0: 0xC2, addrBytes: 1, cmd1: (Cmd0)0x100, cmd2: (Cmd1)0, dummyByteType: (DummyBytes)0, dataWidth: (DataTransferWidth)1, deviceHandle: 101450496U, opcodeInfo: 49167U, extInfo: 0U);
-                        response = _api.WriteCmdFifoData(Parameters: par, offset: 0, dataValue: new byte[] { 0x01 });
+                        par = new SQspiCommandParameters(operation: "Select Die 2", instr: 0xC2, control: 1, cmd0: Cmd0.OneByte1BitNoAddr, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
+                        response = _api.WriteCmdFifoData(command: par, address: 0, data: new byte[] { 0x01 });
 
-                        var getResponse2 = _api.GetFeature(regAddr: 0xB0, val: out byte regValue2);
+                        var getResponse2 = _api.GetFeature(address: 0xB0, data: out byte regValue2);
                         if (getResponse2.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 2!!! ");
 
                         Logger.Info($"Feature Value from Address 0xB0 Die 2: 0x{regValue2:X2} ");
 
-                        var getResponse3 = _api.GetFeature(regAddr: 0xA0, val: out byte regValue3);
+                        var getResponse3 = _api.GetFeature(address: 0xA0, data: out byte regValue3);
                         if (getResponse3.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Read Status Register 1 Die 2!!! ");
 
                         Logger.Info($"Status Register 1 Die 2: 0x{regValue3:X2} ");
@@ -351,10 +349,10 @@ namespace ObroRel.W25M
         /// </summary>
         private void VerifyRegisterDie1()
         {
-            SQspiCommandParameters par = new SQspiCommandParameters(name: "Select Die 1", cmd0: 0xC2, addrBytes: 1, cmd1: (Cmd0)0x100, cmd2: (Cmd1)0, dummyByteType: (DummyBytes)0, dataWidth: (DataTransferWidth)1, deviceHandle: 101450496U, opcodeInfo: 49167U, extInfo: 0U);
-            var response = _api.WriteCmdFifoData(Parameters: par, offset: 0, dataValue: new byte[] { 0x00 });
+            SQspiCommandParameters par = new SQspiCommandParameters(operation: "Select Die 1", instr: 0xC2, control: 1, cmd0: Cmd0.OneByte1BitNoAddr, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
+            var response = _api.WriteCmdFifoData(command: par, address: 0, data: new byte[] { 0x00 });
 
-            var getResponse = _api.GetFeature(regAddr: 0xB0, val: out byte regValue);
+            var getResponse = _api.GetFeature(address: 0xB0, data: out byte regValue);
             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 1 !!! ");
 
             Logger.Info($"Feature value from Address 0xB0 Die 1: 0x{regValue:X2} ");
@@ -365,7 +363,7 @@ namespace ObroRel.W25M
             // says Unlocked also fails here.
             if (((byte)(regValue & 0x20)) != ((byte)Sr1LockDie1 & 0x20)) throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FEATURE_FAILED, $"Failed to Verify Status Register 1 Lock Die 1 - Expected: 0x{(byte)Sr1LockDie1 & 0x20 & 0x20:X2} - Actual: {regValue & 0x20:X2} !!! ");
 
-            getResponse = _api.GetFeature(regAddr: 0xA0, val: out byte regValue1);
+            getResponse = _api.GetFeature(address: 0xA0, data: out byte regValue1);
             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Read Status Register 1 Die 1!!! ");
 
             Logger.Info($"Status Register 1 Die 1: 0x{regValue1:X2} ");
@@ -381,10 +379,10 @@ namespace ObroRel.W25M
         /// </summary>
         private void VerifyRegisterDie2()
         {
-            SQspiCommandParameters par = new SQspiCommandParameters(name: "Select Die 2", cmd0: 0xC2, addrBytes: 1, cmd1: (Cmd0)0x100, cmd2: (Cmd1)0, dummyByteType: (DummyBytes)0, dataWidth: (DataTransferWidth)1, deviceHandle: 101450496U, opcodeInfo: 49167U, extInfo: 0U);
-            var response = _api.WriteCmdFifoData(Parameters: par, offset: 0, dataValue: new byte[] { 0x01 });
+            SQspiCommandParameters par = new SQspiCommandParameters(operation: "Select Die 2", instr: 0xC2, control: 1, cmd0: Cmd0.OneByte1BitNoAddr, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
+            var response = _api.WriteCmdFifoData(command: par, address: 0, data: new byte[] { 0x01 });
 
-            var getResponse = _api.GetFeature(regAddr: 0xB0, val: out byte regValue);
+            var getResponse = _api.GetFeature(address: 0xB0, data: out byte regValue);
             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 2 !!! ");
 
             Logger.Info($"Feature value from Address 0xB0 Die 2: 0x{regValue:X2} ");
@@ -393,7 +391,7 @@ namespace ObroRel.W25M
 
             if (((byte)(regValue & 0x20)) != ((byte)Sr1LockDie2 & 0x20)) throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FEATURE_FAILED, $"Failed to Verify Status Register 1 Lock Die 2 - Expected: 0x{(byte)Sr1LockDie2 & 0x20 & 0x20:X2} - Actual: {regValue & 0x20:X2} !!! ");
 
-            getResponse = _api.GetFeature(regAddr: 0xA0, val: out byte regValue1);
+            getResponse = _api.GetFeature(address: 0xA0, data: out byte regValue1);
             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Read Status Register 1 Die 2 !!! ");
 
             Logger.Info($"Status Register 1 Die 2: 0x{regValue1:X2} ");

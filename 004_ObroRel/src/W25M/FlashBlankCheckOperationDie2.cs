@@ -24,7 +24,7 @@ namespace ObroRel.W25M
 
         public bool Enabled { get; set; }
 
-        public string Name => "Verify";
+        public string Name => "Blank Check";
 
         public bool ModifiesDevice => false;
 
@@ -57,7 +57,7 @@ namespace ObroRel.W25M
         {
 
             // Selects die 2 before the range; the response is not checked.
-            SQspiCommandParameters writeCmdParams = new SQspiCommandParameters("Select Die 2", 0xC2, 0x01, Cmd0.OneByteCmd, Cmd1.NoSecondCmd, DummyBytes.NoDummyBytes, DataTransferWidth.X1_Width, (uint)0x06120000, 0xC00F, 0);
+            SQspiCommandParameters writeCmdParams = new SQspiCommandParameters("Select Die 2", 0xC2, 0x01, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, (uint)0x06120000, 0xC00F, 0);
             spiApiResponse resp = _api.WriteCmdFifoData(writeCmdParams, 0, new byte[] {
                 0x01,
             });
@@ -70,9 +70,8 @@ namespace ObroRel.W25M
 
             uint nandLayout = Convert.ToUInt32(_parms.Ref.NandLayout);  
 
-            // Uses BadBlockMapping rather than the die-2 table BadBlockMapping2 that verify and
-            // read use.
-            apiResponse = _api.BeginVerifyData(_verifyCommand, _parms.BadBlockMapping, (uint)slice.SliceOffset, (uint)slice.NumberOfSlices, (uint)_parms.PageCount, nandLayout);
+            // Uses the die-2 table BadBlockMapping2, as verify and read do.
+            apiResponse = _api.BeginVerifyData(_verifyCommand, _parms.BadBlockMapping2, (uint)slice.SliceOffset, (uint)slice.NumberOfSlices, (uint)_parms.PageCount, nandLayout);
             if (apiResponse.Fail)
             {
                 throw new ViperException(ErrorCodes.W25M_BlankCheck_Failed, string.Format("{0} BlankCheck: {1} - {2}", _regionName, slice.SliceOffset, apiResponse.ResponseString));

@@ -61,11 +61,11 @@ namespace ObroRel.W25M
 
             // The CRC is computed by the controller during this range, and every exit path
             // switches it back to internal mode.
-            _api.SetCrcLoadValue(0, DutCrcMode.DutCrc_Controller);
+            _api.SetCrcLoadValue(0, DutCrcMode.CrcOnRead);
 
             // Sends the die-select command with data byte 0x01 to address die 2; die 1 is selected
             // the same way with 0x00. The response is not checked.
-            SQspiCommandParameters writeCmdParams = new SQspiCommandParameters("Select Die 2", 0xC2, 0x01, Cmd0.OneByteCmd, Cmd1.NoSecondCmd, DummyBytes.NoDummyBytes, DataTransferWidth.X1_Width, (uint)0x06120000, 0xC00F, 0);
+            SQspiCommandParameters writeCmdParams = new SQspiCommandParameters("Select Die 2", 0xC2, 0x01, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, (uint)0x06120000, 0xC00F, 0);
             spiApiResponse resp = _api.WriteCmdFifoData(writeCmdParams, 0, new byte[] {
                 0x01,
             });  
@@ -96,7 +96,7 @@ namespace ObroRel.W25M
             {
                 // On failure the CRC mode is restored and the range is closed, so a later
                 // BeginRange is accepted.
-                _api.SetCrcLoadValue(0, DutCrcMode.DutCrc_Internal);
+                _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
                 initialized = false;
                 throw new ViperException(ErrorCodes.W25M_Verify_Failed, string.Format("{0} Verify: {1} - {2}", _regionName, slice.SliceOffset, apiResponse.ResponseString));
             }
@@ -134,7 +134,7 @@ namespace ObroRel.W25M
                     }
                 }
 
-                _api.SetCrcLoadValue(0, DutCrcMode.DutCrc_Internal);
+                _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
                 initialized = false;
                 throw new ViperException(ErrorCodes.W25M_Verify_Failed, string.Format("{0} Verify {1}", _regionName, apiResponse.ResponseString));
             }
@@ -160,7 +160,7 @@ namespace ObroRel.W25M
             // Read the controller CRC before switching back to internal mode, since the mode
             // change reloads the CRC register.
             long crcValue = _api.GetCrcResultRegisterValue();
-            _api.SetCrcLoadValue(0, DutCrcMode.DutCrc_Internal);
+            _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
             // If driver does not contain any CRC then just pass the verifying
             if (rangeCrc.Length != 0)
             {

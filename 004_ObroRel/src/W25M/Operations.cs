@@ -111,13 +111,13 @@ namespace ObroRel.W25M
             _initialized = true;
             // The CRC accumulator starts from 0 in Write mode before any slice is sent. EndRange
             // later compares its result with the expected range CRC.
-            _api.SetCrcLoadValue(0, DutCrcMode.Write);
+            _api.SetCrcLoadValue(0, DutCrcMode.CrcOnWrite);
 
             // The die select goes out through the command FIFO before any slice is transferred.
             // All slices in the range then go to die 1 (data byte 0x00). Its response is not
             // checked.
-            SQspiCommandParameters selectDie1Command = new("Select Die 1", 0xC2, 1, Cmd0.DutSelect1, Cmd1.None, DummyBytes.Zero,
-            DataTransferWidth.rCmd1Ad1Dm1Dt1, 0x060C0300, 0xC00F, 0x0);
+            SQspiCommandParameters selectDie1Command = new("Select Die 1", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte,
+            DataTransferWidth.OneBit, 0x060C0300, 0xC00F, 0x0);
             spiApiResponse resResponse = _api.WriteCmdFifoData(selectDie1Command, 0, new byte[1] { 0x00 });
         }
 
@@ -138,9 +138,9 @@ namespace ObroRel.W25M
                 // cleared. BeginRange can then start again after the exception.
                 if (mappedBlockIndex >= (long)_parms.BlockCount)
                 {
-                    _api.SetCrcLoadValue(0, DutCrcMode.Ignore);
+                    _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
                     _initialized = false;
-                    throw new ViperException(ErrorCodes.FlashVerify, $"{_regionName} Verify: Mapped Block is out of range at Image block {(offset + userBlockCount)}");
+                    throw new ViperException(ErrorCodes.FlashVerify, $"{_regionName} Verify: Mapped Block is out of range at Image block {i}");
                 }
             }
 
@@ -152,7 +152,7 @@ namespace ObroRel.W25M
             // range can be restarted.
             if (resResponse.Fail)
             {
-                _api.SetCrcLoadValue(0x00, DutCrcMode.Ignore);
+                _api.SetCrcLoadValue(0x00, DutCrcMode.DisableSocketCrcEngine);
                 _initialized = false;
                 throw new ViperException(ErrorCodes.FlashWriteFailure, $"{_regionName} Program: {slice.SliceOffset} - {resResponse.ResponseString}");
             }
@@ -171,7 +171,7 @@ namespace ObroRel.W25M
 
             if (resResponse.Fail)
             {
-                _api.SetCrcLoadValue(0x00, DutCrcMode.Ignore);
+                _api.SetCrcLoadValue(0x00, DutCrcMode.DisableSocketCrcEngine);
                 _initialized = false;
 
                 throw new ViperException(ErrorCodes.FlashWriteFailure, $"{_regionName} Program {resResponse.ResponseString} - Status:0x{resResponse.ResponseValue:X8}");
@@ -213,7 +213,7 @@ namespace ObroRel.W25M
             // The CRC result must be read before the CRC mode is reset to Ignore below.
             long originalResponseVal =(long) _api.GetCrcResultRegisterValue();
                         
-            _api.SetCrcLoadValue(0, DutCrcMode.Ignore);
+            _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
 
             // An empty CRC array means there is no expected value. The chip CRC is only logged,
             // and the range succeeds.
@@ -360,12 +360,12 @@ namespace ObroRel.W25M
             initialized = true;
             // The CRC accumulator starts from 0 in Read mode, so read-back data builds the CRC
             // that EndRange checks.
-            _api.SetCrcLoadValue(0, DutCrcMode.Read);
+            _api.SetCrcLoadValue(0, DutCrcMode.CrcOnRead);
 
             // Die 1 is selected (data byte 0x00) before any slice is verified. The response is not
             // checked.
-            SQspiCommandParameters selectDie1Command = new("Select Die 1", 0xC2, 1, Cmd0.DutSelect1, Cmd1.None, DummyBytes.Zero,
-            DataTransferWidth.rCmd1Ad1Dm1Dt1, 0x060C0300, 0xC00F, 0x0);
+            SQspiCommandParameters selectDie1Command = new("Select Die 1", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte,
+            DataTransferWidth.OneBit, 0x060C0300, 0xC00F, 0x0);
             spiApiResponse resResponse = _api.WriteCmdFifoData(selectDie1Command, 0, new byte[1] { 0x00 });
         }
 
@@ -384,7 +384,7 @@ namespace ObroRel.W25M
 
                 if (mappedBlockIndex >= (long)_parms.BlockCount)
                 {
-                    throw new ViperException(ErrorCodes.FlashVerify, $"{_regionName} Verify: Mapped Block is out of range at Image block {(offset+ userBlockCount)}");
+                    throw new ViperException(ErrorCodes.FlashVerify, $"{_regionName} Verify: Mapped Block is out of range at Image block {i}");
                 }
             }
 
@@ -394,7 +394,7 @@ namespace ObroRel.W25M
             // throwing.
             if (resResponse.Fail)
             {
-                _api.SetCrcLoadValue(0x00, DutCrcMode.Ignore);
+                _api.SetCrcLoadValue(0x00, DutCrcMode.DisableSocketCrcEngine);
                 initialized = false;
                 throw new ViperException(ErrorCodes.FlashVerify, $"{_regionName} Verify: {slice.SliceOffset} - {resResponse.ResponseString}");
             }
@@ -443,7 +443,7 @@ namespace ObroRel.W25M
                     }
                 }
 
-                _api.SetCrcLoadValue(0, DutCrcMode.Ignore);
+                _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
                 initialized = false;
                 throw new ViperException(ErrorCodes.FlashVerify, $"{_regionName} Verify {resResponse.ResponseString}");
             }
@@ -479,7 +479,7 @@ namespace ObroRel.W25M
             // The CRC result is read before the mode is reset to Ignore.
             long originalResponseVal = (long)_api.GetCrcResultRegisterValue();
 
-            _api.SetCrcLoadValue(0, DutCrcMode.Ignore);
+            _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
 
             if (rangeCrc.Length > 0)
             {
@@ -573,7 +573,7 @@ namespace ObroRel.W25M
         /// <value>The operation name</value>
         public string Name
         {
-            get { return "Verify"; }
+            get { return "Blank Check"; }
         }
 
         /// <summary>
@@ -666,8 +666,8 @@ namespace ObroRel.W25M
         {
 
             // Die 1 is selected (data byte 0x00) before the blank check runs.
-            SQspiCommandParameters selectDie1Command = new("Select Die 1", 0xC2, 1, Cmd0.DutSelect1, Cmd1.None, DummyBytes.Zero,
-            DataTransferWidth.rCmd1Ad1Dm1Dt1, 0x060C0300, 0xC00F, 0x0);
+            SQspiCommandParameters selectDie1Command = new("Select Die 1", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte,
+            DataTransferWidth.OneBit, 0x060C0300, 0xC00F, 0x0);
             spiApiResponse resResponse = _api.WriteCmdFifoData(selectDie1Command, 0, new byte[1] { 0x00 });
         }
 
@@ -793,8 +793,8 @@ namespace ObroRel.W25M
 
             Logger.Info("  ****   {0} Read - BeginRange**** : DUT{1} Read @ 0x{2:X} - Block Size: 0x{3:X} ", _regionName, _parms.DutId, _startOffset, _blockSize);
             // Die 1 is selected (data byte 0x00) before any slice is read.
-            SQspiCommandParameters selectDie1Command = new("Select Die 1", 0xC2, 1, Cmd0.DutSelect1, Cmd1.None, DummyBytes.Zero,
-            DataTransferWidth.rCmd1Ad1Dm1Dt1, 0x060C0300, 0xC00F, 0x0);
+            SQspiCommandParameters selectDie1Command = new("Select Die 1", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte,
+            DataTransferWidth.OneBit, 0x060C0300, 0xC00F, 0x0);
             spiApiResponse resResponse = _api.WriteCmdFifoData(selectDie1Command, 0, new byte[1] { 0x00 });
         }
 
@@ -1011,12 +1011,12 @@ namespace ObroRel.W25M
 
             _initialized = true;
             // The CRC accumulator starts from 0 in Write mode before the die select and any slice.
-            _api.SetCrcLoadValue(0, DutCrcMode.Write);
+            _api.SetCrcLoadValue(0, DutCrcMode.CrcOnWrite);
 
             // The data byte 0x01 differs from the die 1 classes, which send 0x00 with otherwise
             // equal parameters.
-            SQspiCommandParameters selectDie1Command = new("Select Die 2", 0xC2, 1, Cmd0.DutSelect1, Cmd1.None, DummyBytes.Zero,
-            DataTransferWidth.rCmd1Ad1Dm1Dt1, 0x060C0300, 0xC00F, 0x0);
+            SQspiCommandParameters selectDie1Command = new("Select Die 2", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte,
+            DataTransferWidth.OneBit, 0x060C0300, 0xC00F, 0x0);
             spiApiResponse resResponse = _api.WriteCmdFifoData(selectDie1Command, 0, new byte[] { 0x01 });
         }
 
@@ -1033,9 +1033,9 @@ namespace ObroRel.W25M
 
                 if (mappedBlockIndex >= (long)_parms.BlockCount)
                 {
-                    _api.SetCrcLoadValue(0, DutCrcMode.Ignore);
+                    _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
                     _initialized = false;
-                    throw new ViperException(ErrorCodes.FlashVerify, $"{_regionName} Verify: Mapped Block is out of range at Image block {(offset + userBlockCount)}");
+                    throw new ViperException(ErrorCodes.FlashVerify, $"{_regionName} Verify: Mapped Block is out of range at Image block {i}");
                 }
             }
 
@@ -1043,7 +1043,7 @@ namespace ObroRel.W25M
             spiApiResponse resResponse = _api.BeginWriteData(_writeCommand, _parms.BadBlockMapping2, (uint)slice.SliceOffset, (uint)slice.NumberOfSlices, (uint)_parms.PageCount, nandLayout);
             if (resResponse.Fail)
             {
-                _api.SetCrcLoadValue(0, DutCrcMode.Ignore);
+                _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
                 _initialized = false;
                 throw new ViperException(ErrorCodes.FlashWriteFailure, $"{_regionName} Program: {slice.SliceOffset} - {resResponse.ResponseString}");
             }
@@ -1060,7 +1060,7 @@ namespace ObroRel.W25M
 
             if (resResponse.Fail)
             {
-                _api.SetCrcLoadValue(0, DutCrcMode.Ignore);
+                _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
                 _initialized = false;
 
                 throw new ViperException(ErrorCodes.FlashWriteFailure, $"{_regionName} Program {resResponse.ResponseString} - Status:0x{resResponse.ResponseValue:X8}");
@@ -1101,7 +1101,7 @@ namespace ObroRel.W25M
             // The CRC result is read before the mode is reset to Ignore.
             long originalResponseVal = (long)_api.GetCrcResultRegisterValue();
 
-            _api.SetCrcLoadValue(0, DutCrcMode.Ignore);
+            _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
 
             if (rangeCrc.Length > 0)
             {

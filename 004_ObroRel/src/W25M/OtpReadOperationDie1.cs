@@ -7,7 +7,6 @@ using DataIO.Logger;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
-using static ViperExceptions.ViperExceptions;
 
 namespace ObroRel.W25M
 {
@@ -55,7 +54,7 @@ namespace ObroRel.W25M
 
             #region Select Die 1
             SQspiCommandParameters dieCommand = new
-            SQspiCommandParameters("Select Die 1", 0xC2, 1, Cmd0.Cmd0_Default, Cmd1.Cmd1_Default, DummyBytes.DummyByte_Default, DataTransferWidth.SingleStream, 0x06100000, 0x0000C00F, 0x00);
+            SQspiCommandParameters("Select Die 1", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x06100000, 0x0000C00F, 0x00);
             // The die select result is ignored. Payload 0x00 picks die 1 and 0x01 picks die 2.
             var dieResponse = _api.WriteCmdFifoData(dieCommand, 0, new byte[] { 0x00 });
             #endregion Select Die 1

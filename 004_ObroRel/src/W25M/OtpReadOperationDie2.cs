@@ -7,12 +7,13 @@ using DataIO.Logger;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
-using static ViperExceptions.ViperExceptions;
 
 namespace ObroRel.W25M
 {
     /// <summary>
     /// Same read as the die 1 version, but the die select payload is 0x01, so it works on die 2.
+    /// It reads the OTP area of die 2 in one self-contained call. It selects the die, enters OTP
+    /// mode, reads, leaves the mode and resets the command interface.
     /// </summary>
     [Serializable]
     internal class OtpReadOperationDie2 : IProduceData
@@ -37,6 +38,7 @@ namespace ObroRel.W25M
             this._otpPages = otpPages;
 
             Enabled = true;
+            Logger.Info("  ****   {0} OtpReadOperation **** : Spare 0x{1:X}, Size: 0x{2:X} ", _parms.DutId, spareSize, _size);
         }
 
         /// <summary>
@@ -45,11 +47,13 @@ namespace ObroRel.W25M
         /// </summary>
         public void Read(IMultiSlice dataSlice)
         {
+            Logger.Info("   DUT{0}  **** OTP Read Operation **** - Read @ 0x{1:X} - OTP Area Size: 0x{2:X} ", _parms.DutId, _startOffset, _size);
+            Logger.Info("   DUT{0}  **** OTP Read Operation **** - Length:0x{1:X}, NumOfSlice:0x{2:X}, SliceOffset:{3:X} ", _parms.DutId, dataSlice.Length, dataSlice.NumberOfSlices, dataSlice.SliceOffset);
             Logger.Info("   DUT{0}  **** {1}  Read Operation **** - Length:0x{2:X}, NumOfSlice:0x{3:X}, SliceOffset:{4:X} ", _parms.DutId, _regionName, dataSlice.Length, dataSlice.NumberOfSlices, dataSlice.SliceOffset);
 
             #region Select Die 2
             SQspiCommandParameters dieCommand = new
-            SQspiCommandParameters("Select Die 2", 0xC2, 1, Cmd0.Cmd0_Default, Cmd1.Cmd1_Default, DummyBytes.DummyByte_Default, DataTransferWidth.SingleStream, 0x06100000, 0x0000C00F, 0x00);
+            SQspiCommandParameters("Select Die 2", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x06100000, 0x0000C00F, 0x00);
             // Payload 0x01 chooses die 2. The response is not checked.
             var dieResponse = _api.WriteCmdFifoData(dieCommand, 0, new byte[] { 0x01 });
             #endregion Select Die 2
@@ -73,7 +77,10 @@ namespace ObroRel.W25M
                 throw new ViperException(ErrorCodes.Timeout, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
             #endregion Set/Get feature setting Enter OTP Mode
 
+            Logger.Info("   DUT{0}  ****   {1} Read **** - Length:0x{2:X}, NumOfSlice:0x{3:X}, SliceOffset:{4:X} ", _parms.DutId, _regionName, dataSlice.Length, dataSlice.NumberOfSlices, dataSlice.SliceOffset);
             var retenSectorMap = Convert.ToUInt32(_parms.Ref.NandLayout);
+            // The whole OTP area is read in one call whatever the slice length, so dataSlice.Data
+            // must hold at least _size bytes.
             // The start page 0x02 and the page count must match the die 1 read so both dies return
             // the same layout.
             response = _api.ReadData(_readCommand, _parms.OtpBlockMap, 0x02, (uint)_otpPages, 1, dataSlice.Data, retenSectorMap);
@@ -110,6 +117,7 @@ namespace ObroRel.W25M
         public void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
             _currentRegion = region;
+            // Used only for logging. The cast to uint truncates offsets of 4 GiB or more.
             _startOffset = (uint)(startSliceIndex * _size);
         }
 

@@ -52,7 +52,7 @@ namespace ObroRel.W25M
         public void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
             //Select die 1
-            SQspiCommandParameters die1CmdParams = new SQspiCommandParameters("Select Die 1", 0xC2, 0x01, Cmd0.OneByteCmd, Cmd1.NoSecondCmd, DummyBytes.NoDummyBytes, DataTransferWidth.X1_Width, (uint)0x06120000, 0xC00F, 0);
+            SQspiCommandParameters die1CmdParams = new SQspiCommandParameters("Select Die 1", 0xC2, 0x01, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, (uint)0x06120000, 0xC00F, 0);
             spiApiResponse die1Resp = _api.WriteCmdFifoData(die1CmdParams, 0, new byte[] {
                 0x00,
             });
@@ -60,14 +60,14 @@ namespace ObroRel.W25M
             byte orgData;
             apiResponse = _api.GetFeature(0xB0, out orgData);
             if (apiResponse.Fail) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Get Feature at address 0xB0 !!! ");
-            // Sets OTP-E by adding 0x40, which assumes bit 6 is clear, then reads the register
-            // back to confirm.
-            apiResponse = _api.SetFeature(0xB0, (byte)(orgData + 0x40));
+            // Sets OTP-E by OR with 0x40, leaving the other feature bits unchanged, then reads the
+            // register back to confirm.
+            apiResponse = _api.SetFeature(0xB0, (byte)(orgData | 0x40));
             if (apiResponse.Fail) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
             byte readData;
             apiResponse = _api.GetFeature(0xB0, out readData);
             if (apiResponse.Fail) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Get Feature at address 0xB0 !!! ");
-            if (readData != (orgData + 0x40)) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
+            if (readData != (orgData | 0x40)) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
         }
 
         public void BeginWrite(IMultiSlice slice)

@@ -1,17 +1,17 @@
 using System;
 using System.Collections.ObjectModel;
-using AlgoSpiNandPhy;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
-using ViperExceptions;
 using AlgoBase;
 using AlgoFoundation;
+using AlgoSpiNandPhy;
+using DataIO.Logger;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
+using ViperExceptions;
 
 namespace ObroRel.W25M
 {
     /// <summary>
-    /// Programs die 1's OTP pages: BeginRange selects die 1 and enters OTP mode, and EndRange
-    /// leaves it.
+    /// Programs the OTP pages of die 1. OTP mode stays on from BeginRange until EndRange.
     /// </summary>
     [Serializable]
     public class OtpWriteOperationDie1 : IConsumeData
@@ -20,101 +20,137 @@ namespace ObroRel.W25M
         private IAlgoApi _api;
         private readonly SQspiCommandParameters _writeCommand;
         private readonly string _regionName;
+
         private long _size;
         private long _otpPages;
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
-        public string Name { get { return string.Format("Program {0}", _regionName); } }
-
-        public bool Optional => true;
-
-        public bool Enabled { get { return enabled; } set { enabled = value; } }
 
         private bool enabled = true;
+        public string Name => $"Program {_regionName}";
+        public bool Optional => true;
 
-        public OtpWriteOperationDie1(IAlgoApi api, SpiParameters parameters, long spareSize, long otpPages, SQspiCommandParameters writeCommand, String regionName)
+        public bool Enabled
         {
-          
-            _parms = parameters;
-            _api = api;
-            _writeCommand = writeCommand;
-            enabled=true;
-            _regionName = regionName;
-            _size = otpPages * (parameters.PageSize + spareSize);
-            _otpPages = otpPages;
+            get => enabled;
+            set => enabled = value;
         }
 
+        public bool ModifiesDevice => true;
+
+        public long SliceSize
+        {
+            get => _size;
+            set => _size = value;
+        }
+
+        /// <summary>
+        /// _size is the full area including spare and is used as the slice size.
+        /// </summary>
+        public OtpWriteOperationDie1(IAlgoApi api, SpiParameters parameters, long spareSize, long otpPages, SQspiCommandParameters writeCommand, string regionName)
+        {
+            this._parms = parameters;
+            this._api = api;
+            this._writeCommand = writeCommand;
+            this.enabled = true;
+
+            this._regionName = regionName;
+            this._size = otpPages * (parameters.PageSize + spareSize);
+            this._otpPages = otpPages;
+        }
+
+        /// <summary>
+        /// Must run before BeginWrite: it selects die 1 and sets OTP bit 0x40 of register 0xB0,
+        /// then checks it by reading back.
+        /// </summary>
         public void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
-            //Select die 1
-            SQspiCommandParameters die1CmdParams = new SQspiCommandParameters("Select Die 1", 0xC2, 0x01, Cmd0.OneByteCmd, Cmd1.NoSecondCmd, DummyBytes.NoDummyBytes, DataTransferWidth.X1_Width, (uint)0x06120000, 0xC00F, 0);
-            spiApiResponse die1Resp = _api.WriteCmdFifoData(die1CmdParams, 0, new byte[] {0x00,});
-            spiApiResponse apiResponse;
-            byte orgData;
-            // Adds 0x40 to register 0xB0 to set the OTP-E bit, then reads the register back to
-            // confirm it. The addition assumes bit 6 is clear; if it is already set, the sum
-            // carries into bit 7.
-            apiResponse = _api.GetFeature(0xB0, out orgData);
-            if (apiResponse.Fail) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Get Feature at address 0xB0 !!! ");
-            apiResponse = _api.SetFeature(0xB0, (byte)(orgData + 0x40));
-            if (apiResponse.Fail) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
-            byte readData;
-            apiResponse = _api.GetFeature(0xB0, out readData);
-            if (apiResponse.Fail) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Get Feature at address 0xB0 !!! ");
-            if (readData != (orgData + 0x40)) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
+            #region Select Die 1
+            SQspiCommandParameters dieCommand = new
+                SQspiCommandParameters("Select Die 1", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x06100000, 0x0000C00F, 0x00);
+            // Payload 0x00 selects die 1. The result is not checked.
+            var dieResponse = _api.WriteCmdFifoData(dieCommand, 0, new byte[] { 0x00 });
+            #endregion Select Die 1
+
+            #region Set/Get feature setting Enter OTP Mode
+            var response = _api.GetFeature(0xB0, out byte regvalue);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Get Feature at address 0xB0 !!! ");
+
+            // Sets only bit 0x40, leaving the other feature bits unchanged.
+            response = _api.SetFeature(0xB0, (byte)(regvalue | 0x40));
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
+
+            response = _api.GetFeature(0xB0, out byte regvalue1);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Get Feature at address 0xB0 !!! ");
+
+            if (regvalue1 != (regvalue | 0x40))
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
+            #endregion Set/Get feature setting Enter OTP Mode
         }
 
+        /// <summary>
+        /// Starts programming all _otpPages pages from page 0, one page per step. The slice offset
+        /// is used only in the error text.
+        /// </summary>
         public void BeginWrite(IMultiSlice slice)
         {
             Console.WriteLine("    OtpWriteOperation.BeginWrite()  slice.SliceOffset: 0x{0:X} - slice.NumberofSlices: 0x{1:X} - _otpPages: {2}", slice.SliceOffset, slice.NumberOfSlices, _otpPages);
             Console.WriteLine(" NandLayout Type: {0} ", _parms.Ref.NandLayout.GetType().Name);
 
-            uint nandLayout = Convert.ToUInt32(_parms.Ref.NandLayout);
-
-            // Always writes every OTP page from page 0 through OtpBlockMap, one page per block,
-            // whatever offset the slice has.
-            spiApiResponse apiResponse = _api.BeginWriteData(_writeCommand, _parms.OtpBlockMap, 0, (uint)_otpPages, 1,  nandLayout);
-
-            if (apiResponse.Fail)
+            var retenSectorMap = Convert.ToUInt32(_parms.Ref.NandLayout);
+            var response = _api.BeginWriteData(_writeCommand, _parms.OtpBlockMap, 0, (uint)_otpPages, 1, retenSectorMap);
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.DriverEndPageException, string.Format("{0} Program - Address: {1} - {2}", _regionName, slice.SliceOffset, apiResponse.ResponseString));
+                throw new ViperException(ErrorCodes.Program, $"{_regionName} Program - Address: {slice.SliceOffset} - {response.ResponseString}");
             }
         }
 
         public void EndWrite(IMultiSlice slice)
         {
-            // Completion of the write is awaited through EndVerifyData with a timeout of 9000.
-            spiApiResponse apiResponse = _api.EndVerifyData(9000);
-
-            if (apiResponse.Fail)
+            // Completion is awaited through EndVerifyData with a limit of 9000. A failure reports
+            // the status value as 8 hex digits.
+            var response = _api.EndVerifyData(9000);
+            if (response.Fail)
             {
- 
-                throw new ViperException(ErrorCodes.DriverEndPageException, string.Format("{0} Program {1} - Status:0x{2:X8}", _regionName, apiResponse.ResponseString, apiResponse.ResponseValue));
+                throw new ViperException(ErrorCodes.Program, $"{_regionName} Program {response.ResponseString} - Status:0x{response.ResponseValue:X8}");
             }
         }
+
+        /// <summary>
+        /// Clears bit 0x40 and confirms it by reading back. Skipped if BeginWrite or EndWrite
+        /// threw, which leaves OTP mode on. The exception message still says "Enter".
+        /// </summary>
         public void EndRange()
         {
-            spiApiResponse apiResponse;
-            byte orgData;
-            apiResponse = _api.GetFeature(0xB0, out orgData);
-            if (apiResponse.Fail) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Get Feature at address 0xB0 !!! ");
-            // Clears only bit 6 (OTP-E) and confirms it by reading the register back. The
-            // exception message still says "Enter".
-            apiResponse = _api.SetFeature(0xB0, (byte)(orgData & (0xBF)));
-            if (apiResponse.Fail) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
-            byte readData;
-            apiResponse = _api.GetFeature(0xB0, out readData);
-            if (apiResponse.Fail) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Get Feature at address 0xB0 !!! ");
-            if (readData != (orgData & (0xBF))) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
+            #region Set/Get feature Exit OTP Mode
+            var response = _api.GetFeature(0xB0, out byte regvalue);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Get Feature at address 0xB0 !!! ");
+
+            response = _api.SetFeature(0xB0, (byte)(regvalue & 0xBF));
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
+
+            response = _api.GetFeature(0xB0, out byte regvalue1);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Get Feature at address 0xB0 !!! ");
+
+            if (regvalue1 != (regvalue & 0xBF))
+                throw new ViperException(ErrorCodes.Timeout, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
+            #endregion Set/Get feature Exit OTP Mode
         }
 
         public bool Validate(Collection<DriverValidationError> errors)
         {
             return false;
         }
+
         public virtual bool Test(Collection<DriverValidationError> errors)
         {
             return false;
         }
+
         public string Get(string msg)
         {
             return null;
@@ -125,8 +161,6 @@ namespace ObroRel.W25M
             return null;
         }
 
-        public bool ModifiesDevice => true;
-
-        public long SliceSize {  get { return _size; } set { _size = value; } }
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
     }
 }

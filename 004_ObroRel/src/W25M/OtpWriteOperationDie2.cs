@@ -2,13 +2,11 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoBase;
 using AlgoFoundation;
-using ObroRel.W35;
 using AlgoSpiNandPhy;
 using DataIO.Logger;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
-using static ViperExceptions.ViperExceptions;
 
 namespace ObroRel.W25M
 {
@@ -68,7 +66,7 @@ namespace ObroRel.W25M
         {
             #region Select Die 2
             SQspiCommandParameters dieCommand = new
-            SQspiCommandParameters("Select Die 2", 0xC2, 1, Cmd0.Cmd0_Default, Cmd1.Cmd1_Default, DummyBytes.DummyByte_Default, DataTransferWidth.SingleStream, 0x06100000, 0x0000C00F, 0x00);
+            SQspiCommandParameters("Select Die 2", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x06100000, 0x0000C00F, 0x00);
             // Payload 0x01 selects die 2. The response is ignored.
             var dieResponse = _api.WriteCmdFifoData(dieCommand, 0, new byte[] { 0x01 });
             #endregion Select Die 2
