@@ -6,10 +6,12 @@ namespace SpiNand.Tests
 {
     public class PluginManagerTests : IDisposable
     {
+        private const string BbmPluginPath = "/media/card/viper/FromJobBbmAlgoPlugin.dll";
+
         public PluginManagerTests()
         {
             PluginManager.UnloadPlugin();
-            TestSocket.InstallBbmPlugin();
+            HostRun.Host.InstallBbmPlugin();
         }
 
         public void Dispose() => PluginManager.UnloadPlugin();
@@ -17,14 +19,14 @@ namespace SpiNand.Tests
         [Fact]
         public void LoadedPluginTakesItsSettingsUntilUnloaded()
         {
-            PluginManager.LoadPlugin(TestSocket.BbmPluginPath, "No Bad Block Mapping");
+            PluginManager.LoadPlugin(BbmPluginPath, "No Bad Block Mapping");
             Assert.Equal("No Bad Block Mapping", PluginManager.SerializePlugin());
             Assert.StartsWith("No Bad Block Mapping\n1.0.0\n", PluginManager.GetPluginInfo());
             Assert.Empty(PluginManager.ValidatePluginSettings());
             Assert.Equal(new uint[] { 0, 1, 2 }, PluginManager.RunPlugin(3, new uint[] { 1 }));
 
             // A second load is ignored while a plug-in is loaded, settings included.
-            PluginManager.LoadPlugin(TestSocket.BbmPluginPath, "Skip Bad Blocks");
+            PluginManager.LoadPlugin(BbmPluginPath, "Skip Bad Blocks");
             Assert.Equal("No Bad Block Mapping", PluginManager.SerializePlugin());
 
             PluginManager.UpdatePluginData("Skip Everything");
@@ -47,7 +49,7 @@ namespace SpiNand.Tests
             Assert.StartsWith("BBM PLUGIN MANAGER ERROR - Loading", e.Message);
             Assert.Null(PluginManager.PluginInstance);
 
-            PluginManager.LoadPlugin(TestSocket.BbmPluginPath);
+            PluginManager.LoadPlugin(BbmPluginPath);
             Assert.Equal("Skip Bad Blocks", PluginManager.SerializePlugin());
         }
     }

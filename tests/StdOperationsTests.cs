@@ -48,7 +48,7 @@ namespace SpiNand.Tests
                 DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x080C0300, 0xC00F);
             _region = new FlashOperation("Flash", new Dictionary<string, string>(), _algo.Api, _parms, 0, read, write);
             PluginManager.UnloadPlugin();
-            TestSocket.InstallBbmPlugin();
+            HostRun.Host.InstallBbmPlugin();
         }
 
         public void Dispose() => PluginManager.UnloadPlugin();

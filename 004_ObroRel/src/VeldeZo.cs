@@ -183,6 +183,9 @@ namespace ObroRel
         /// </summary>
         public override bool Validate(ref Collection<DriverValidationError> errors)
         {
+            // The job selection reaches the register steps through Parameters.JobOperation, mapped
+            // as AlgoW25M maps it when it builds its queue (0 = program and verify).
+            Parameters.JobOperation = Convert.ToInt32(JobProcessEnum) == 0 ? JobOperation.RegisterProgAndVerify : JobOperation.RegisterVerifyOnly;
             return ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2,
                                       PostRegionOperations, PostRegionOperationsSet2);
         }

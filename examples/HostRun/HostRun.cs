@@ -37,8 +37,9 @@ namespace HostRun
                 var driver = CreateDriver(args[0]);
                 var socket = CreateSocket(driver, Option("id", null), Option("bad", ""), Option("bad2", ""), Option("open", ""));
                 socket.ChipPlaced = !options.ContainsKey("empty");
-                Start(driver, socket, Option("scheme", "Skip Bad Blocks"), settings);
                 var job = args[1];
+                var region = int.Parse(Option("region", "0"));
+                Start(driver, socket, job, region, Option("scheme", "Skip Bad Blocks"), settings);
                 if (job == "info")
                 {
                     PrintInfo(driver);
@@ -46,7 +47,7 @@ namespace HostRun
                 else
                 {
                     var image = job is "program" or "verify" ? File.ReadAllBytes(Option("image", "image.bin")) : null;
-                    var read = RunJob(driver, socket, job, int.Parse(Option("region", "0")), image, int.Parse(Option("blocks", "2")));
+                    var read = RunJob(driver, socket, job, region, image, int.Parse(Option("blocks", "2")));
                     if (job == "read") File.WriteAllBytes(Option("image", "read.bin"), read);
                 }
                 Console.WriteLine("PASS");
@@ -80,13 +81,17 @@ namespace HostRun
 
         /// <summary>
         /// What the host does before a job: binds the driver to the socket, Init, hands the job's
-        /// settings and bad-block plug-in to the driver and its operations, then Validate.
+        /// choices, regions, settings and bad-block plug-in to the driver and its operations, then Validate.
         /// </summary>
-        public static void Start(BaseAlgo driver, SpiNandSocket socket, string scheme, IDictionary<string, string> settings)
+        public static void Start(BaseAlgo driver, SpiNandSocket socket, string job, int region, string scheme, IDictionary<string, string> settings)
         {
             driver.InitDut(socket, socket, socket, socket);
             driver.Init();
             InstallBbmPlugin();
+            driver.JobProcessEnum = job == "program" ? JobProgVerifyProcess.ProgrammingVerify : JobProgVerifyProcess.VerifyOnly;
+            if (driver is IDriverOperationQueue)
+                driver.JobBceProcessEnum = job switch { "program" or "erase" => JobBceProcess.Erase, "blankcheck" => JobBceProcess.BlankCheck, _ => JobBceProcess.None };
+            driver.MemoryRanges = Regions(job, region).Select(r => new MemoryRange { MemoryRegionIndex = r }).ToList();
             var operations = driver.PreRegionOperations.Concat(driver.PostRegionOperations).Append(driver.EraseOperation).Where(o => o != null);
             foreach (var badBlock in operations.OfType<IBadBlock>())
                 badBlock.SerializedBadBlockSettings = scheme;
@@ -118,17 +123,14 @@ namespace HostRun
                 if (driver.DoContinuityTest()) throw new InvalidOperationException("Continuity FAIL");
                 return null;
             }
-            var regions = job is "erase" or "registers" ? Array.Empty<int>() : new[] { region };
             var read = new MemoryStream();
             driver.PowerUp.Run();
             try
             {
                 if (driver is IDriverOperationQueue queue)
                 {
-                    driver.JobProcessEnum = job == "program" ? JobProgVerifyProcess.ProgrammingVerify : JobProgVerifyProcess.VerifyOnly;
-                    driver.JobBceProcessEnum = job switch { "program" or "erase" => JobBceProcess.Erase, "blankcheck" => JobBceProcess.BlankCheck, _ => JobBceProcess.None };
                     var flow = job == "read" ? ExecutionFlowType.AuxiliaryFlow : ExecutionFlowType.PrimaryFlow;
-                    foreach (var entry in queue.ConstructOperationQueue(flow, regions))
+                    foreach (var entry in queue.ConstructOperationQueue(flow, Regions(job, region)))
                     {
                         Console.WriteLine($"HOST: {entry.Type} {entry.Operation?.Name} {string.Join(",", entry.Regions)}");
                         switch (entry.Type)
@@ -159,6 +161,8 @@ namespace HostRun
             }
             return read.ToArray();
         }
+
+        private static int[] Regions(string job, int region) => job is "erase" or "registers" ? Array.Empty<int>() : new[] { region };
 
         private static MemoryRegionV4 Region(BaseAlgo driver, int index) => (MemoryRegionV4)driver.MemoryRegions[index];
 
@@ -229,7 +233,7 @@ namespace HostRun
             {
                 var property = target.GetType().GetProperty(name);
                 if (property == null) continue;
-                var type = property.PropertyType;
+                var type = property.PropertyType == typeof(Enum) ? property.GetValue(target).GetType() : property.PropertyType;
                 object number = value.StartsWith("0x") ? Convert.ToInt64(value, 16) : null;
                 property.SetValue(target, type.IsEnum
                     ? (number != null ? Enum.ToObject(type, number) : Enum.Parse(type, value))
