@@ -15,7 +15,7 @@ namespace ObroRel
     /// </summary>
     [Serializable]
 // ReSharper disable once InconsistentNaming
-    public class OtpWriteOperation : IConsumeData
+    public class OtpWriteOperation : IConsumeDataV3
         // ReSharper restore InconsistentNaming
     {
         private SpiParameters _parms;
