@@ -98,7 +98,7 @@ namespace ObroRel.W25M
                          $"\r\n\r\nWhen selecting a region variant, read the choice selection carefully for the correct desired image layout." +
                          $"\r\n\r\nThis device has {BlockCount} blocks in each die, indexing from 0 to {BlockCount - 1}.";
             
-            PinResourceFilter = new[] { "EX1:SKIP", "EX9:SKIP", "EX10", "EX11", "EX12", "EX18" };
+            PinResourceFilter = new[] { "EX1&SKIP", "EX9&SKIP", "EX10", "EX11", "EX12", "EX18" };
 
             AlgoVersioning = new AlgoVersioning("spi_NAND_V01");
             
@@ -360,6 +360,22 @@ namespace ObroRel.W25M
                     }
                 }
 
+                // The OTP regions 4 to 7 get the same program and verify steps, in index order.
+                foreach (int otpRegion in new[] { 4, 5, 6, 7 }.Where(r => enabledRegions != null && enabledRegions.Contains(r)))
+                {
+                    if (jobProcess == 0)
+                    {
+                        Console.WriteLine(" -->> Add Programming & Verify to the Queue");
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.ProgramCurrentImage, null, new int[] { otpRegion }));
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.VerifyCurrentImage, null, new int[] { otpRegion }));
+                    }
+                    else if (jobProcess == 1)
+                    {
+                        Console.WriteLine(" -->> Add Verify only to the Queue");
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.VerifyCurrentImage, null, new int[] { otpRegion }));
+                    }
+                }
+
                 // Post Steps
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Sequence, PostRegionOperations[0])); //re-Check Bad Block Marker
             }
@@ -488,6 +504,22 @@ namespace ObroRel.W25M
                                 throw new ViperException(ErrorCodes.FeatureNotSupported,
                                     "Unknown or new type of NandLayout");
                         }
+                    }
+                    // The OTP operations hand NandLayout to the chip as their sector map too, so the
+                    // OTP regions switch it in the same way: 4 and 5 carry the spare bytes like 0
+                    // and 2, and 6 and 7 are main only like 1 and 3.
+                    foreach (int otpRegion in new[] { 4, 5, 6, 7 }.Where(enabledRegions.Contains))
+                    {
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.ChangeCurrentRegion, null, new[] { otpRegion }));
+                        Console.WriteLine(" NandLayout Type: {0} ", NandLayout.GetType().Name);
+                        NandLayout = NandLayout.GetType().Name switch
+                        {
+                            "Layout2K64B" => otpRegion < 6 ? AlgoSpiNandPhy.Layout2K64B.Main2048Spare64 : AlgoSpiNandPhy.Layout2K64B.Main2048NoSpare,
+                            "Layout2K128B" => otpRegion < 6 ? AlgoSpiNandPhy.Layout2K128B.Main2048Spare128 : AlgoSpiNandPhy.Layout2K128B.Main2048NoSpare,
+                            "Layout4K128B" => otpRegion < 6 ? AlgoSpiNandPhy.Layout4K128B.Main4096Spare128 : AlgoSpiNandPhy.Layout4K128B.Main4096NoSpare,
+                            "Layout4K256B" => otpRegion < 6 ? AlgoSpiNandPhy.Layout4K256B.Main4096Spare256 : AlgoSpiNandPhy.Layout4K256B.Main4096NoSpare,
+                            _ => throw new ViperException(ErrorCodes.FeatureNotSupported, "Unknown or new type of NandLayout")
+                        };
                     }
                 }
                 else

@@ -28,8 +28,8 @@ namespace ObroRel.W25M
 
         private bool _enabled = true;
 
-        private const string SkipBlockPluginName = "Skip Block Bad Block Method";
-        private const string NoBlocksPluginName = "No Bad Blocks Method";
+        private const string SkipBlockPluginName = "Skip Bad Blocks";
+        private const string NoBlocksPluginName = "No Bad Block Mapping";
         public bool Enabled
         {
             get => _enabled;
