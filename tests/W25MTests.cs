@@ -174,6 +174,17 @@ namespace SpiNand.Tests
             }
         }
 
+        [Fact]
+        public void TheNoMappingPlugInLeavesTheMarkersUnread()
+        {
+            _socket.BadBlocks[0].Add(5);
+            Host.Start(_driver, _socket, "erase", 0, "No Bad Block Mapping", _settings);
+            Host.RunJob(_driver, _socket, "erase", 0, null, 0);
+            Assert.Equal(AlgoSpiNand.BaseAlgo.BadBlockMethodTypes.None, _driver.BbMappingSelection);
+            Assert.Empty(_driver.Parameters.BadBlockList);
+            Assert.Contains(5u * 64, Pages(Erase, 0));
+        }
+
         [Theory]
         [InlineData(0, "BB Marker reads before and after are inconsistent in length !!! ")]
         [InlineData(1, "Die 2: BB Marker reads before and after are inconsistent in length !!! ")]

@@ -123,6 +123,7 @@ namespace HostRun
                 if (driver.DoContinuityTest()) throw new InvalidOperationException("Continuity FAIL");
                 return null;
             }
+            if (driver.PowerUp == null) throw new InvalidOperationException($"{driver.Name} builds no job operations");
             var read = new MemoryStream();
             driver.PowerUp.Run();
             try
