@@ -180,7 +180,7 @@ namespace HostRun
         {
             var operation = (IRepeatDataV3)region.BlankCheckOperation.First();
             Console.WriteLine($"HOST: {region.Name} {operation.Name}: {blocks} slice(s)");
-            var blank = Enumerable.Repeat(region.BlankValue, (int)region.SliceSize).ToArray();
+            var blank = Enumerable.Range(0, (int)region.SliceSize).Select(i => operation.RepeatData[i % operation.RepeatData.Length]).ToArray();
             Consume(operation, region, socket, Enumerable.Range(0, blocks).Select(i => new Slice(i, blank)));
         }
 

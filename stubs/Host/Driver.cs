@@ -19,21 +19,15 @@ namespace DataIO.Viper.DriverInterface.Driver
     public interface IOperation
     {
         string Name { get; }
-        bool Optional { get; }
         bool Enabled { get; set; }
         bool ModifiesDevice { get; }
         bool Validate(Collection<DriverValidationError> errors);
-        bool Test(Collection<DriverValidationError> errors);
-        string Get(string msg);
         string Put(string cmd);
     }
 
     public interface IRun : IOperation
     {
-        bool RunSerial { get; }
         void Run();
-        byte[] GetData(byte[] data);
-        byte[] PutData(byte[] data);
     }
 
     /// <summary>
@@ -54,7 +48,6 @@ namespace DataIO.Viper.DriverInterface.Driver
     /// <summary>Takes the image slice by slice; the host calls EndRange() at the end.</summary>
     public interface IConsumeData : IOperation
     {
-        long SliceSize { get; set; }
         void BeginRange(IMemoryRegion region, long startSliceIndex);
         void BeginWrite(IMultiSlice slice);
         void EndWrite(IMultiSlice slice);
@@ -64,7 +57,6 @@ namespace DataIO.Viper.DriverInterface.Driver
     /// <summary>Takes the image slice by slice; the host ends with EndRange(rangeCrc).</summary>
     public interface IConsumeDataV3 : IOperation
     {
-        long SliceSize { get; set; }
         void BeginRange(IMemoryRegion region, long startSliceIndex);
         void BeginWrite(IMultiSlice slice);
         void EndWrite(IMultiSlice slice);
@@ -74,7 +66,6 @@ namespace DataIO.Viper.DriverInterface.Driver
     /// <summary>Fills each slice from the device; the host calls EndRange() at the end.</summary>
     public interface IProduceData : IOperation
     {
-        long SliceSize { get; set; }
         void BeginRange(IMemoryRegion region, long startSliceIndex);
         void Read(IMultiSlice slice);
         void EndRange();
@@ -83,7 +74,6 @@ namespace DataIO.Viper.DriverInterface.Driver
     /// <summary>Fills each slice from the device; the host ends with EndRange(rangeCrc).</summary>
     public interface IProduceDataV3 : IOperation
     {
-        long SliceSize { get; set; }
         void BeginRange(IMemoryRegion region, long startSliceIndex);
         void Read(IMultiSlice slice);
         void EndRange(int[] rangeCrc);
@@ -92,8 +82,7 @@ namespace DataIO.Viper.DriverInterface.Driver
     /// <summary>Compares every slice with RepeatData (a blank check); the host ends with EndRange(rangeCrc).</summary>
     public interface IRepeatDataV3 : IConsumeDataV3
     {
-        long RepeatLength { get; set; }
-        byte[] RepeatData { get; set; }
+        byte[] RepeatData { get; }
     }
 
     public class MemoryRange
@@ -124,60 +113,30 @@ namespace DataIO.Viper.DriverInterface.Driver
     [AttributeUsage(AttributeTargets.Property)]
     public class ConfigurableAttribute : Attribute
     {
-        public ConfigurableAttribute(ConfigurationAccess access) : this(null, access) { }
+        public ConfigurableAttribute(ConfigurationAccess access) { }
 
         public ConfigurableAttribute(string displayName, ConfigurationAccess access, string help = null,
-            ConfigurationPresentation presentation = ConfigurationPresentation.Default)
-        {
-            DisplayName = displayName;
-            Access = access;
-            Help = help;
-            Presentation = presentation;
-        }
+            ConfigurationPresentation presentation = ConfigurationPresentation.Default) { }
 
-        public string DisplayName { get; }
-        public ConfigurationAccess Access { get; }
-        public string Help { get; }
-        public ConfigurationPresentation Presentation { get; }
         public string FileTag { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
     public class DependentConfigurableAttribute : Attribute
     {
-        public DependentConfigurableAttribute(string dependsOn, Condition condition, object value)
-        {
-            DependsOn = dependsOn;
-            Condition = condition;
-            Value = value;
-        }
-
-        public string DependsOn { get; }
-        public Condition Condition { get; }
-        public object Value { get; }
+        public DependentConfigurableAttribute(string dependsOn, Condition condition, object value) { }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
     public class ProcessAttributesAttribute : Attribute
     {
-        public ProcessAttributesAttribute(string displayName, string help, Type valueType)
-        {
-            DisplayName = displayName;
-            Help = help;
-            ValueType = valueType;
-        }
-
-        public string DisplayName { get; }
-        public string Help { get; }
-        public Type ValueType { get; }
+        public ProcessAttributesAttribute(string displayName, string help, Type valueType) { }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
     public class DynamicMemoryRegionAttribute : Attribute
     {
-        public DynamicMemoryRegionAttribute(string groupName) { GroupName = groupName; }
-
-        public string GroupName { get; }
+        public DynamicMemoryRegionAttribute(string groupName) { }
     }
 
     public enum DriverReleaseStatus
@@ -192,16 +151,9 @@ namespace DataIO.Viper.DriverInterface.Driver
 
     public class DeviceManufacturer
     {
-        public DeviceManufacturer(string name, string identifier, int code)
-        {
-            ManufacturerName = name;
-            ManufacturerIdentifier = identifier;
-            ManufacturerCode = code;
-        }
+        public DeviceManufacturer(string name, string identifier, int code) { ManufacturerIdentifier = identifier; }
 
-        public string ManufacturerName { get; }
         public string ManufacturerIdentifier { get; }
-        public int ManufacturerCode { get; }
     }
 
     public interface IDriverVersioning
@@ -313,9 +265,7 @@ namespace DataIO.Viper.DriverInterface.Driver.Interfaces
     /// <summary>The bad-block step; the host hands it the job's plug-in choice and settings.</summary>
     public interface IBadBlock : IRun
     {
-        string SelectedBadBlockManagement { get; set; }
         string SerializedBadBlockSettings { get; set; }
-        uint DeviceBlockCount { get; }
     }
 }
 
@@ -336,16 +286,12 @@ namespace DataIO.Viper.DriverBase.Driver
             SliceCount = sliceCount;
             SliceSize = sliceSize;
             BlankValue = blankValue;
-            MaxSubRangeSize = maxSubRangeSize;
-            Features = features;
         }
 
         public string Name { get; }
         public long SliceCount { get; }
         public long SliceSize { get; }
         public byte BlankValue { get; }
-        public long MaxSubRangeSize { get; }
-        public IDictionary<string, string> Features { get; }
         public IList<IOperation> Operations { get; } = new List<IOperation>();
         public IList<IOperation> BlankCheckOperation { get; } = new List<IOperation>();
     }

@@ -22,9 +22,7 @@ namespace AlgoFoundation
 
     public class AlgoVersioning : IDriverVersioning
     {
-        public AlgoVersioning(string versionTag) { VersionTag = versionTag; }
-
-        public string VersionTag { get; }
+        public AlgoVersioning(string versionTag) { }
     }
 
     public class AlgoPerformance : IDriverPerformance
