@@ -17,7 +17,6 @@ namespace BbmPlugin
         public const string NoMapping = "No Bad Block Mapping";
 
         private string _scheme = SkipBadBlocks;
-        private uint _blockCount;
 
         public string Name => _scheme;
         public int MajorVersion => 1;
@@ -27,7 +26,8 @@ namespace BbmPlugin
 
         public void Deserialize(string serializedData) => _scheme = string.IsNullOrEmpty(serializedData) ? SkipBadBlocks : serializedData;
         public string Serialize() => _scheme;
-        public void SetBlockCount(uint blockCount) => _blockCount = blockCount;
+        // Run is handed the block count itself, so nothing is kept here.
+        public void SetBlockCount(uint blockCount) { }
 
         public Collection<DriverValidationError> ValidateSettings()
         {
