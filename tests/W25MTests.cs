@@ -109,12 +109,11 @@ namespace SpiNand.Tests
         [Fact]
         public void UniqueIdIsReportedOnceByCollectDeviceInfo()
         {
+            _socket.UniqueId = Enumerable.Range(0, 32).Select(i => (byte)i).ToArray();
             Start("read", 0);
-            _driver.Parameters.UniqueId[0] = 0x77;
             Host.RunJob(_driver, _socket, "read", 0, null, 1);
-            Assert.All(_driver.Parameters.UniqueId, b => Assert.Equal(0, b));   // what the stand-in chip answers
+            Assert.Equal(_socket.UniqueId, _driver.Parameters.UniqueId);
 
-            for (var i = 0; i < 32; i++) _driver.Parameters.UniqueId[i] = (byte)i;
             var json = "{\"Version\":1,\"Parameters\":{\"DutId\":\"00\",\"ManufacturerId\":\"EF\",\"DeviceId\":\"AB 21\",\"UniqueId\":\"{0}\"},\"MemoryInformation\":{}}";
             Assert.Equal(json.Replace("{0}", "00 01 02 03 04 05 06 07"), _driver.CollectDeviceInfo());
             Assert.Equal(json.Replace("{0}", "00 00 00 00 00 00 00 00"), _driver.CollectDeviceInfo());

@@ -15,7 +15,7 @@ namespace HostRun
     public static class Host
     {
         public const string Usage = "usage: HostRun <W35N04JW|W25M02GV|Basic> <info|program|verify|read|erase|blankcheck|registers|continuity>\n" +
-            "  [--image FILE] [--region N] [--blocks N] [--id EFBA23] [--bad 3,7] [--bad2 5] [--open EX9,EX10] [--empty]\n" +
+            "  [--image FILE] [--region N] [--blocks N] [--id EFBA23] [--bad 3,7] [--bad2 5] [--open EX9,EX10] [--empty] [--uid HEX]\n" +
             "  [--scheme \"Skip Bad Blocks\"|\"No Bad Block Mapping\"] [--set Property=Value ...]";
 
         public static int Main(string[] args)
@@ -37,6 +37,7 @@ namespace HostRun
                 var driver = CreateDriver(args[0]);
                 var socket = CreateSocket(driver, Option("id", null), Option("bad", ""), Option("bad2", ""), Option("open", ""));
                 socket.ChipPlaced = !options.ContainsKey("empty");
+                socket.UniqueId = Convert.FromHexString(Option("uid", ""));
                 var job = args[1];
                 var region = int.Parse(Option("region", "0"));
                 Start(driver, socket, job, region, Option("scheme", "Skip Bad Blocks"), settings);
@@ -48,6 +49,9 @@ namespace HostRun
                 {
                     var image = job is "program" or "verify" ? File.ReadAllBytes(Option("image", "image.bin")) : null;
                     var read = RunJob(driver, socket, job, region, image, int.Parse(Option("blocks", "2")));
+                    // A host collects the device info after a job that ran the pre-steps, from a driver that gives it.
+                    if (job != "continuity" && driver.GetType().GetMethod(nameof(BaseAlgo.CollectDeviceInfo)).DeclaringType != typeof(BaseAlgo))
+                        Console.WriteLine($"Device info: {driver.CollectDeviceInfo()}");
                     if (job == "read") File.WriteAllBytes(Option("image", "read.bin"), read);
                 }
                 Console.WriteLine("PASS");

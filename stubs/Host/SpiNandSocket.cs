@@ -9,7 +9,7 @@ namespace SocketStandIn
 {
     /// <summary>
     /// One socket: FPGA registers 0..29 that keep what is written, a chip that answers Read ID,
-    /// Get/Set Feature, Die Select and the bad-block scan, a data stream, pins and supplies that
+    /// Get/Set Feature, Die Select, the unique-ID read and the bad-block scan, a data stream, pins and supplies that
     /// are recorded in Events.
     /// </summary>
     public class SpiNandSocket : IHardware, IHardwareControl, IDut, IDutData, IFeatureDiscovery
@@ -32,6 +32,8 @@ namespace SocketStandIn
 
         public int Id { get; }
         public byte[] ChipId { get; set; }
+        /// <summary>The chip's unique ID, read from OTP page 0; empty reads as zeros.</summary>
+        public byte[] UniqueId { get; set; } = new byte[0];
         public bool ChipPlaced { get; set; } = true;
         public List<string> OpenPins { get; } = new List<string>();
         public List<uint>[] BadBlocks { get; }
@@ -72,17 +74,11 @@ namespace SocketStandIn
             switch (_registers[8] & 0xFF)
             {
                 case 0x9F:
-                    // The first word is dropped by the reader; a partial last word sits in the high bytes.
-                    _readFifo.Enqueue(0);
-                    var count = (int)_registers[26];
-                    for (var i = 0; i < count; i += 4)
-                    {
-                        var n = System.Math.Min(4, count - i);
-                        uint word = 0;
-                        for (var j = 0; j < n; j++)
-                            word |= (uint)(i + j < ChipId.Length ? ChipId[i + j] : 0) << (8 * (j + 4 - n));
-                        _readFifo.Enqueue(word);
-                    }
+                    EnqueueRead(ChipId);
+                    break;
+                case 0x13 when _registers[8] == 0x0313 && _registers[5] == 0
+                        && Features[SelectedDie].TryGetValue(0xB0, out var otp) && (otp & 0x40) != 0:
+                    EnqueueRead(UniqueId);
                     break;
                 case 0x0F:
                     _readFifo.Enqueue(0);
@@ -94,6 +90,22 @@ namespace SocketStandIn
                 case 0xC2:
                     SelectedDie = (int)(_lastWriteFifoWord >> 24);
                     break;
+            }
+        }
+
+        /// <summary>Puts the bytes of a read in the FIFO, as many as register 26 asks for; past their end the chip answers 0.</summary>
+        private void EnqueueRead(byte[] bytes)
+        {
+            // The first word is dropped by the reader; a partial last word sits in the high bytes.
+            _readFifo.Enqueue(0);
+            var count = (int)_registers[26];
+            for (var i = 0; i < count; i += 4)
+            {
+                var n = System.Math.Min(4, count - i);
+                uint word = 0;
+                for (var j = 0; j < n; j++)
+                    word |= (uint)(i + j < bytes.Length ? bytes[i + j] : 0) << (8 * (j + 4 - n));
+                _readFifo.Enqueue(word);
             }
         }
 
