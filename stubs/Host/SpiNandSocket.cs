@@ -9,8 +9,8 @@ namespace SocketStandIn
 {
     /// <summary>
     /// One socket: FPGA registers 0..29 that keep what is written, a chip that answers Read ID,
-    /// Get/Set Feature, Die Select, the unique-ID read and the bad-block scan, a data stream, pins and supplies that
-    /// are recorded in Events.
+    /// Get/Set Feature, Die Select, the unique-ID read and the bad-block scan, a data stream, pins
+    /// and supplies that are recorded in Events.
     /// </summary>
     public class SpiNandSocket : IHardware, IHardwareControl, IDut, IDutData, IFeatureDiscovery
     {
