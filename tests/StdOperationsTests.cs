@@ -130,14 +130,21 @@ namespace SpiNand.Tests
             else Assert.Equal(error, Assert.Throws<ViperException>(recheck.Run).Message);
         }
 
-        [Fact]
-        public void EraseSendsEveryGoodBlockAndSkipsTheBadOnes()
+        [Theory]
+        [InlineData(256, 256, false)]
+        [InlineData(512, 256, false)] // a batch of bad blocks only: nothing sent, not block 0
+        [InlineData(300, 290, false)] // a last batch of 44 blocks: none past the device
+        [InlineData(256, 256, true)]
+        public void EraseSendsEveryGoodBlockAndSkipsTheBadOnes(int blockCount, int badFrom, bool batchFails)
         {
-            _parms.BadBlockList = new uint[] { 1, 3 };
+            _parms.BlockCount = blockCount;
+            _parms.BadBlockList = new uint[] { 1, 3 }.Concat(Enumerable.Range(badFrom, blockCount - badFrom).Select(b => (uint)b)).ToArray();
             _socket.Features[0][0xA0] = 0x7C;
-            new EraseOperation(_algo.Api, _parms).Run();
+            if (batchFails) _registers.OnWrite = (index, value) => { if (index == 8 && value == 0xD8) SetStatus(0x10); };
+            var e = Record.Exception(new EraseOperation(_algo.Api, _parms).Run);
+            Assert.Equal(batchFails, e is ViperException { Code: ErrorCodes.Erase });
             Assert.Equal(0, _socket.Features[0][0xA0]);
-            var rows = Enumerable.Range(0, Blocks).Where(b => b != 1 && b != 3).Select(b => (uint)(b * Pages));
+            var rows = Enumerable.Range(0, badFrom).Where(b => b != 1 && b != 3).Select(b => (uint)(b * Pages));
             Assert.Equal(rows, _registers.Blocks);
         }
 
@@ -158,6 +165,13 @@ namespace SpiNand.Tests
             var e = Assert.Throws<ViperException>(() => Writer.EndRange(new[] { 0x1234ABCC }));
             Assert.Equal(ErrorCodes.ALGO_FAIL_WRITE, e.Code);
             Assert.Contains("CRC32 value from chip: 0x1234ABCD", e.Message);
+
+            // A failed Write Disable ends the range too.
+            Writer.BeginRange(_region, 0);
+            _registers.OnWrite = (index, value) => { if (index == 8 && value == 0x04) SetStatus(0x10); };
+            Writer.BeginWrite(Block(1));
+            Assert.Equal("Fail to Send Write Disable Command", Assert.Throws<ViperException>(() => Writer.EndWrite(Block(1))).Message);
+            Writer.BeginRange(_region, 0);
         }
 
         [Theory]
@@ -179,23 +193,26 @@ namespace SpiNand.Tests
         [Theory]
         [InlineData(0u, null)]
         [InlineData(0x10u, "Flash Verify State machine detected Device ERROR Bit is set - Status:00000010")]
+        [InlineData(0x80000000u, "Flash Verify ERROR at Page: 0x50,")] // 16 bytes into image block 1
         public void VerifyComparesTheMappedBlockAndCountsTheBytes(uint status, string error)
         {
-            _parms.BadBlockMapping[0] = 2;
+            _parms.BadBlockMapping[1] = 2;
+            _socket.GetRegister(14).Write(0x50);
             Verifier.BeginRange(_region, 0);
-            Verifier.BeginWrite(Block(0));
+            Verifier.BeginWrite(Block(1));
             Assert.Equal(new uint[] { 2 * Pages }, _registers.Blocks);
             SetStatus(status);
             if (error == null)
             {
-                Verifier.EndWrite(Block(0));
+                Verifier.EndWrite(Block(1));
                 Assert.Equal(Pages * 16, _parms.ProgrammedBytes);
                 return;
             }
-            var e = Assert.Throws<ViperException>(() => Verifier.EndWrite(Block(0)));
+            var e = Assert.Throws<ViperException>(() => Verifier.EndWrite(Block(1)));
             Assert.Equal(ErrorCodes.ALGO_FAIL_VERIFY, e.Code);
             Assert.StartsWith(error, e.Message);
             Assert.Equal(e.Message, _parms.Failures);
+            Assert.Equal(status == 0x10 ? 0 : 16, _parms.ProgrammedBytes);
             Verifier.BeginRange(_region, 0);
         }
 

@@ -138,8 +138,8 @@ namespace SpiNand.Tests
             var e = Record.Exception(() => Run(job, 0, new byte[1], "Sr1Lock=" + sr1Lock, "StatusRegister=" + value, "JobBceProcessEnum=None"));
             Assert.Equal(error, e?.Message);
             if (error != null) return;
-            Assert.Equal((value, 0x60), (_chip.Features[0][0xA0], B0));
-            Assert.Equal(new uint[] { 0x1F, 0x10, 0x0F }, _chip.Commands.TakeLast(3)); // set SR1-L, Program Execute, read back
+            Assert.Equal((value, 0x28), (_chip.Features[0][0xA0], B0)); // SR1-L set, BUF kept, OTP-E clear
+            Assert.Equal(new uint[] { 0x1F, 0x10, 0x0F, 0x1F }, _chip.Commands.TakeLast(4)); // set SR1-L, Program Execute, read back, clear OTP-E
         }
 
         /// <summary>

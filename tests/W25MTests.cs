@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.Linq;
+using AlgoFoundation;
 using AlgoPluginManager;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
@@ -153,23 +155,43 @@ namespace SpiNand.Tests
             if (error != null) return;
             Assert.Equal(0x80, _socket.Features[0][0xB0] & 0x80);
             Assert.Equal(0x81, _socket.Features[1][0xA0]);
-            Assert.Equal(0x20, _socket.Features[1][0xB0] & 0x20);
+            Assert.Equal(0x20, _socket.Features[1][0xB0] & 0x60); // SR1-L set, OTP-E clear again
         }
 
-        [Fact]
-        public void EraseJobErasesEachDieButItsBadBlocks()
+        [Theory]
+        [InlineData(0, "AlgoW25M_CheckBadBlockMarker", 2, ErrorCodes.SpiDriverFailed)]
+        [InlineData(4, "OtpWriteOperationDie1", 1, ErrorCodes.Timeout)]
+        [InlineData(1, "AlgoW25M_Registers", 2, ErrorCodes.SET_FEATURE_FAILED)]
+        public void AFailedDieSelectStopsTheStep(int region, string step, int die, ErrorCodes code)
         {
-            _socket.BadBlocks[0].Add(5);
-            _socket.BadBlocks[1].AddRange(new uint[] { 7, 1023 });
-            _socket.Features[0][0xA0] = _socket.Features[1][0xA0] = 0x7C;
-            Run("erase", 0);
-            Assert.Equal(new uint[] { 5 }, _driver.Parameters.BadBlockList);
-            Assert.Equal(new uint[] { 7, 1023 }, _driver.Parameters.BadBlockList2);
+            _onCommand = i =>
+            {
+                if (i == 0xC2 && _socket.GetRegister(24).Read() >> 24 == die - 1 && new StackTrace().ToString().Contains(step))
+                    _socket.GetRegister(15).Write(0x10);
+            };
+            var e = Assert.Throws<ViperException>(() => Run("program", region));
+            Assert.Equal(code, e.Code);
+            Assert.StartsWith($"Failed to Select Die {die}", e.Message);
+        }
+
+        [Theory]
+        [InlineData(1024)]
+        [InlineData(1000)] // a last batch of 232 blocks: none past the die
+        public void EraseJobErasesEachDieButItsBadBlocks(uint blocks)
+        {
+            using var part = new W25MTests(blocks);
+            var socket = part._socket;
+            socket.BadBlocks[0].Add(5);
+            socket.BadBlocks[1].AddRange(new uint[] { 7, blocks - 1 });
+            socket.Features[0][0xA0] = socket.Features[1][0xA0] = 0x7C;
+            part.Run("erase", 0);
+            Assert.Equal(new uint[] { 5 }, part._driver.Parameters.BadBlockList);
+            Assert.Equal(new uint[] { 7, blocks - 1 }, part._driver.Parameters.BadBlockList2);
             for (var die = 0; die < 2; die++)
             {
-                var good = Enumerable.Range(0, 1024).Select(b => (uint)b).Except(_socket.BadBlocks[die]);
-                Assert.Equal(good.Select(b => b * 64), Pages(Erase, die));
-                Assert.Equal(0, _socket.Features[die][0xA0]);
+                var good = Enumerable.Range(0, (int)blocks).Select(b => (uint)b).Except(socket.BadBlocks[die]);
+                Assert.Equal(good.Select(b => b * 64), part.Pages(Erase, die));
+                Assert.Equal(0, socket.Features[die][0xA0]);
             }
         }
 

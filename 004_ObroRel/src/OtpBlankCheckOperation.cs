@@ -313,9 +313,10 @@ internal class OtpReadOperation : IProduceData
       if (result.Fail)
       {
          // The flag and CRC mode are reset before throwing so a retry is not rejected as a
-         // sequence error. OTP-E stays set on this path.
+         // sequence error, and OTP-E is cleared so later operations address the main array.
          _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
          initialized = false;
+         _api.SetFeature(0xB0, (byte) (otpEnable & ~0x40));
                
          throw new ViperExceptions.ViperException(ErrorCodes.ReadError,
             $"Read: DUT{_parms.DutId} Read Error at SliceOffset: 0x{dataSlice.SliceOffset:X} - {result.ResponseString}");

@@ -45,8 +45,8 @@ namespace ObroRel
         public bool RunSerial=> true;
 
         /// <summary>
-        /// Locked is 0x60, the value written to feature register 0xB0. Only bit 0x20 of it is
-        /// compared when the lock state is verified.
+        /// Locked is 0x60, the bits set in feature register 0xB0. Only bit 0x20 of it is compared
+        /// when the lock state is verified.
         /// </summary>
         public enum StatusRegisterProtection
         {
@@ -101,9 +101,9 @@ namespace ObroRel
                       if (!(srVal == StatusRegister))
                         throw new ViperExceptions.ViperException(ErrorCodes.VerificationError,$"Failed to Verify Status Register 1 - Expected: 0x{StatusRegister:X2} - Actual: 0x{srVal:X2} !!! ");
 
-                      // This overwrites all of register 0xB0 with 0x60 rather than merging with
-                      // the bits read earlier.
-                      r = _api.SetFeature(0xB0, (byte) Sr1Lock);
+                      // SR1-L and OTP-E (0x60) are set on top of the bits read earlier, so ECC-E
+                      // and BUF are kept.
+                      r = _api.SetFeature(0xB0, (byte) (regVal | (byte) Sr1Lock));
                       if (r.Fail)
                           throw new ViperExceptions.ViperException(ErrorCodes.WriteError, "Failed to Set SR1-L at address 0xB0 !!! ");
               
@@ -123,6 +123,11 @@ namespace ObroRel
                       if (!((regVal & 0x20) == ((byte)Sr1Lock & 0x20)))
                         throw new ViperExceptions.ViperException(ErrorCodes.VerificationError,
                             $"Failed to Verify Status Register 1 Lock - Expected: 0x{((byte) Sr1Lock & 0x20)&0x20:X2} - Actual: 0x{regVal & 0x20:X2} !!! ");
+
+                      // OTP-E is cleared again, so later operations address the main array.
+                      r = _api.SetFeature(0xB0, (byte) (regVal & ~0x40));
+                      if (r.Fail)
+                          throw new ViperExceptions.ViperException(ErrorCodes.WriteError, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
                     }
                     else
                     {

@@ -98,6 +98,7 @@ namespace ObroRel.W25M
                 // The die-select data byte picks the die: 0x00 selects die 1, 0x01 selects die 2.
                 // Every later command goes to the selected die until the next select.
                 spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
+                if (resp.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, "Failed to Select Die 1 !!! ");
 
                 // Each die is scanned three times and the results must match exactly in length and
                 // content, so an unstable marker read stops the job instead of giving a wrong
@@ -122,6 +123,7 @@ namespace ObroRel.W25M
                 // Switch to die 2 only after die 1's three reads are compared, because the same
                 // read command is reused for both dies.
                 resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x01 });
+                if (resp.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, "Failed to Select Die 2 !!! ");
 
                 spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping3);
                 if (spiResponse.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, string.Format("Failed to read BB Marker - {0} !!! ", spiResponse.ResponseString));

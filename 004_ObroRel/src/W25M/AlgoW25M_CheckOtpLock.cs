@@ -51,6 +51,7 @@ namespace ObroRel.W25M
             // Both dies are read first and only then checked, so a driver failure on either die
             // stops the job before the lock test.
             spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
+            if (resp.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, "Failed to Select Die 1 !!! ");
             spiApiResponse response;
 
             response = _api.GetFeature(0xB0u, out byte featureOtpSetting0xB0);
@@ -61,6 +62,7 @@ namespace ObroRel.W25M
             }
 
             resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x01 });
+            if (resp.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, "Failed to Select Die 2 !!! ");
             response = _api.GetFeature(0xB0u, out byte featureOtpSetting0xB0_1);
 
             if (response.Fail)

@@ -54,6 +54,7 @@ namespace ObroRel.W25M
 
             //Select Die 1 for Status Registers
             spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
+            if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 1 !!! ");
             //Configure ECC and clear BUFF in SR2 (0xB0)
             spiApiResponse response = _api.SetFeature(0xB0u, (byte)0x18);
 
@@ -75,6 +76,7 @@ namespace ObroRel.W25M
 
             //Select Die 2 for Status Registers
             resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x01 });
+            if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 2 !!! ");
             //Configure ECC and clear BUFF in SR2 (0xB0)
             response = _api.SetFeature(0xB0u, (byte)0x18);
 
@@ -101,6 +103,7 @@ namespace ObroRel.W25M
                 case JobOperation.RegisterProgAndVerify:
                     //Select die 1
                     resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
+                    if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 1 !!! ");
                     //Clear SR1 (Locks) on die1
                     response = _api.SetFeature(readSrAddress, (byte)0x00);
                     // The result of the set-feature call is overwritten without being checked;
@@ -118,6 +121,7 @@ namespace ObroRel.W25M
                     Logger.Info($"Status Register 1 Die 1: 0x{readSr:X2}");
                     //Select die 2
                     resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x01 });
+                    if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 2 !!! ");
                     //Clear SR1 (Locks) on die2
                     response = _api.SetFeature(readSrAddress, (byte)0x00);
                     response = _api.GetFeature(readSrAddress, out var readSr2);

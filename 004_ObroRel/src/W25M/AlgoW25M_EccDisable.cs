@@ -51,6 +51,7 @@ namespace ObroRel.W25M
 
             //Select Die 1 for Status Registers
             spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
+            if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 1 !!! ");
             //Get SR2 (0xB0)
             spiApiResponse response = _api.GetFeature(0xB0u, out var statusReg2);
 
@@ -78,6 +79,7 @@ namespace ObroRel.W25M
 
             //Select Die 2 for Status Registers
             resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x01 });
+            if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 2 !!! ");
             //Get SR2 (0xB0)
             response = _api.GetFeature(0xB0u, out statusReg2);
 

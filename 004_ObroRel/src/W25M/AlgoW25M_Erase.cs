@@ -65,6 +65,7 @@ namespace ObroRel.W25M
             // Die Select Command, data byte 0x00 for Die 1
             // No Data toggle
             spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
+            if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 1 !!! ");
             // set feature Command for WEL
             // 8 bit command
             // 8 bit addr, 8 bit data, No data Toggle
@@ -72,19 +73,19 @@ namespace ObroRel.W25M
             // Register 0xA0 is written to zero for each die after selecting it, because the dies
             // keep separate protection state.
             if (sar.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to remove write protection !!! ");
-            // The block counter can run past BlockCount in the last batch: with 1000 blocks the
-            // fourth batch covers blocks 768 to 1023.
-            uint blockid = 0;       // block counter that follows what API is programming to the device; it is not bounded by _parms.blockcount
+            // The last batch stops at BlockCount: with 1000 blocks the fourth batch covers blocks
+            // 768 to 999.
+            uint blockid = 0;       // block counter that follows what API is programming to the device
             while (blockid < _parms.BlockCount)
             {
-                // A new array is made for each batch, so slots after the last good block stay
-                // zero, as do slots left over by skipped bad blocks.
+                // A new array is made for each batch; only its first i slots, the good blocks,
+                // are sent.
                 var eraseArray = new uint[_blockCountToErase];
 
                 uint baseAddr = blockid;
                 uint i = 0;
 
-                while (blockid < (baseAddr + _blockCountToErase))
+                while (blockid < (baseAddr + _blockCountToErase) && blockid < _parms.BlockCount)
                 {
                     // Die 1 is checked against BadBlockList and die 2 against BadBlockList2. A
                     // null list throws here, so bad-block mapping has to run first.
@@ -97,12 +98,13 @@ namespace ObroRel.W25M
                     ++blockid;
                 }
                 // SPI API address to the DO W25Q device  - physical address - incremented by 64 - by 64 pages
-                spiApiResponse er1 = _api.EraseBlocks(sqsc, eraseArray, 64u);
-                // A failed batch is logged and the erase continues, so this operation does not
-                // throw on an erase failure.
+                if (i == 0) continue;   // a batch of bad blocks only
+                spiApiResponse er1 = _api.EraseBlocks(sqsc, eraseArray.Take((int)i).ToArray(), 64u);
+                // A failed batch stops the erase, so no later step programs unerased blocks.
                 if (er1.Fail)
                 {
                     Logger.Error(string.Format(" Failed to erase Block {0:X4}", baseAddr));
+                    throw new ViperException(ErrorCodes.Erase, string.Format("Failed to erase Block {0:X4} - {1}", baseAddr, er1.ResponseString));
                 }
                 else
                 {
@@ -114,6 +116,7 @@ namespace ObroRel.W25M
             // Die Select Command, data byte 0x01 for Die 2
             // No Data toggle
             resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x01 });
+            if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 2 !!! ");
             // set feature Command for WEL
             // 8 bit command, 8 bit addr, 8 bit data, No data Toggle
             sar = _api.SetFeature(0xA0u, 0);
@@ -128,7 +131,7 @@ namespace ObroRel.W25M
                 uint baseAddr = blockid;
                 uint i = 0;
 
-                while (blockid < (baseAddr + _blockCountToErase))
+                while (blockid < (baseAddr + _blockCountToErase) && blockid < _parms.BlockCount)
                 {
                     if (_parms.BadBlockList2.Contains(blockid))
                     {
@@ -141,10 +144,12 @@ namespace ObroRel.W25M
 
                 // SPI API address to the DO W25Q device  - physical address - incremented by 64 - by 64 pages
 
-                spiApiResponse er1 = _api.EraseBlocks(sqsc, eraseArray, 64u);
+                if (i == 0) continue;   // a batch of bad blocks only
+                spiApiResponse er1 = _api.EraseBlocks(sqsc, eraseArray.Take((int)i).ToArray(), 64u);
                 if (er1.Fail)
                 {
                     Logger.Error(string.Format(" Failed to erase Block {0:X4}", baseAddr));
+                    throw new ViperException(ErrorCodes.Erase, string.Format("Failed to erase Block {0:X4} - {1}", baseAddr, er1.ResponseString));
                 }
                 else
                 {

@@ -56,6 +56,7 @@ namespace ObroRel.W25M
                    new SQspiCommandParameters("Select Die", 0xc2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300, 0xC00F, 0);
             // A zero data byte selects die 1, and 0x01 selects die 2 further down.
             var s = _api.WriteCmdFifoData(dieselect, 0, new byte[1]);
+            if (s.Fail) throw new ViperException(ErrorCodes.SpiAlgorithmReadError, "Failed to Select Die 1 !!! ");
 
             Logger.Info($"Dut:{_parms.DutId} - Re-Checking Bad Block Marker... Offset:{_parms.Ref.BadBlockMarkerOffset}");
 
@@ -101,6 +102,7 @@ namespace ObroRel.W25M
 
             // Check Die 2
             s = _api.WriteCmdFifoData(dieselect, 0, new byte[] { 0x01 });
+            if (s.Fail) throw new ViperException(ErrorCodes.SpiAlgorithmReadError, "Failed to Select Die 2 !!! ");
             // blocks, blocks2 and blocks3 are reused for die 2. The die 1 results are already
             // fully checked at this point.
             s = _api.ReadBbMarker(command, (uint)_parms.BlockCount, (uint)_parms.PageCount, out blocks);

@@ -135,6 +135,7 @@ namespace ObroRel.W25M
                         // last, so each block has to start with its own select.
                         SQspiCommandParameters par = new SQspiCommandParameters(operation: "Select Die 1", instr: 0xC2, control: 1, cmd0: Cmd0.OneByte1BitNoAddr, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
                         var response = _api.WriteCmdFifoData(command: par, address: 0, data: new byte[] { 0x00 });
+                        if (response.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Select Die 1!!! ");
 
                         // The OTP setting is written on every Do run, including when it is
                         // Unprotected (0x00).
@@ -176,9 +177,9 @@ namespace ObroRel.W25M
 
                             if (regValue1 != StatusRegisterDie1) throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FEATURE_FAILED, $"Failed to Verify Status Register 1 Die 1- Expected: 0x{StatusRegisterDie1:X2} - Actual: {regValue1:X2} !!! ");
 
-                            // The whole enum value is written to 0xB0, but afterwards only bit
-                            // 0x20 is checked. For example, Locked (0x60) masked gives 0x20.
-                            getResponse = _api.SetFeature(address: 0xB0, data: (byte)Sr1LockDie1);
+                            // The enum value is set on top of the bits read above, but afterwards
+                            // only bit 0x20 is checked. For example, Locked (0x60) masked gives 0x20.
+                            getResponse = _api.SetFeature(address: 0xB0, data: (byte)(regValue | (byte)Sr1LockDie1));
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Set SR1-L at address 0xB0 Die 1!!! ");
 
                             // A second Program Execute follows the SR1-L write to 0xB0, in the
@@ -196,6 +197,10 @@ namespace ObroRel.W25M
                             // The read-back compares only bit 0x20. The OTP bit 0x80 was already
                             // checked above and is not rechecked here.
                             if (((byte)(regValue2 & 0x20)) != ((byte)Sr1LockDie1 & 0x20)) throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FEATURE_FAILED, $"Failed to Verify Status Register 1 Lock Die 1- Expected: 0x{(byte)Sr1LockDie1 & 0x20:X2} - Actual: {regValue2 & 0x20:X2} !!! ");
+
+                            // OTP-E is cleared again, so later operations address the main array.
+                            getResponse = _api.SetFeature(address: 0xB0, data: (byte)(regValue2 & ~0x40));
+                            if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Set Feature: OTP-E at address 0xB0 Die 1!!! ");
                         }
                         else
                         {
@@ -219,6 +224,7 @@ namespace ObroRel.W25M
                         // settings and the same rules.
                         par = new SQspiCommandParameters(operation: "Select Die 2", instr: 0xC2, control: 1, cmd0: Cmd0.OneByte1BitNoAddr, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
                         response = _api.WriteCmdFifoData(command: par, address: 0, data: new byte[] { 0x01 });
+                        if (response.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Select Die 2!!! ");
 
                         getResponse = _api.SetFeature(address: 0xB0, data: (byte)OtpLockDie2);
                         if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Set OTP-L at address 0xB0 Die 2!!! ");
@@ -251,7 +257,7 @@ namespace ObroRel.W25M
 
                             if (regValue4 != StatusRegisterDie2) throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FEATURE_FAILED, $"Failed to Verify Status Register 1 Die 2- Expected: 0x{StatusRegisterDie2:X2} - Actual: {regValue4:X2} !!! ");
 
-                            getResponse = _api.SetFeature(address: 0xB0, data: (byte)Sr1LockDie2);
+                            getResponse = _api.SetFeature(address: 0xB0, data: (byte)(regValue3 | (byte)Sr1LockDie2));
                             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Set SR1-L at address 0xB0 Die 2!!! ");
 
                             par = new SQspiCommandParameters(operation: "Program Execute", instr: 0x10, control: 3, cmd0: Cmd0.OneByte1BitAddr3Bytes1Bit, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
@@ -264,6 +270,9 @@ namespace ObroRel.W25M
                             Logger.Info($"Feature value from Address 0xB0 Die 2: 0x{regValue5:X2} ");
 
                             if (((byte)(regValue5 & 0x20)) != ((byte)Sr1LockDie2 & 0x20)) throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FEATURE_FAILED, $"Failed to Verify Status Register 1 Lock Die 2- Expected: 0x{(byte)Sr1LockDie2 & 0x20:X2} - Actual: {regValue5 & 0x20:X2} !!! ");
+
+                            getResponse = _api.SetFeature(address: 0xB0, data: (byte)(regValue5 & ~0x40));
+                            if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Set Feature: OTP-E at address 0xB0 Die 2!!! ");
                         }
                         else
                         {
@@ -309,6 +318,7 @@ namespace ObroRel.W25M
                     {
                         SQspiCommandParameters par = new SQspiCommandParameters(operation: "Select Die 1", instr: 0xC2, control: 1, cmd0: Cmd0.OneByte1BitNoAddr, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
                         var response = _api.WriteCmdFifoData(command: par, address: 0, data: new byte[] { 0x00 });
+                        if (response.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Select Die 1!!! ");
 
                         var getResponse = _api.GetFeature(address: 0xB0, data: out byte regValue);
                         if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 1!!! ");
@@ -322,6 +332,7 @@ namespace ObroRel.W25M
 
                         par = new SQspiCommandParameters(operation: "Select Die 2", instr: 0xC2, control: 1, cmd0: Cmd0.OneByte1BitNoAddr, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
                         response = _api.WriteCmdFifoData(command: par, address: 0, data: new byte[] { 0x01 });
+                        if (response.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Select Die 2!!! ");
 
                         var getResponse2 = _api.GetFeature(address: 0xB0, data: out byte regValue2);
                         if (getResponse2.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 2!!! ");
@@ -351,6 +362,7 @@ namespace ObroRel.W25M
         {
             SQspiCommandParameters par = new SQspiCommandParameters(operation: "Select Die 1", instr: 0xC2, control: 1, cmd0: Cmd0.OneByte1BitNoAddr, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
             var response = _api.WriteCmdFifoData(command: par, address: 0, data: new byte[] { 0x00 });
+            if (response.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Select Die 1!!! ");
 
             var getResponse = _api.GetFeature(address: 0xB0, data: out byte regValue);
             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 1 !!! ");
@@ -381,6 +393,7 @@ namespace ObroRel.W25M
         {
             SQspiCommandParameters par = new SQspiCommandParameters(operation: "Select Die 2", instr: 0xC2, control: 1, cmd0: Cmd0.OneByte1BitNoAddr, cmd1: Cmd1.NotInUse, dummyBytes: DummyBytes.NoDummyByte, dataBusWidth: DataTransferWidth.OneBit, statusReg18: 101450496U, statusReg19: 49167U, cmd1Address: 0U);
             var response = _api.WriteCmdFifoData(command: par, address: 0, data: new byte[] { 0x01 });
+            if (response.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.SET_FEATURE_FAILED, "Failed to Select Die 2!!! ");
 
             var getResponse = _api.GetFeature(address: 0xB0, data: out byte regValue);
             if (getResponse.Fail) throw new ViperException(AlgoFoundation.ErrorCodes.GET_FEATURE_FAILED, "Failed to Get Feature at address 0xB0 Die 2 !!! ");

@@ -56,11 +56,12 @@ namespace ObroRel.W25M
         public void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
 
-            // Selects die 2 before the range; the response is not checked.
+            // Selects die 2 before the range; a failed select throws.
             SQspiCommandParameters writeCmdParams = new SQspiCommandParameters("Select Die 2", 0xC2, 0x01, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, (uint)0x06120000, 0xC00F, 0);
             spiApiResponse resp = _api.WriteCmdFifoData(writeCmdParams, 0, new byte[] {
                 0x01,
             });
+            if (resp.Fail) throw new ViperException(ErrorCodes.W25M_BlankCheck_Failed, "Failed to Select Die 2 !!! ");
 
         }
 

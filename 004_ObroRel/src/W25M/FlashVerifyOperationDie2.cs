@@ -64,11 +64,17 @@ namespace ObroRel.W25M
             _api.SetCrcLoadValue(0, DutCrcMode.CrcOnRead);
 
             // Sends the die-select command with data byte 0x01 to address die 2; die 1 is selected
-            // the same way with 0x00. The response is not checked.
+            // the same way with 0x00. A failed select throws.
             SQspiCommandParameters writeCmdParams = new SQspiCommandParameters("Select Die 2", 0xC2, 0x01, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, (uint)0x06120000, 0xC00F, 0);
             spiApiResponse resp = _api.WriteCmdFifoData(writeCmdParams, 0, new byte[] {
                 0x01,
             });  
+            if (resp.Fail)
+            {
+                _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
+                initialized = false;
+                throw new ViperException(ErrorCodes.W25M_Verify_Failed, "Failed to Select Die 2 !!! ");
+            }
 
         }
 
@@ -84,7 +90,11 @@ namespace ObroRel.W25M
             {
                 uint block = _parms.BadBlockMapping2[(int)i];
                 if ((long)block >= _parms.BlockCount)
+                {
+                    _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
+                    initialized = false;
                     throw new ViperException(ErrorCodes.W25M_Verify_Failed, string.Format("{0} Verify: Mapped Block is out of range at Image block {1}", _regionName, i));
+                }
             }
 
             uint nandLayout = Convert.ToUInt32(_parms.Ref.NandLayout);
@@ -125,10 +135,11 @@ namespace ObroRel.W25M
                                 string[] byteLocArr = locArr[j].Split(' ');
                                 string[] byteLoc = byteLocArr[byteLocArr.Length - 1].Split('x');
 
-                                uint offset = UInt32.Parse(byteLoc[byteLoc.Length - 1], System.Globalization.NumberStyles.HexNumber);
-                                // If the offset lies before SliceOffset * PageSize, this unsigned
-                                // subtraction wraps around.
-                                _parms.ProgrammedBytes += offset - slice.SliceOffset * _parms.PageSize;
+                                // A value that is not plain hex, e.g. with '_' separators, adds
+                                // nothing.
+                                if (UInt32.TryParse(byteLoc[byteLoc.Length - 1], System.Globalization.NumberStyles.HexNumber, null, out uint offset))
+                                    // Bytes before the offset, counted from the slice start.
+                                    _parms.ProgrammedBytes += offset - slice.SliceOffset * _blockSize;
                             }
                         }
                     }

@@ -114,11 +114,17 @@ namespace ObroRel.W25M
             _api.SetCrcLoadValue(0, DutCrcMode.CrcOnWrite);
 
             // The die select goes out through the command FIFO before any slice is transferred.
-            // All slices in the range then go to die 1 (data byte 0x00). Its response is not
-            // checked.
+            // All slices in the range then go to die 1 (data byte 0x00). A failed select ends
+            // the range.
             SQspiCommandParameters selectDie1Command = new("Select Die 1", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte,
             DataTransferWidth.OneBit, 0x060C0300, 0xC00F, 0x0);
             spiApiResponse resResponse = _api.WriteCmdFifoData(selectDie1Command, 0, new byte[1] { 0x00 });
+            if (resResponse.Fail)
+            {
+                _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
+                _initialized = false;
+                throw new ViperException(ErrorCodes.FlashWriteFailure, "Failed to Select Die 1 !!! ");
+            }
         }
 
         public void BeginWrite(IMultiSlice slice)
@@ -178,10 +184,12 @@ namespace ObroRel.W25M
             }
 
             // Command 0x04 is sent after each successful slice. Its failure throws with the
-            // message "Write Disable". The range flag stays set.
+            // message "Write Disable" and, like the failures above, ends the range.
             resResponse = _api.SendCommand(0x04);
             if (resResponse.Fail)
             {
+                _api.SetCrcLoadValue(0x00, DutCrcMode.DisableSocketCrcEngine);
+                _initialized = false;
                 throw new ViperException(ErrorCodes.FlashWriteFailure, "Fail to Send Write Disable Command");
             }
         }
@@ -362,11 +370,17 @@ namespace ObroRel.W25M
             // that EndRange checks.
             _api.SetCrcLoadValue(0, DutCrcMode.CrcOnRead);
 
-            // Die 1 is selected (data byte 0x00) before any slice is verified. The response is not
-            // checked.
+            // Die 1 is selected (data byte 0x00) before any slice is verified. A failed select
+            // ends the range.
             SQspiCommandParameters selectDie1Command = new("Select Die 1", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte,
             DataTransferWidth.OneBit, 0x060C0300, 0xC00F, 0x0);
             spiApiResponse resResponse = _api.WriteCmdFifoData(selectDie1Command, 0, new byte[1] { 0x00 });
+            if (resResponse.Fail)
+            {
+                _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
+                initialized = false;
+                throw new ViperException(ErrorCodes.FlashVerify, "Failed to Select Die 1 !!! ");
+            }
         }
 
 
@@ -376,14 +390,16 @@ namespace ObroRel.W25M
             uint offset = (uint)slice.SliceOffset;
             uint userBlockCount = (uint)slice.NumberOfSlices;
 
-            // Every image block in the slice must map inside the device. Unlike the write path,
-            // this throw leaves the CRC mode and range flag as they are.
+            // Every image block in the slice must map inside the device. As on the write path,
+            // this throw resets the CRC mode and clears the range flag.
             for (uint i =offset; i< offset + userBlockCount; i++)
             {
                 uint mappedBlockIndex = _parms.BadBlockMapping[(int)i];
 
                 if (mappedBlockIndex >= (long)_parms.BlockCount)
                 {
+                    _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
+                    initialized = false;
                     throw new ViperException(ErrorCodes.FlashVerify, $"{_regionName} Verify: Mapped Block is out of range at Image block {i}");
                 }
             }
@@ -431,13 +447,14 @@ namespace ObroRel.W25M
                                 string[] list1 = list[i].Split(' ');
                                 // The hex value is the text after the last 'x' in the last
                                 // space-separated token. For "Status Error: 0x3000" this gives
-                                // "3000", which parses to 12288.
+                                // "3000", which parses to 12288. A value that is not plain hex,
+                                // such as the one above, adds nothing.
                                 string[] list2 = list1[list1.Length - 1].Split('x');
-                                uint status = uint.Parse(list2[list2.Length - 1], System.Globalization.NumberStyles.HexNumber);
-                                // The failure point is counted relative to the start of this
-                                // slice. For example, status 12288, SliceOffset 2 and PageSize
-                                // 2048 add 12288 - 4096 = 8192 bytes.
-                                _parms.ProgrammedBytes += status - slice.SliceOffset * _parms.PageSize;
+                                if (uint.TryParse(list2[list2.Length - 1], System.Globalization.NumberStyles.HexNumber, null, out uint status))
+                                    // The failure point is counted relative to the start of this
+                                    // slice. For example, status 0x3000, SliceOffset 2 and a block
+                                    // of 0x1000 bytes add 0x3000 - 0x2000 = 0x1000 bytes.
+                                    _parms.ProgrammedBytes += status - slice.SliceOffset * _blockSize;
                             }
                         }
                     }
@@ -669,6 +686,7 @@ namespace ObroRel.W25M
             SQspiCommandParameters selectDie1Command = new("Select Die 1", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte,
             DataTransferWidth.OneBit, 0x060C0300, 0xC00F, 0x0);
             spiApiResponse resResponse = _api.WriteCmdFifoData(selectDie1Command, 0, new byte[1] { 0x00 });
+            if (resResponse.Fail) throw new ViperException(ErrorCodes.FlashReadFailure, "Failed to Select Die 1 !!! ");
         }
 
 
@@ -796,6 +814,7 @@ namespace ObroRel.W25M
             SQspiCommandParameters selectDie1Command = new("Select Die 1", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte,
             DataTransferWidth.OneBit, 0x060C0300, 0xC00F, 0x0);
             spiApiResponse resResponse = _api.WriteCmdFifoData(selectDie1Command, 0, new byte[1] { 0x00 });
+            if (resResponse.Fail) throw new ViperException(ErrorCodes.FlashRead, "Failed to Select Die 1 !!! ");
         }
 
         public void EndRange()
@@ -1018,6 +1037,12 @@ namespace ObroRel.W25M
             SQspiCommandParameters selectDie1Command = new("Select Die 2", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte,
             DataTransferWidth.OneBit, 0x060C0300, 0xC00F, 0x0);
             spiApiResponse resResponse = _api.WriteCmdFifoData(selectDie1Command, 0, new byte[] { 0x01 });
+            if (resResponse.Fail)
+            {
+                _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
+                _initialized = false;
+                throw new ViperException(ErrorCodes.FlashWriteFailure, "Failed to Select Die 2 !!! ");
+            }
         }
 
         public void BeginWrite(IMultiSlice slice)
@@ -1066,11 +1091,13 @@ namespace ObroRel.W25M
                 throw new ViperException(ErrorCodes.FlashWriteFailure, $"{_regionName} Program {resResponse.ResponseString} - Status:0x{resResponse.ResponseValue:X8}");
             }
 
-            // Command 0x04 is sent after each successful slice. A failure here throws without
-            // clearing the range flag.
+            // Command 0x04 is sent after each successful slice. A failure here throws and ends
+            // the range.
             resResponse = _api.SendCommand(0x04);
             if (resResponse.Fail)
             {
+                _api.SetCrcLoadValue(0x00, DutCrcMode.DisableSocketCrcEngine);
+                _initialized = false;
                 throw new ViperException(ErrorCodes.FlashWriteFailure, "Fail to Send Write Disable Command");
             }
         }

@@ -75,9 +75,9 @@ namespace ObroRel.W25M
             #region Select Die 1
             SQspiCommandParameters dieCommand = new
             SQspiCommandParameters("Select Die 1", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x06100000, 0x0000C00F, 0x00);
-            // The response is not checked, so a failed die select only shows up through the
-            // feature register steps that follow.
+            // A failed die select throws before the feature register steps that follow.
             var dieResponse = _api.WriteCmdFifoData(dieCommand, 0, new byte[] { 0x00 });
+            if (dieResponse.Fail) throw new ViperException(ErrorCodes.Timeout, "Failed to Select Die 1 !!! ");
             #endregion Select Die 1
 
             #region Set/Get feature setting Enter OTP Mode

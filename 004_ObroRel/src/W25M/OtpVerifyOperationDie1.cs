@@ -56,6 +56,7 @@ namespace ObroRel.W25M
             spiApiResponse die1Resp = _api.WriteCmdFifoData(die1CmdParams, 0, new byte[] {
                 0x00,
             });
+            if (die1Resp.Fail) throw new ViperException(ErrorCodes.W25M_OTP_Entry, "Failed to Select Die 1 !!! ");
             spiApiResponse apiResponse;
             byte orgData;
             apiResponse = _api.GetFeature(0xB0, out orgData);

@@ -66,8 +66,9 @@ namespace ObroRel.W25M
             #region Select Die 2
             SQspiCommandParameters dieCommand = new
                 SQspiCommandParameters("Select Die 2", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x06100000, 0x0000C00F, 0x00);
-            // Payload 0x01 selects die 2. The result is not checked.
+            // Payload 0x01 selects die 2. A failed select throws.
             var dieResponse = _api.WriteCmdFifoData(dieCommand, 0, new byte[] { 0x01 });
+            if (dieResponse.Fail) throw new ViperException(ErrorCodes.Timeout, "Failed to Select Die 2 !!! ");
             #endregion Select Die 2
 
             #region Set/Get feature setting Enter OTP Mode

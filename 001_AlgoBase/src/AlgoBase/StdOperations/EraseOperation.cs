@@ -81,7 +81,7 @@ namespace AlgoBase.StdOperations
 
                 var curBlk = i;
                 uint k = 0;
-                for (; i < curBlk + blockCnt; i++)
+                for (; i < curBlk + blockCnt && i < _parms.BlockCount; i++)
                 {
                     // Bad blocks are skipped without taking a slot.
                     if (_parms.BadBlockList.Contains(i))
@@ -95,15 +95,19 @@ namespace AlgoBase.StdOperations
 					
                 }
 
-                // Erase the block
-                resp = _api.EraseBlocks(eraseCmd, rowAddr, 64);
+                // A batch of bad blocks only is skipped; otherwise only its k good rows are sent.
+                if (k == 0)
+                    continue;
 
-                // A failed batch is only logged and the loop goes on, so Run ends without an
-                // exception even when an erase fails. The log shows the batch's first block in
-                // hex.
+                // Erase the block
+                resp = _api.EraseBlocks(eraseCmd, rowAddr.Take((int)k).ToArray(), 64);
+
+                // A failed batch stops the erase, so no later step programs unerased blocks. The
+                // message shows the batch's first block in hex.
                 if (resp.Fail)
                 {
                     Logger.Error($" Failed to erase Block {curBlk:X4}");
+                    throw new ViperException(ErrorCodes.Erase, $"Failed to erase Block {curBlk:X4} - {resp.ResponseString}");
                 }
                 else
                 {

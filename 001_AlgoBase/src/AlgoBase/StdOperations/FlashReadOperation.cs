@@ -46,8 +46,8 @@ namespace AlgoBase.StdOperations
 
             spiApiResponse resp;
             uint nandLayout = Convert.ToUInt32(_parms.Ref.NandLayout);
-            // The API remaps logical blocks through BadBlockMapping, so dataSlice.SliceOffset is
-            // an image block index, not a physical block.
+            // The API reads consecutive physical blocks from dataSlice.SliceOffset and does not
+            // apply BadBlockMapping: a raw read, as the drivers' FootNotes say.
             resp = _api.ReadData(_readCommand, _parms.BadBlockMapping, (uint)dataSlice.SliceOffset, (uint)dataSlice.NumberOfSlices, (uint)_parms.PageCount, dataSlice.Data, nandLayout);
             if (resp.Fail)
             {

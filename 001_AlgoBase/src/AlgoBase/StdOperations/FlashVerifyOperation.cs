@@ -133,11 +133,13 @@ namespace AlgoBase.StdOperations
                             {
                                 var errorBlkNumOnly = errorBlkNum[lp1].Split(' ');
                                 var errorBlkNumOnly1 = errorBlkNumOnly[errorBlkNumOnly.Length - 1].Split('x');
-                                var errorBlk = uint.Parse(errorBlkNumOnly1[errorBlkNumOnly1.Length - 1], System.Globalization.NumberStyles.HexNumber);
-                                // Adds the bytes before the reported offset. Example: slice offset
-                                // 2, PageSize 2048 and a reported 0x1A00 (6656) add 6656 - 4096 =
-                                // 2560.
-                                _parms.ProgrammedBytes += errorBlk - (slice.SliceOffset * _parms.PageSize);
+                                // A value that is not plain hex, e.g. with '_' separators, adds
+                                // nothing, and the verify error below is still thrown.
+                                if (uint.TryParse(errorBlkNumOnly1[errorBlkNumOnly1.Length - 1], System.Globalization.NumberStyles.HexNumber, null, out var errorBlk))
+                                    // Adds the bytes before the reported offset. Example: slice
+                                    // offset 2, a block of 0x1000 bytes and a reported 0x2A00 add
+                                    // 0x2A00 - 0x2000 = 0xA00.
+                                    _parms.ProgrammedBytes += errorBlk - (slice.SliceOffset * _blockSize);
                             }
                         }
                     }

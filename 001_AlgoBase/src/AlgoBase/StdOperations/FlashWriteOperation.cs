@@ -119,6 +119,8 @@ namespace AlgoBase.StdOperations
             resp = _api.SendCommand(0x04);
             if (resp.Fail)
             {
+                _api.SetCrcLoadValue(0x0, AlgoSpiNandPhy.DutCrcMode.DisableSocketCrcEngine);
+                _initialized = false;
                 throw new ViperException(ErrorCodes.ALGO_FAIL_WRITE, "Fail to Send Write Disable Command");
             }
         }
