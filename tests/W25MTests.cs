@@ -161,6 +161,7 @@ namespace SpiNand.Tests
         [Theory]
         [InlineData(0, "AlgoW25M_CheckBadBlockMarker", 2, ErrorCodes.SpiDriverFailed)]
         [InlineData(4, "OtpWriteOperationDie1", 1, ErrorCodes.Timeout)]
+        [InlineData(0, "AlgoW25M_Erase", 1, ErrorCodes.SpiWriteFailed)]
         [InlineData(1, "AlgoW25M_Registers", 2, ErrorCodes.SET_FEATURE_FAILED)]
         public void AFailedDieSelectStopsTheStep(int region, string step, int die, ErrorCodes code)
         {
