@@ -640,9 +640,9 @@ namespace AlgoSpiNand
             // block larger than the limit gives "0".
             if (blockSize > 0)
             {
-                var blockCount1 = transferSizeLimit / blockSize;
-                var maxDmaTransferSize1 = blockCount1 * blockSize;
-                return maxDmaTransferSize1.ToString();
+                var blocksPerTransfer = transferSizeLimit / blockSize;
+                var maxDmaTransferSize = blocksPerTransfer * blockSize;
+                return maxDmaTransferSize.ToString();
             }
 
 
