@@ -122,24 +122,24 @@ namespace AlgoBase.StdOperations
                 var errorElements = resp.ResponseString.Split(',');
                 // In each comma field containing "ERROR", any colon part containing "0x" is read
                 // as hex from after its last space and last 'x'.
-                for (int lp = 0; lp < errorElements.Length; lp++)
+                for (int i = 0; i < errorElements.Length; i++)
                 {
-                    if (errorElements[lp].IndexOf("ERROR") >= 0)
+                    if (errorElements[i].IndexOf("ERROR") >= 0)
                     {
-                        string[] errorBlkNum = errorElements[lp].Split(':');
-                        for (int lp1 = 0; lp1 < errorBlkNum.Length; lp1++)
+                        string[] colonParts = errorElements[i].Split(':');
+                        for (int j = 0; j < colonParts.Length; j++)
                         {
-                            if (errorBlkNum[lp1].IndexOf("0x") >= 0)
+                            if (colonParts[j].IndexOf("0x") >= 0)
                             {
-                                var errorBlkNumOnly = errorBlkNum[lp1].Split(' ');
-                                var errorBlkNumOnly1 = errorBlkNumOnly[errorBlkNumOnly.Length - 1].Split('x');
+                                var words = colonParts[j].Split(' ');
+                                var hexParts = words[words.Length - 1].Split('x');
                                 // A value that is not plain hex, e.g. with '_' separators, adds
                                 // nothing, and the verify error below is still thrown.
-                                if (uint.TryParse(errorBlkNumOnly1[errorBlkNumOnly1.Length - 1], System.Globalization.NumberStyles.HexNumber, null, out var errorBlk))
+                                if (uint.TryParse(hexParts[hexParts.Length - 1], System.Globalization.NumberStyles.HexNumber, null, out var errorOffset))
                                     // Adds the bytes before the reported offset. Example: slice
                                     // offset 2, a block of 0x1000 bytes and a reported 0x2A00 add
                                     // 0x2A00 - 0x2000 = 0xA00.
-                                    _parms.ProgrammedBytes += errorBlk - (slice.SliceOffset * _blockSize);
+                                    _parms.ProgrammedBytes += errorOffset - (slice.SliceOffset * _blockSize);
                             }
                         }
                     }
