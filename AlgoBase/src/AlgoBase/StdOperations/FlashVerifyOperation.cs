@@ -153,7 +153,7 @@ namespace AlgoBase.StdOperations
             }
 
             // A passing slice adds its full length.
-            _parms.ProgrammedBytes += (long)slice.Length;
+            _parms.ProgrammedBytes += slice.Length;
         }
 
         public void EndRange(int[] rangeCrc)
