@@ -342,9 +342,7 @@ namespace AlgoSpiNand
         {
             Logger.Info("Dut {0}: BasicSdDriver --> Put(string cmd) is called with: '{1}'", DutId, cmd);
 
-            var retval = "unknown command";
-
-            return retval;
+            return "unknown command";
         }
 
 
