@@ -73,12 +73,12 @@ namespace AlgoBase.StdOperations
 
         public void BeginWrite(IMultiSlice slice)
         {
-            uint minAddr = (uint)slice.SliceOffset;
-            uint range = (uint)slice.NumberOfSlices;
+            uint startBlk = (uint)slice.SliceOffset;
+            uint numBlks = (uint)slice.NumberOfSlices;
 
             spiApiResponse resp;
             // Check that each mapped block is within the physical block range
-            for (uint i = minAddr; i < minAddr + range; i++)
+            for (uint i = startBlk; i < startBlk + numBlks; i++)
             {
                 // Slice offsets index the bad-block map, so offset plus slice count must stay
                 // within the map's length or this lookup throws.
