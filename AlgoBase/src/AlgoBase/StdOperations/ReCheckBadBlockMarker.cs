@@ -84,17 +84,17 @@ namespace AlgoBase.StdOperations
                 }
 
                 // Get rid of bad blocks discovered in reserved space...
-                var workLists = badBlockList1.Where(b => b < (uint)_parms.BlockCount).ToArray();
+                var badBlocks = badBlockList1.Where(b => b < (uint)_parms.BlockCount).ToArray();
                 // compare verified bad block list with original list of bad blocks
-                if (workLists.Length != _parms.BadBlockList.Length)
+                if (badBlocks.Length != _parms.BadBlockList.Length)
                     throw new ViperException(ErrorCodes.OperationError,
                         "BB Marker reads before and after are inconsistent in length !!! ");
 
                 // The comparison goes position by position, so both lists must be in the same
                 // order; a block that went bad, or came back, changes the length or an entry.
-                for (int i = 0; i < workLists.Length; i++)
+                for (int i = 0; i < badBlocks.Length; i++)
                 {
-                    if (workLists[i] != _parms.BadBlockList[i])
+                    if (badBlocks[i] != _parms.BadBlockList[i])
                         throw new ViperException(ErrorCodes.OperationError, 
                             $"BB Marker reads before and after are inconsistent at Block {i} !!! ");
                 }
