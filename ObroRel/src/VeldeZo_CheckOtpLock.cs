@@ -43,7 +43,7 @@ namespace ObroRel
         {
 
             // Each of the low three bits of the OTP flags selects one OTP region to check.
-            byte W25M_OTP_LOCK_CHECK = _parms.Ref.OtpDataFlags;
+            byte lockBits = _parms.Ref.OtpDataFlags;
             spiApiResponse spir;
             byte byteValue;
 
@@ -52,13 +52,13 @@ namespace ObroRel
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Fail to Read Feature Setting 0xB0 - " + spir.ResponseString);
 
 
-            Logger.Info($"Otp FileFlags: 0x{W25M_OTP_LOCK_CHECK:X2}, Feature Setting 0xB0: 0x{byteValue:X2}");
+            Logger.Info($"Otp FileFlags: 0x{lockBits:X2}, Feature Setting 0xB0: 0x{byteValue:X2}");
             byte regionCheck = 0x01;
             // Every selected region is tested against the same bit 7 of 0xB0. Any set flag
             // combined with bit 7 set aborts the job, and flags of 0 never abort it.
             for (int i = 0; i < 3; i++)
             {
-                if ((W25M_OTP_LOCK_CHECK & regionCheck) != 0)
+                if ((lockBits & regionCheck) != 0)
                 {
                     if ((byteValue & 0x80) != 0)
                     {
