@@ -55,10 +55,10 @@ namespace ObroRel
             Logger.Info( $"Feature value from Address 0xB0 : 0x{byteV:X2} ");
             // The mask 0x5F leaves bits 5 and 7 out of the comparison. A read-back that differs
             // only in those bits still passes.
-            byte ReadV = (byte)0x5F;
-            if ((byteV & ReadV) != (_clearValue & ReadV))
+            byte mask = 0x5F;
+            if ((byteV & mask) != (_clearValue & mask))
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure,
-                    $"Failed to verify feature value at address 0xB0 - Expected: 0x{(_clearValue & ReadV):X2} - Actual: {(byteV & ReadV):X2} !!! ");
+                    $"Failed to verify feature value at address 0xB0 - Expected: 0x{(_clearValue & mask):X2} - Actual: {(byteV & mask):X2} !!! ");
 
             switch (_parms.JobOperation)
             {

@@ -67,10 +67,10 @@ namespace ObroRel
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
             Logger.Info( $"Feature value from Address 0xB0 : 0x{byteV:X2} ");
             // bit 4 part 2
-            byte ReadV = (byte)0x10;
-            if ((byteV & ReadV) != 0)
+            byte eccEnableBit = 0x10;
+            if ((byteV & eccEnableBit) != 0)
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure,
-                    $"Failed to verify disabling ECC at address 0xB0 (bit 4)- Expected: 0x00 - Actual: {(byteV & ReadV):X2} !!! ");
+                    $"Failed to verify disabling ECC at address 0xB0 (bit 4)- Expected: 0x00 - Actual: {(byteV & eccEnableBit):X2} !!! ");
         }
         
         
