@@ -54,7 +54,7 @@ namespace ObroRel
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
         
             // disable ecc
-            // bit 4 part 1
+            // bit 4
             byteV &= 0xEF;
         
             spir = _api.SetFeature(0xB0, byteV);
@@ -66,7 +66,7 @@ namespace ObroRel
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
             Logger.Info( $"Feature value from Address 0xB0 : 0x{byteV:X2} ");
-            // bit 4 part 2
+            // bit 4
             byte eccEnableBit = 0x10;
             if ((byteV & eccEnableBit) != 0)
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure,
