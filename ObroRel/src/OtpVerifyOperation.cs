@@ -91,13 +91,13 @@ namespace ObroRel
             
 
             // Verify
-            spir = _api.GetFeature(0xB0, out byte byteV1);
+            spir = _api.GetFeature(0xB0, out byte regReadback);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
             
 
 
-            if (byteV1 != (byteV | 0x40))
+            if (regReadback != (byteV | 0x40))
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
 
         }
@@ -163,7 +163,7 @@ namespace ObroRel
             
 
             // Verify
-            spir = _api.GetFeature(0xB0, out byte byteV1);
+            spir = _api.GetFeature(0xB0, out byte regReadback);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
             
@@ -171,7 +171,7 @@ namespace ObroRel
 
 
             // The read-back must equal the old value with only bit 0x40 cleared.
-            if (byteV1 != (byteV & ~(0x40)))
+            if (regReadback != (byteV & ~(0x40)))
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
 
 

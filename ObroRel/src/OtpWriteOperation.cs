@@ -97,14 +97,14 @@ namespace ObroRel
            
 
             // Verify
-            spir = _api.GetFeature(0xB0, out byte byteV1);
+            spir = _api.GetFeature(0xB0, out byte regReadback);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
            
 
             // The read-back must match the old value with only bit 0x40 added. A change to any
             // other bit also counts as failing to enter OTP mode.
-            if (byteV1 != (byteV | 0x40))
+            if (regReadback != (byteV | 0x40))
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
 
 
@@ -177,14 +177,14 @@ namespace ObroRel
             
 
             // Verify
-            spir = _api.GetFeature(0xB0, out byte byteV1);
+            spir = _api.GetFeature(0xB0, out byte regReadback);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
            
 
 
 
-            if (byteV1 != (byteV & ~(0x40)))
+            if (regReadback != (byteV & ~(0x40)))
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
 
 

@@ -53,10 +53,10 @@ namespace ObroRel
                 throw new ViperException(ErrorCodes.DriverRegionWriteFailure, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
 
             // Verify
-            spir = _api.GetFeature(0xB0, out byte byteV1);
+            spir = _api.GetFeature(0xB0, out byte regReadback);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
-            if (byteV1 != (byteV | 0x40))
+            if (regReadback != (byteV | 0x40))
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
 
             // Page Data Read (13h) of page 0, then Read (03h) from column 0 with 8 dummy clocks.
@@ -79,10 +79,10 @@ namespace ObroRel
                 throw new ViperException(ErrorCodes.DriverRegionWriteFailure, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
 
             // Verify
-            spir = _api.GetFeature(0xB0, out byteV1);
+            spir = _api.GetFeature(0xB0, out regReadback);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
-            if (byteV1 != (byteV & ~0x40))
+            if (regReadback != (byteV & ~0x40))
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure, "Failed to Exit OTP Mode - OTP-E bit not cleared !!! ");
         }
 
