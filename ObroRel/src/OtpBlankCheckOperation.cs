@@ -100,11 +100,11 @@ public class OtpBlankCheckOperation : IRepeatDataV3
    {
       spiApiResponse spiApiResponse;
 
-      spiApiResponse = _api.GetFeature(0xB0, out byte otpEnable);
+      spiApiResponse = _api.GetFeature(0xB0, out byte regVal);
       if (spiApiResponse.Fail)
          throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Failed to Get Feature at address 0xB0 !!! ");
       
-      spiApiResponse = _api.SetFeature(0xB0, (byte) (otpEnable | 0x40));
+      spiApiResponse = _api.SetFeature(0xB0, (byte) (regVal | 0x40));
       if (spiApiResponse.Fail)
          throw new ViperExceptions.ViperException(ErrorCodes.WriteError, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
       
@@ -114,7 +114,7 @@ public class OtpBlankCheckOperation : IRepeatDataV3
 
       // A readback mismatch means the chip did not enter OTP mode, and blank-checking then would
       // test the wrong area.
-      if (regReadback != (otpEnable | 0x40))
+      if (regReadback != (regVal | 0x40))
          throw new ViperExceptions.ViperException(ErrorCodes.VerificationError, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
    
    }
@@ -165,11 +165,11 @@ public class OtpBlankCheckOperation : IRepeatDataV3
    {
       spiApiResponse spiApiResponse;
 
-      spiApiResponse = _api.GetFeature(0xB0, out byte otpEnable);
+      spiApiResponse = _api.GetFeature(0xB0, out byte regVal);
       if (spiApiResponse.Fail)
          throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Failed to Get Feature at address 0xB0 !!! ");
       
-      spiApiResponse = _api.SetFeature(0xB0, (byte) (otpEnable & ~0x40));
+      spiApiResponse = _api.SetFeature(0xB0, (byte) (regVal & ~0x40));
       if (spiApiResponse.Fail)
          throw new ViperExceptions.ViperException(ErrorCodes.WriteError, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
       
@@ -178,7 +178,7 @@ public class OtpBlankCheckOperation : IRepeatDataV3
          throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Failed to Get Feature at address 0xB0 !!! ");
 
       // The message text says "Enter", but this check confirms that OTP-E was cleared.
-      if (regReadback != (otpEnable &~ 0x40))
+      if (regReadback != (regVal &~ 0x40))
          throw new ViperExceptions.ViperException(ErrorCodes.VerificationError, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
    }
 
@@ -287,11 +287,11 @@ internal class OtpReadOperation : IProduceData
       // success paths.
       _api.SetCrcLoadValue(0, DutCrcMode.CrcOnRead);
       spiApiResponse spiApiResponse;
-      spiApiResponse = _api.GetFeature(0xB0, out byte otpEnable);
+      spiApiResponse = _api.GetFeature(0xB0, out byte regVal);
       if (spiApiResponse.Fail)
          throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Failed to Get Feature at address 0xB0 !!! ");
       
-      spiApiResponse = _api.SetFeature(0xB0, (byte) (otpEnable | 0x40));
+      spiApiResponse = _api.SetFeature(0xB0, (byte) (regVal | 0x40));
       if (spiApiResponse.Fail)
          throw new ViperExceptions.ViperException(ErrorCodes.WriteError, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
       
@@ -299,7 +299,7 @@ internal class OtpReadOperation : IProduceData
       if (spiApiResponse.Fail)
          throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Failed to Get Feature at address 0xB0 !!! ");
 
-      if (regReadback != (otpEnable | 0x40))
+      if (regReadback != (regVal | 0x40))
          throw new ViperExceptions.ViperException(ErrorCodes.VerificationError, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
    
       // Page addresses are offset by 2 because the OTP pages start at page 2, so slice 0 reads
@@ -316,18 +316,18 @@ internal class OtpReadOperation : IProduceData
          // sequence error, and OTP-E is cleared so later operations address the main array.
          _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
          initialized = false;
-         _api.SetFeature(0xB0, (byte) (otpEnable & ~0x40));
+         _api.SetFeature(0xB0, (byte) (regVal & ~0x40));
                
          throw new ViperExceptions.ViperException(ErrorCodes.ReadError,
             $"Read: DUT{_parms.DutId} Read Error at SliceOffset: 0x{dataSlice.SliceOffset:X} - {result.ResponseString}");
       }
       else
       {
-         spiApiResponse = _api.GetFeature(0xB0, out otpEnable);
+         spiApiResponse = _api.GetFeature(0xB0, out regVal);
          if (spiApiResponse.Fail)
             throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Failed to Get Feature at address 0xB0 !!! ");
          
-         spiApiResponse = _api.SetFeature(0xB0, (byte) (otpEnable & ~0x40));
+         spiApiResponse = _api.SetFeature(0xB0, (byte) (regVal & ~0x40));
          if (spiApiResponse.Fail)
             throw new ViperExceptions.ViperException(ErrorCodes.WriteError, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
          
@@ -335,7 +335,7 @@ internal class OtpReadOperation : IProduceData
          if (spiApiResponse.Fail)
             throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Failed to Get Feature at address 0xB0 !!! ");
 
-         if (regReadback != (otpEnable &~ 0x40))
+         if (regReadback != (regVal &~ 0x40))
             throw new ViperExceptions.ViperException(ErrorCodes.VerificationError, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
          
          // The flag was set above and no shown path clears it before this point, so this check
