@@ -96,7 +96,7 @@ namespace ObroRel
             // dummy bytes.
             SQspiCommandParameters writeCommand = new SQspiCommandParameters("Program Octal", 0x1082u,
                 3u, Cmd0.OneByte1BitAddr3Bytes1Bit,
-                Cmd1.OneByte1BitAddr2Bytes1Bit, 0, DataTransferWidth.EightBit,
+                Cmd1.OneByte1BitAddr2Bytes1Bit, DummyBytes.NoDummyByte, DataTransferWidth.EightBit,
                 0x80C0300u, 0xC00Fu, 0u);
 
 
@@ -185,7 +185,7 @@ namespace ObroRel
         {
             // The job selection reaches the register steps through Parameters.JobOperation, mapped
             // as AlgoW25M maps it when it builds its queue (0 = program and verify).
-            Parameters.JobOperation = Convert.ToInt32(JobProcessEnum) == 0 ? JobOperation.RegisterProgAndVerify : JobOperation.RegisterVerifyOnly;
+            Parameters.JobOperation = Convert.ToInt32(JobProcessEnum) == (int)JobProgVerifyProcess.ProgrammingVerify ? JobOperation.RegisterProgAndVerify : JobOperation.RegisterVerifyOnly;
             return ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2,
                                       PostRegionOperations, PostRegionOperationsSet2);
         }

@@ -109,7 +109,7 @@ namespace ObroRel
               
                       // Program Execute commits the lock bit set in 0xB0. No data is sent, and the
                       // address argument is 0.
-                      SQspiCommandParameters exec = new SQspiCommandParameters("Program Execute", 16, 3, Cmd0.OneByte1BitAddr3Bytes1Bit, 0,
+                      SQspiCommandParameters exec = new SQspiCommandParameters("Program Execute", 16, 3, Cmd0.OneByte1BitAddr3Bytes1Bit, Cmd1.NotInUse,
                           DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x60C0300, 0xc00f, 0);
                       r = _api.WriteCmdFifoData(exec, 0, new byte[0] );
                       if(r.Fail)
