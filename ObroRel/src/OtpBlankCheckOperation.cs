@@ -377,8 +377,7 @@ internal class OtpReadOperation : IProduceData
 
    public bool Validate(Collection<DriverValidationError> errors)
    {
-      var result = false;
-      return result;
+      return false;
    }
    public bool Optional => true;
    public bool Enabled { get; set; }
