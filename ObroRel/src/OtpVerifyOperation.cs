@@ -80,12 +80,12 @@ namespace ObroRel
             // Read Feature
             spiApiResponse spir;
 
-            spir = _api.GetFeature(0xB0, out byte byteV);
+            spir = _api.GetFeature(0xB0, out byte regVal);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
            
             // Set Feature: Set OTP mode bit
-            spir = _api.SetFeature(0xB0, (byte)(byteV | 0x40));
+            spir = _api.SetFeature(0xB0, (byte)(regVal | 0x40));
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionWriteFailure, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
             
@@ -97,7 +97,7 @@ namespace ObroRel
             
 
 
-            if (regReadback != (byteV | 0x40))
+            if (regReadback != (regVal | 0x40))
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
 
         }
@@ -151,13 +151,13 @@ namespace ObroRel
 
 
             // Get Feature
-            spir = _api.GetFeature(0xB0, out byte byteV);
+            spir = _api.GetFeature(0xB0, out byte regVal);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionReadFailure, "Failed to Get Feature at address 0xB0 !!! ");
            
 
             // Set Feature: Clear OTP mode bit
-            spir = _api.SetFeature(0xB0, (byte)(byteV & ~(0x40)));
+            spir = _api.SetFeature(0xB0, (byte)(regVal & ~(0x40)));
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionWriteFailure, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
             
@@ -171,7 +171,7 @@ namespace ObroRel
 
 
             // The read-back must equal the old value with only bit 0x40 cleared.
-            if (regReadback != (byteV & ~(0x40)))
+            if (regReadback != (regVal & ~(0x40)))
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
 
 

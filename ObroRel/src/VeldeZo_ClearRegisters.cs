@@ -49,16 +49,16 @@ namespace ObroRel
 
 
             // Verify
-            spir = _api.GetFeature(0xB0, out byte byteV);
+            spir = _api.GetFeature(0xB0, out byte regVal);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
-            Logger.Info( $"Feature value from Address 0xB0 : 0x{byteV:X2} ");
+            Logger.Info( $"Feature value from Address 0xB0 : 0x{regVal:X2} ");
             // The mask 0x5F leaves bits 5 and 7 out of the comparison. A read-back that differs
             // only in those bits still passes.
             byte mask = 0x5F;
-            if ((byteV & mask) != (_clearValue & mask))
+            if ((regVal & mask) != (_clearValue & mask))
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure,
-                    $"Failed to verify feature value at address 0xB0 - Expected: 0x{(_clearValue & mask):X2} - Actual: {(byteV & mask):X2} !!! ");
+                    $"Failed to verify feature value at address 0xB0 - Expected: 0x{(_clearValue & mask):X2} - Actual: {(regVal & mask):X2} !!! ");
 
             switch (_parms.JobOperation)
             {

@@ -49,28 +49,28 @@ namespace ObroRel
 
             
             // Get the current feature value from Address 0xB0
-            spir = _api.GetFeature(0xB0, out byte byteV);
+            spir = _api.GetFeature(0xB0, out byte regVal);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
         
             // disable ecc
             // bit 4
-            byteV &= 0xEF;
+            regVal &= 0xEF;
         
-            spir = _api.SetFeature(0xB0, byteV);
+            spir = _api.SetFeature(0xB0, regVal);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionWriteFailure, "Failed to clear feature value at address 0xB0 !!! ");
         
             // Verify
-            spir = _api.GetFeature(0xB0, out byteV);
+            spir = _api.GetFeature(0xB0, out regVal);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
-            Logger.Info( $"Feature value from Address 0xB0 : 0x{byteV:X2} ");
+            Logger.Info( $"Feature value from Address 0xB0 : 0x{regVal:X2} ");
             // bit 4
             byte eccEnableBit = 0x10;
-            if ((byteV & eccEnableBit) != 0)
+            if ((regVal & eccEnableBit) != 0)
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure,
-                    $"Failed to verify disabling ECC at address 0xB0 (bit 4)- Expected: 0x00 - Actual: {(byteV & eccEnableBit):X2} !!! ");
+                    $"Failed to verify disabling ECC at address 0xB0 (bit 4)- Expected: 0x00 - Actual: {(regVal & eccEnableBit):X2} !!! ");
         }
         
         

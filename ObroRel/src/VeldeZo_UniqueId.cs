@@ -44,11 +44,11 @@ namespace ObroRel
             spiApiResponse spir;
 
             // Enter OTP mode
-            spir = _api.GetFeature(0xB0, out byte byteV);
+            spir = _api.GetFeature(0xB0, out byte regVal);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
 
-            spir = _api.SetFeature(0xB0, (byte)(byteV | 0x40));
+            spir = _api.SetFeature(0xB0, (byte)(regVal | 0x40));
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionWriteFailure, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
 
@@ -56,7 +56,7 @@ namespace ObroRel
             spir = _api.GetFeature(0xB0, out byte regReadback);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
-            if (regReadback != (byteV | 0x40))
+            if (regReadback != (regVal | 0x40))
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
 
             // Page Data Read (13h) of page 0, then Read (03h) from column 0 with 8 dummy clocks.
@@ -70,11 +70,11 @@ namespace ObroRel
             Logger.Info(_api.CreateStringFromBuffer("Unique ID: ", _parms.UniqueId));
 
             // Exit OTP mode
-            spir = _api.GetFeature(0xB0, out byteV);
+            spir = _api.GetFeature(0xB0, out regVal);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
 
-            spir = _api.SetFeature(0xB0, (byte)(byteV & ~0x40));
+            spir = _api.SetFeature(0xB0, (byte)(regVal & ~0x40));
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionWriteFailure, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
 
@@ -82,7 +82,7 @@ namespace ObroRel
             spir = _api.GetFeature(0xB0, out regReadback);
             if (spir.Fail)
                 throw new ViperException(ErrorCodes.DriverRegionProtocolError, "Failed to Get Feature at address 0xB0 !!! ");
-            if (regReadback != (byteV & ~0x40))
+            if (regReadback != (regVal & ~0x40))
                 throw new ViperException(ErrorCodes.DriverRegionVerifyFailure, "Failed to Exit OTP Mode - OTP-E bit not cleared !!! ");
         }
 
