@@ -251,9 +251,9 @@ namespace AlgoSpiNandPhy
             FifoTransferSizeReg.Write(0);
             // Sets bit 0, the reset bit at bit 2 and bit 8. This write goes to CmdControlReg, so
             // the bit meanings here follow that register's layout and not ControlReg's.
-            uint ControlRegVal = BitSet << _smResetBit_2 | BitSet | BitSet << 8;  // SQSPI Static Define Values - set Transfer Error Verification Enable
+            uint cmdControl = BitSet << _smResetBit_2 | BitSet | BitSet << 8;  // SQSPI Static Define Values - set Transfer Error Verification Enable
 
-            CmdControlReg.Write(ControlRegVal);
+            CmdControlReg.Write(cmdControl);
 
             spiApiResponse response = EndVerifyData(8000);
             if (response.Fail)
