@@ -150,15 +150,15 @@ namespace AlgoSpiNandPhy
 
             // The result holds only the pins that failed. An empty list means every checked pin
             // passed.
-            var ouptutFailedList =Control.DutContinuityCheck(Dut, checkContinuityList);
+            var failedPins =Control.DutContinuityCheck(Dut, checkContinuityList);
 
-            if (ouptutFailedList.Count != 0)
+            if (failedPins.Count != 0)
             {
                 StringBuilder continuityFailList = new StringBuilder();
                 // The socket display is set to failed before the pin list is printed.
                 Control.SetDutDisplay(Dut, DutState.Failed);
                 continuityFailList.AppendLine(string.Format("DUT {0} Continuity FAIL, on following pins:", Dut.Id));
-                foreach (IPinResource pinResource in ouptutFailedList)
+                foreach (IPinResource pinResource in failedPins)
                 {
                     continuityFailList.AppendLine(string.Format("    DUT {0}:{1}", Dut.Id, GetRealPinName(pinResource.PinName)));
                 }
