@@ -96,7 +96,6 @@ namespace AlgoSpiNandPhy
             if (control is IFeatureDiscovery)
             {
                 Logger.Info(" *****  DUT{0}  **** IFeatureDiscovery part of Control ***** ", this.DutId);
-                var featureDiscovery = control as IFeatureDiscovery;
             }
             else
             {
