@@ -210,7 +210,6 @@ namespace AlgoSpiNandPhy
 
         public bool WaitForSmNotBusyStatus(uint initTimeoutMs, out uint statusValue)
         {
-            long timeout = initTimeoutMs;
             Timer.Restart();
             while (true)
             {
@@ -222,7 +221,7 @@ namespace AlgoSpiNandPhy
                     break;
                 if ((statusValue & 0x18) != 0)      // any Timeout of Device Error Value is set
                     break;
-                if (Timer.ElapsedMilliseconds > timeout)
+                if (Timer.ElapsedMilliseconds > initTimeoutMs)
                 {
                     Console.WriteLine("State machine Status: 0x{0:X8} -  Timed Out: {1}ms", statusValue, Timer.ElapsedMilliseconds);
                     Timer.Stop();
@@ -305,8 +304,7 @@ namespace AlgoSpiNandPhy
 
             // The byte sits in the top 8 bits of the FIFO word, which is why the value is shifted
             // by 24. The constant is used here only for its value.
-            byte byteValue = (byte)(dataValue >> _smReadProvide4kBuffer_24);   // default to Byte read  - so shift the data
-            data = byteValue;
+            data = (byte)(dataValue >> _smReadProvide4kBuffer_24);   // default to Byte read  - so shift the data
             return response;
         }
 
@@ -569,8 +567,7 @@ namespace AlgoSpiNandPhy
 
         public void SetTargetData(long dataLength, byte[] data)
         {
-            int lengthInt = (int)dataLength;
-            _dutData.WriteToDuts(new int[] { (int)(_dut.Id) }, data, lengthInt);
+            _dutData.WriteToDuts(new int[] { _dut.Id }, data, (int)dataLength);
         }
 
         public spiApiResponse ReadBbMarker(SQspiCommandParameters command, uint blockCount, uint pageCount, out uint[] badBlockList)
@@ -849,15 +846,13 @@ namespace AlgoSpiNandPhy
             }
 
             // Returns the whole ControlReg value, so callers can check which mode was applied.
-            uint retValue = ControlReg.Read();
-            return retValue;
+            return ControlReg.Read();
         }
 
         public long GetCrcResultRegisterValue()
         {
             // The 32-bit result widens to a long without sign extension.
-            long retValue = CrcResultReg.Read();
-            return retValue;
+            return CrcResultReg.Read();
         }
 
         public void SetPin(string pinName, bool pinValue)
