@@ -365,7 +365,7 @@ namespace AlgoSpiNandPhy
             StatusExpectedReg.Write(command.StatusCheckExpected);
             StatusCheckReg.Write(command.StatusCheckSetup);
 
-            FifoTransferSizeReg.Write((uint)0);      // erase block - no fifo transfer
+            FifoTransferSizeReg.Write(0);      // erase block - no fifo transfer
 
             // give the state machine time to reset state machine
             Thread.Sleep(ThreadSleepcnt);
