@@ -275,7 +275,7 @@ namespace AlgoSpiNandPhy
             DataPerPageReg.Write(0x01);
             // Bit 25 bypasses DMA so that the data goes through the FIFO registers. Every
             // manual-mode path clears it again after EndVerifyData.
-            ControlReg.WriteBitMask(1, _smDmaBypassEnable_25, _BitCntOfOne);// Manual Mode - setup the Bypass Flag
+            ControlReg.WriteBitMask(BitSet, _smDmaBypassEnable_25, _BitCntOfOne);// Manual Mode - setup the Bypass Flag
 
             CommandReg.Write(command.Instruction);
             FifoTransferSizeReg.Write(1);  // read 1 byte
@@ -300,7 +300,7 @@ namespace AlgoSpiNandPhy
                 dataValue = ReadFifoReg.Read();
                 dataValue = ReadFifoReg.Read();    // second non blocking read
             }
-            ControlReg.WriteBitMask(0x0, _smDmaBypassEnable_25, _BitCntOfOne);
+            ControlReg.WriteBitMask(BitReset, _smDmaBypassEnable_25, _BitCntOfOne);
 
             // The byte sits in the top 8 bits of the FIFO word, which is why the value is shifted
             // by 24. The constant is used here only for its value.
@@ -320,7 +320,7 @@ namespace AlgoSpiNandPhy
             ColumnAddressReg.Write(address);       // Chip address
             PageCountReg.Write(0x01);
             DataPerPageReg.Write(0x01);
-            ControlReg.WriteBitMask(1, _smDmaBypassEnable_25, _BitCntOfOne);// Manual Mode - setup the Bypass Flag
+            ControlReg.WriteBitMask(BitSet, _smDmaBypassEnable_25, _BitCntOfOne);// Manual Mode - setup the Bypass Flag
 
             CommandReg.Write(command.Instruction);
             FifoTransferSizeReg.Write(1);  // write 1 byte - not part of the NAND STD protocol
@@ -337,7 +337,7 @@ namespace AlgoSpiNandPhy
             CmdControlReg.Write(cmdControl);
 
             spiApiResponse response = EndVerifyData(8000);
-            ControlReg.WriteBitMask(0x0, _smDmaBypassEnable_25, _BitCntOfOne);
+            ControlReg.WriteBitMask(BitReset, _smDmaBypassEnable_25, _BitCntOfOne);
             return response;
         }
 
@@ -466,7 +466,7 @@ namespace AlgoSpiNandPhy
             FifoTransferSizeReg.Write(blockCount * phyPageCount);
 
             // more cleanup
-            ControlReg.WriteBitMask(0, 0, _BitCntOfOne);
+            ControlReg.WriteBitMask(BitReset, _smRdWrtBit_0, _BitCntOfOne);
             // Bit 6 turns on the hardware compare for this transfer. ResetCommandInterface clears
             // it again at the start of the next command.
             ControlReg.WriteBitMask(BitSet, _smVerifyEnableBit_6, _BitCntOfOne);
@@ -603,7 +603,7 @@ namespace AlgoSpiNandPhy
 
             // Bit 16 and the block count are cleared whether or not the scan failed, so that a
             // later page operation does not run in bad-block mode.
-            ControlReg.WriteBitMask(0x0, _smBbpEnBit_16, _BitCntOfOne);
+            ControlReg.WriteBitMask(BitReset, _smBbpEnBit_16, _BitCntOfOne);
             BlockCountReg.Write(0x0);
 
             if (response.Fail)
@@ -657,7 +657,7 @@ namespace AlgoSpiNandPhy
                         value = BadBlockTableReg.Read();
 
                 } while (readMore == true);
-                ControlReg.WriteBitMask(0x0, _smBBEnBit_17, _BitCntOfOne);
+                ControlReg.WriteBitMask(BitReset, _smBBEnBit_17, _BitCntOfOne);
                 badBlockList = BadBlockList;
                 return response;
             }
@@ -674,7 +674,7 @@ namespace AlgoSpiNandPhy
             DataPerPageReg.Write(0x00);             // clear Reg4
 
             //Manual Mode - Setup the Bypass Flag
-            ControlReg.WriteBitMask(1, _smDmaBypassEnable_25, _BitCntOfOne);// Manual Mode - setup the Bypass Flag
+            ControlReg.WriteBitMask(BitSet, _smDmaBypassEnable_25, _BitCntOfOne);// Manual Mode - setup the Bypass Flag
 
             CommandReg.Write(command.Instruction);
             FifoTransferSizeReg.Write(0);  // no write to fifo
@@ -688,7 +688,7 @@ namespace AlgoSpiNandPhy
             // Manual FIFO commands allow up to 20 s before timing out.
             spiApiResponse response = EndVerifyData(20000);
 
-            ControlReg.WriteBitMask(0x0, _smDmaBypassEnable_25, _BitCntOfOne);
+            ControlReg.WriteBitMask(BitReset, _smDmaBypassEnable_25, _BitCntOfOne);
 
             return response;  //used to communicate the SetFeature.
         }
@@ -722,7 +722,7 @@ namespace AlgoSpiNandPhy
             ColumnAddressReg.Write(address);       // Chip address
             PageCountReg.Write(0x01);               // one unit
             DataPerPageReg.Write(dataCnt);
-            ControlReg.WriteBitMask(1, _smDmaBypassEnable_25, _BitCntOfOne);// Manual Mode - setup the Bypass Flag
+            ControlReg.WriteBitMask(BitSet, _smDmaBypassEnable_25, _BitCntOfOne);// Manual Mode - setup the Bypass Flag
 
             CommandReg.Write(command.Instruction);
             FifoTransferSizeReg.Write(dataCnt);  // transfer the bytes to the NAND - setup in the WriteFifo
@@ -735,7 +735,7 @@ namespace AlgoSpiNandPhy
 
             spiApiResponse response = EndVerifyData(20000);
 
-            ControlReg.WriteBitMask(0x0, _smDmaBypassEnable_25, _BitCntOfOne);
+            ControlReg.WriteBitMask(BitReset, _smDmaBypassEnable_25, _BitCntOfOne);
 
             return response;
         }
@@ -762,7 +762,7 @@ namespace AlgoSpiNandPhy
 
             PageCountReg.Write(0x01);                           // setup the FIFO read for 1 Unit
             DataPerPageReg.Write(pageSize);                     // Reg 4 = pageSize
-            ControlReg.WriteBitMask(1, _smDmaBypassEnable_25, _BitCntOfOne);// Manual Mode - setup the Bypass Flag
+            ControlReg.WriteBitMask(BitSet, _smDmaBypassEnable_25, _BitCntOfOne);// Manual Mode - setup the Bypass Flag
 
             CommandReg.Write(command.Instruction);
             FifoTransferSizeReg.Write(pageSize);
@@ -774,7 +774,7 @@ namespace AlgoSpiNandPhy
 
             spiApiResponse response = EndVerifyData(8000);
 
-            ControlReg.WriteBitMask(0x0, _smDmaBypassEnable_25, _BitCntOfOne);
+            ControlReg.WriteBitMask(BitReset, _smDmaBypassEnable_25, _BitCntOfOne);
 
             if (response.Fail == true)
             {
@@ -1044,7 +1044,7 @@ namespace AlgoSpiNandPhy
             Console.WriteLine("   DUT{0} - Write Reg5: 0x00000044 ", _dut.Id);
             TransferBlockNumberTableReg.Write(0x55);
             Console.WriteLine("   DUT{0} - Write Reg5: 0x00000055 ", _dut.Id);
-            ControlReg.WriteBitMask(1, _smTbEbBit_18, _BitCntOfOne);
+            ControlReg.WriteBitMask(BitSet, _smTbEbBit_18, _BitCntOfOne);
 
             Console.WriteLine("   DUT{0} - Read Reg7: 0x{1:X8} ", _dut.Id, ControlReg.Read());
             Console.WriteLine("   DUT{0} - Read Reg5: 0x{1:X8} ", _dut.Id, TransferBlockNumberTableReg.Read());
@@ -1060,7 +1060,7 @@ namespace AlgoSpiNandPhy
             Console.WriteLine("   DUT{0} - Read Reg5: 0x{1:X8} ", _dut.Id, TransferBlockNumberTableReg.Read());
             Console.WriteLine("   DUT{0} - Read Reg7: 0x{1:X8} ", _dut.Id, ControlReg.Read());
 
-            ControlReg.WriteBitMask(0, _smTbEbBit_18, _BitCntOfOne);
+            ControlReg.WriteBitMask(BitReset, _smTbEbBit_18, _BitCntOfOne);
             Console.WriteLine("   DUT{0} - Read Reg7: 0x{1:X8} ", _dut.Id, ControlReg.Read());
         }
         public string CreateStringFromBuffer(string startText, byte[] buffer)
