@@ -70,7 +70,7 @@ namespace AlgoSpiNandPhy
         protected const int _smReadProvide4kBuffer_24 = 24;
 
         protected const int _smStallCounterBits_16 = 16;
-        protected const int _smClockLlatencyBits_8 = 8;
+        protected const int _smClockLatencyBits_8 = 8;
 
         protected const int _smVerifyResetBit_7 = 7;         // Resets Verification Functionality, set to 0x1, reset to 0x0.
         protected const int _smVerifyEnableBit_6 = 6;        // Enables Verification Functionality, set to 0x1, reset to 0x0
@@ -1108,7 +1108,7 @@ namespace AlgoSpiNandPhy
                 // Four cycles of latency gives one extra sample stage at the top clock speed.
                 ctrlLatencyValue = 4;
             }
-            ControlReg.WriteBitMask(ctrlLatencyValue, _smClockLlatencyBits_8, _BitCntOfEight);
+            ControlReg.WriteBitMask(ctrlLatencyValue, _smClockLatencyBits_8, _BitCntOfEight);
             Thread.Sleep(ThreadSleepcnt);
         }
         //signal high pulse pulse .25us low 10.2us
