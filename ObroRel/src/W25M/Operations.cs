@@ -1034,9 +1034,9 @@ namespace ObroRel.W25M
 
             // The data byte 0x01 differs from the die 1 classes, which send 0x00 with otherwise
             // equal parameters.
-            SQspiCommandParameters selectDie1Command = new("Select Die 2", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte,
+            SQspiCommandParameters selectDie2Command = new("Select Die 2", 0xC2, 1, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte,
             DataTransferWidth.OneBit, 0x060C0300, 0xC00F, 0x0);
-            spiApiResponse resResponse = _api.WriteCmdFifoData(selectDie1Command, 0, new byte[] { 0x01 });
+            spiApiResponse resResponse = _api.WriteCmdFifoData(selectDie2Command, 0, new byte[] { 0x01 });
             if (resResponse.Fail)
             {
                 _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
