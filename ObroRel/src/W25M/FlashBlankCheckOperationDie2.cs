@@ -57,7 +57,7 @@ namespace ObroRel.W25M
         {
 
             // Selects die 2 before the range; a failed select throws.
-            SQspiCommandParameters selectDie2Command = new SQspiCommandParameters("Select Die 2", 0xC2, 0x01, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, (uint)0x06120000, 0xC00F, 0);
+            SQspiCommandParameters selectDie2Command = new SQspiCommandParameters("Select Die 2", 0xC2, 0x01, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x06120000, 0xC00F, 0);
             spiApiResponse resp = _api.WriteCmdFifoData(selectDie2Command, 0, new byte[] {
                 0x01,
             });

@@ -59,7 +59,7 @@ namespace ObroRel.W25M
             _startOffset = (uint)(startSliceIndex * _blockSize);
             Logger.Info("  ****   {0} Read - BeginRange**** : DUT{1} Read @ 0x{2:X} - Block Size: 0x{3:X} ", _regionName, _parms.DutId, _startOffset, _blockSize);
             // Die 2 must be selected before Read runs; a failed select throws.
-            SQspiCommandParameters selectDie2Command = new SQspiCommandParameters("Select Die 2", 0xC2, 0x01, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, (uint)0x06120000, 0xC00F, 0);
+            SQspiCommandParameters selectDie2Command = new SQspiCommandParameters("Select Die 2", 0xC2, 0x01, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x06120000, 0xC00F, 0);
             spiApiResponse resp = _api.WriteCmdFifoData(selectDie2Command, 0, new byte[] {
                 0x01,
             });

@@ -65,7 +65,7 @@ namespace ObroRel.W25M
 
             // Sends the die-select command with data byte 0x01 to address die 2; die 1 is selected
             // the same way with 0x00. A failed select throws.
-            SQspiCommandParameters selectDie2Command = new SQspiCommandParameters("Select Die 2", 0xC2, 0x01, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, (uint)0x06120000, 0xC00F, 0);
+            SQspiCommandParameters selectDie2Command = new SQspiCommandParameters("Select Die 2", 0xC2, 0x01, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x06120000, 0xC00F, 0);
             spiApiResponse resp = _api.WriteCmdFifoData(selectDie2Command, 0, new byte[] {
                 0x01,
             });  
@@ -89,7 +89,7 @@ namespace ObroRel.W25M
             for (uint i = slice_offset; i < slice_offset + numslice; ++i)
             {
                 uint block = _parms.BadBlockMapping2[(int)i];
-                if ((long)block >= _parms.BlockCount)
+                if (block >= _parms.BlockCount)
                 {
                     _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
                     initialized = false;
@@ -175,7 +175,7 @@ namespace ObroRel.W25M
             // If driver does not contain any CRC then just pass the verifying
             if (rangeCrc.Length != 0)
             {
-                long usr_crc_val = (long)rangeCrc[0];
+                long usr_crc_val = rangeCrc[0];
                 // Masks to 32 bits so a negative int compares as the unsigned CRC32, e.g. -1
                 // becomes 0xFFFFFFFF.
                 usr_crc_val = usr_crc_val & 0xFFFFFFFF;

@@ -142,7 +142,7 @@ namespace ObroRel.W25M
 
                 // On an out-of-range block, the CRC mode is reset to Ignore and the range flag is
                 // cleared. BeginRange can then start again after the exception.
-                if (mappedBlockIndex >= (long)_parms.BlockCount)
+                if (mappedBlockIndex >= _parms.BlockCount)
                 {
                     _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
                     _initialized = false;
@@ -219,7 +219,7 @@ namespace ObroRel.W25M
             _initialized = false;
 
             // The CRC result must be read before the CRC mode is reset to Ignore below.
-            long originalResponseVal =(long) _api.GetCrcResultRegisterValue();
+            long originalResponseVal = _api.GetCrcResultRegisterValue();
                         
             _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
 
@@ -396,7 +396,7 @@ namespace ObroRel.W25M
             {
                 uint mappedBlockIndex = _parms.BadBlockMapping[(int)i];
 
-                if (mappedBlockIndex >= (long)_parms.BlockCount)
+                if (mappedBlockIndex >= _parms.BlockCount)
                 {
                     _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
                     initialized = false;
@@ -494,7 +494,7 @@ namespace ObroRel.W25M
             initialized = false;
 
             // The CRC result is read before the mode is reset to Ignore.
-            long originalResponseVal = (long)_api.GetCrcResultRegisterValue();
+            long originalResponseVal = _api.GetCrcResultRegisterValue();
 
             _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
 
@@ -914,7 +914,7 @@ namespace ObroRel.W25M
             SQspiCommandParameters readCommand,
             SQspiCommandParameters writeCommand
             )
-            : base(name, (long)para.BlockCount, (long)para.PageCount * (para.PageSize + spareSize), 0, 0xFF, (long)para.PageCount * (para.PageSize + spareSize), false, 0, regionFeature)
+            : base(name, para.BlockCount, para.PageCount * (para.PageSize + spareSize), 0, 0xFF, para.PageCount * (para.PageSize + spareSize), false, 0, regionFeature)
         {
             Console.WriteLine("  ****   {0} W25M Flash Operation Die 2 Created **** : Block Count: 0x{1:X}, Block Size: 0x{2:X} ", name, para.BlockCount, para.PageCount * (para.PageSize + spareSize));
             Console.WriteLine("  ****   {0} W25M Flash Operation Die 2 Created **** : Page Size: 0x{1:X}, spareSize: 0x{2:X} ", name, para.PageSize, spareSize);
@@ -1056,7 +1056,7 @@ namespace ObroRel.W25M
             {
                 uint mappedBlockIndex = _parms.BadBlockMapping2[(int)i];
 
-                if (mappedBlockIndex >= (long)_parms.BlockCount)
+                if (mappedBlockIndex >= _parms.BlockCount)
                 {
                     _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
                     _initialized = false;
@@ -1126,7 +1126,7 @@ namespace ObroRel.W25M
             _initialized = false;
 
             // The CRC result is read before the mode is reset to Ignore.
-            long originalResponseVal = (long)_api.GetCrcResultRegisterValue();
+            long originalResponseVal = _api.GetCrcResultRegisterValue();
 
             _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
 
