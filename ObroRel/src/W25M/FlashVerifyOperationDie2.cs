@@ -183,7 +183,7 @@ namespace ObroRel.W25M
                 {
                     // A mismatch fails only when AllowedBitErrorsPerPage is exactly 512; any other
                     // value logs it and passes.
-                    if (!((int)_parms.Ref.AllowedBitErrorsPerPage == 512))
+                    if (!(_parms.Ref.AllowedBitErrorsPerPage == ErrorBits.NoErrorBit))
                     {
                         Logger.Info("DUT{0} - VERIFY: Error Detected in CRC32 Check - No Fail, within allowed Error Bits", _parms.DutId);
                     }

@@ -511,7 +511,7 @@ namespace ObroRel.W25M
                 {
                     // A CRC mismatch only throws when AllowedBitErrorsPerPage equals 512. Any
                     // other setting logs the mismatch and lets verify pass.
-                    if ((int)_parms.Ref.AllowedBitErrorsPerPage != 512)
+                    if (_parms.Ref.AllowedBitErrorsPerPage != ErrorBits.NoErrorBit)
                     {
                         Logger.Info($"DUT{_parms.DutId} - VERIFY: Error Detected in CRC32 Check - No Fail, within allowed Error Bits");
                     }
