@@ -231,17 +231,17 @@ namespace ObroRel.W25M
         {
             // X2 formatting gives two uppercase hex digits per byte. The Trim calls leave these
             // values unchanged.
-            var str = $"{DutId:X2}";
-            var str2 = $"{Parameters.ChipId[0]:X2}";
-            var str3 = $"{Parameters.ChipId[1]:X2} {Parameters.ChipId[2]:X2}";
-            var str4 = SpiNandApi.CreateStringFromBuffer("", Parameters.UniqueId);
+            var dutId = $"{DutId:X2}";
+            var manufacturerId = $"{Parameters.ChipId[0]:X2}";
+            var deviceId = $"{Parameters.ChipId[1]:X2} {Parameters.ChipId[2]:X2}";
+            var uniqueId = SpiNandApi.CreateStringFromBuffer("", Parameters.UniqueId);
 
             var p = new
             {
-                DutId = str.TrimEnd(' '),
-                ManufacturerId = str2.TrimEnd(' '),
-                DeviceId = str3.TrimEnd(' '),
-                UniqueId = str4.Substring(0, 24).TrimEnd(' ')
+                DutId = dutId.TrimEnd(' '),
+                ManufacturerId = manufacturerId.TrimEnd(' '),
+                DeviceId = deviceId.TrimEnd(' '),
+                UniqueId = uniqueId.Substring(0, 24).TrimEnd(' ')
             };
             var di = new { Version = 1, Parameters = p, MemoryInformation = new { } };
             string jsonString = JsonConvert.SerializeObject(di);
@@ -608,11 +608,11 @@ namespace ObroRel.W25M
         /// <returns>true when a selected region does not match the current layout's spare size.</returns>
         public bool ErrorCheckImageSelectionAndMemoryRegion(IList<MemoryRange> currentRange)
         {
-            string re = NandLayout.ToString();
+            string layoutName = NandLayout.ToString();
             // "NoSpare" must be tested first because any name containing "NoSpare" also contains
             // "Spare". A layout with neither word in its name rejects no region.
-            int[] InvalidRegions = re.Contains("NoSpare") ? new int[]{0,2} :
-                                 re.Contains("Spare") ? new int[]{1,3} : Array.Empty<int>();
+            int[] InvalidRegions = layoutName.Contains("NoSpare") ? new int[]{0,2} :
+                                 layoutName.Contains("Spare") ? new int[]{1,3} : Array.Empty<int>();
             // Returns true when at least one selected range falls in the rejected set. An empty
             // selection returns false.
             return currentRange.Any(r => InvalidRegions.Contains(r.MemoryRegionIndex));
