@@ -435,8 +435,7 @@ namespace ObroRel.W25M
                     if (enabledRegions.Contains(1)) // Transmit included memory regions only          
                     {
                         operationQueue.Enqueue(new DriverOperation(DriverOperationType.ChangeCurrentRegion, null, new[] { 1 }));
-                        Type ty = NandLayout.GetType();
-                        Console.WriteLine(" NandLayout Type: {0} ", ty.Name);
+                        Console.WriteLine(" NandLayout Type: {0} ", NandLayout.GetType().Name);
                         switch (NandLayout.GetType().Name)
                         {
                             case "Layout2K64B":
@@ -460,8 +459,7 @@ namespace ObroRel.W25M
                     if (enabledRegions.Contains(2)) // Transmit included memory regions only          
                     {
                         operationQueue.Enqueue(new DriverOperation(DriverOperationType.ChangeCurrentRegion, null, new[] { 2 }));
-                        Type ty = NandLayout.GetType();
-                        Console.WriteLine(" NandLayout Type: {0} ", ty.Name);
+                        Console.WriteLine(" NandLayout Type: {0} ", NandLayout.GetType().Name);
                         switch (NandLayout.GetType().Name)
                         {
                             case "Layout2K64B":
@@ -484,8 +482,7 @@ namespace ObroRel.W25M
                     if (enabledRegions.Contains(3)) // Transmit included memory regions only          
                     {
                         operationQueue.Enqueue(new DriverOperation(DriverOperationType.ChangeCurrentRegion, null, new[] { 3 }));
-                        Type ty = NandLayout.GetType();
-                        Console.WriteLine(" NandLayout Type: {0} ", ty.Name);
+                        Console.WriteLine(" NandLayout Type: {0} ", NandLayout.GetType().Name);
                         switch (NandLayout.GetType().Name)
                         {
                             case "Layout2K64B":
