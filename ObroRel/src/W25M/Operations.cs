@@ -434,23 +434,23 @@ namespace ObroRel.W25M
                 _parms.Failures = $"{_regionName} Verify {resResponse.ResponseString}";
                 // error message look like this - ERROR: W26N Status Error: 0x40200_0400_00000000
                 // will try to parge it for Die id and error status 
-                string[] list0 = resResponse.ResponseString.Split(',');
-                for (int pp = 0; pp < list0.Length; pp++)
+                string[] failResp = resResponse.ResponseString.Split(',');
+                for (int i = 0; i < failResp.Length; i++)
                 {
-                    if (list0[pp].IndexOf("ERROR") >= 0)
+                    if (failResp[i].IndexOf("ERROR") >= 0)
                     {
-                        string[] list = list0[pp].Split(':');
-                        for (int i = 0; i < list.Length; i++)
+                        string[] locArr = failResp[i].Split(':');
+                        for (int j = 0; j < locArr.Length; j++)
                         {
-                            if (list[i].IndexOf("0x") >= 0)
+                            if (locArr[j].IndexOf("0x") >= 0)
                             {
-                                string[] list1 = list[i].Split(' ');
+                                string[] byteLocArr = locArr[j].Split(' ');
                                 // The hex value is the text after the last 'x' in the last
                                 // space-separated token. For "Status Error: 0x3000" this gives
                                 // "3000", which parses to 12288. A value that is not plain hex,
                                 // such as the one above, adds nothing.
-                                string[] list2 = list1[list1.Length - 1].Split('x');
-                                if (uint.TryParse(list2[list2.Length - 1], System.Globalization.NumberStyles.HexNumber, null, out uint status))
+                                string[] byteLoc = byteLocArr[byteLocArr.Length - 1].Split('x');
+                                if (uint.TryParse(byteLoc[byteLoc.Length - 1], System.Globalization.NumberStyles.HexNumber, null, out uint status))
                                     // The failure point is counted relative to the start of this
                                     // slice. For example, status 0x3000, SliceOffset 2 and a block
                                     // of 0x1000 bytes add 0x3000 - 0x2000 = 0x1000 bytes.
