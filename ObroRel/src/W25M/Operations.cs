@@ -219,7 +219,7 @@ namespace ObroRel.W25M
             _initialized = false;
 
             // The CRC result must be read before the CRC mode is reset to Ignore below.
-            long originalResponseVal = _api.GetCrcResultRegisterValue();
+            long chipCrc = _api.GetCrcResultRegisterValue();
                         
             _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
 
@@ -234,14 +234,14 @@ namespace ObroRel.W25M
                 // chip's unsigned CRC register value.
                 expectedCrc &= 0xFFFFFFFF;
             
-                if (expectedCrc != originalResponseVal)
+                if (expectedCrc != chipCrc)
                 {
-                    throw new ViperException(ErrorCodes.FlashWriteFailure, $"DUT{_parms.DutId} - Write EndRange -CRC32 ERROR: Expected CRC32 value = 0x{expectedCrc:X8}, CRC32 value from chip: 0x{originalResponseVal:X8}");
+                    throw new ViperException(ErrorCodes.FlashWriteFailure, $"DUT{_parms.DutId} - Write EndRange -CRC32 ERROR: Expected CRC32 value = 0x{expectedCrc:X8}, CRC32 value from chip: 0x{chipCrc:X8}");
                 }
             }
             else
             {
-                Logger.Info($"DUT{_parms.DutId} - EndRange: Write to Chip No Expected CRC32 value, CRC32 value from chip: 0x{originalResponseVal:X8}");
+                Logger.Info($"DUT{_parms.DutId} - EndRange: Write to Chip No Expected CRC32 value, CRC32 value from chip: 0x{chipCrc:X8}");
             }
         }
 
@@ -494,7 +494,7 @@ namespace ObroRel.W25M
             initialized = false;
 
             // The CRC result is read before the mode is reset to Ignore.
-            long originalResponseVal = _api.GetCrcResultRegisterValue();
+            long chipCrc = _api.GetCrcResultRegisterValue();
 
             _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
 
@@ -507,7 +507,7 @@ namespace ObroRel.W25M
                 // register value.
                 expectedCrc &= 0xFFFFFFFF;
 
-                if (expectedCrc != originalResponseVal)
+                if (expectedCrc != chipCrc)
                 {
                     // A CRC mismatch only throws when AllowedBitErrorsPerPage equals 512. Any
                     // other setting logs the mismatch and lets verify pass.
@@ -517,13 +517,13 @@ namespace ObroRel.W25M
                     }
                     else
                     {
-                        throw new ViperException(ErrorCodes.FlashWriteFailure, $"DUT{_parms.DutId} - VERIFY EndRange -CRC32 ERROR: Expected CRC32 value = 0x{expectedCrc:X8}, CRC32 value from chip: 0x{originalResponseVal:X8}");
+                        throw new ViperException(ErrorCodes.FlashWriteFailure, $"DUT{_parms.DutId} - VERIFY EndRange -CRC32 ERROR: Expected CRC32 value = 0x{expectedCrc:X8}, CRC32 value from chip: 0x{chipCrc:X8}");
                     }
                 }
             }
             else
             {
-                Logger.Info($"DUT{_parms.DutId} - VERIFY EndRange: Write to Chip No Expected CRC32 value, CRC32 value from chip: 0x{originalResponseVal:X8}");
+                Logger.Info($"DUT{_parms.DutId} - VERIFY EndRange: Write to Chip No Expected CRC32 value, CRC32 value from chip: 0x{chipCrc:X8}");
             }
 
         }
@@ -1126,7 +1126,7 @@ namespace ObroRel.W25M
             _initialized = false;
 
             // The CRC result is read before the mode is reset to Ignore.
-            long originalResponseVal = _api.GetCrcResultRegisterValue();
+            long chipCrc = _api.GetCrcResultRegisterValue();
 
             _api.SetCrcLoadValue(0, DutCrcMode.DisableSocketCrcEngine);
 
@@ -1138,14 +1138,14 @@ namespace ObroRel.W25M
                 // the chip's unsigned register value.
                 expectedCrc &= 0xFFFFFFFF;
 
-                if (expectedCrc != originalResponseVal)
+                if (expectedCrc != chipCrc)
                 {
-                    throw new ViperException(ErrorCodes.FlashWriteFailure, $"DUT{_parms.DutId} - Write EndRange -CRC32 ERROR: Expected CRC32 value = 0x{expectedCrc:X8}, CRC32 value from chip: 0x{originalResponseVal:X8}");
+                    throw new ViperException(ErrorCodes.FlashWriteFailure, $"DUT{_parms.DutId} - Write EndRange -CRC32 ERROR: Expected CRC32 value = 0x{expectedCrc:X8}, CRC32 value from chip: 0x{chipCrc:X8}");
                 }
             }
             else
             {
-                Logger.Info($"DUT{_parms.DutId} - EndRange: Write to Chip No Expected CRC32 value, CRC32 value from chip: 0x{originalResponseVal:X8}");
+                Logger.Info($"DUT{_parms.DutId} - EndRange: Write to Chip No Expected CRC32 value, CRC32 value from chip: 0x{chipCrc:X8}");
             }
         }
 
