@@ -94,10 +94,10 @@ namespace ObroRel.W25M
                    _parms.DutId, _parms.BlockCount, _parms.Ref.BadBlockMarkerOffset));
 
                 SQspiCommandParameters readCommandParams = new SQspiCommandParameters("Check BB Marker", 0x313u, 0u, Cmd0.OneByte1BitAddr3Bytes1Bit, Cmd1.OneByte1BitAddr2Bytes1Bit, DummyBytes.Dummy1ByteWidth1Bit, DataTransferWidth.OneBit, 0x09000100u, 0xc00Fu, _parms.Ref.BadBlockMarkerOffset);
-                SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
+                SQspiCommandParameters selectDieCommand = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
                 // The die-select data byte picks the die: 0x00 selects die 1, 0x01 selects die 2.
                 // Every later command goes to the selected die until the next select.
-                spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
+                spiApiResponse resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x00 });
                 if (resp.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, "Failed to Select Die 1 !!! ");
 
                 // Each die is scanned three times and the results must match exactly in length and
@@ -122,7 +122,7 @@ namespace ObroRel.W25M
 
                 // Switch to die 2 only after die 1's three reads are compared, because the same
                 // read command is reused for both dies.
-                resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x01 });
+                resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x01 });
                 if (resp.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, "Failed to Select Die 2 !!! ");
 
                 spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping3);

@@ -46,11 +46,11 @@ namespace ObroRel.W25M
             // Get the Lock File - read it
             byte lockBits = _parms.Ref.OtpDataFlags;
 
-            SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
+            SQspiCommandParameters selectDieCommand = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
 
             // Both dies are read first and only then checked, so a driver failure on either die
             // stops the job before the lock test.
-            spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
+            spiApiResponse resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x00 });
             if (resp.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, "Failed to Select Die 1 !!! ");
             spiApiResponse response;
 
@@ -61,7 +61,7 @@ namespace ObroRel.W25M
                 throw new ViperException(ErrorCodes.SpiDriverFailed, "Fail to Read Feature Setting 0xB0 - " + response.ResponseString);
             }
 
-            resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x01 });
+            resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x01 });
             if (resp.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, "Failed to Select Die 2 !!! ");
             response = _api.GetFeature(0xB0u, out byte featureOtpSetting0xB0_1);
 

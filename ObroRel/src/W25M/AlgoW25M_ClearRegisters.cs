@@ -50,10 +50,10 @@ namespace ObroRel.W25M
             // back with any value without failing the check.
             byte mask = 0x5F;
 
-            SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
+            SQspiCommandParameters selectDieCommand = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
 
             //Select Die 1 for Status Registers
-            spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
+            spiApiResponse resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x00 });
             if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 1 !!! ");
             //Configure ECC and clear BUFF in SR2 (0xB0)
             spiApiResponse response = _api.SetFeature(0xB0u, (byte)0x18);
@@ -75,7 +75,7 @@ namespace ObroRel.W25M
                 throw new ViperException(ErrorCodes.InternalCheckFailed, "Failed to Verify ECC and BUF at address 0xB0 Die 1!!! ");
 
             //Select Die 2 for Status Registers
-            resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x01 });
+            resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x01 });
             if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 2 !!! ");
             //Configure ECC and clear BUFF in SR2 (0xB0)
             response = _api.SetFeature(0xB0u, (byte)0x18);
@@ -102,7 +102,7 @@ namespace ObroRel.W25M
             {
                 case JobOperation.RegisterProgAndVerify:
                     //Select die 1
-                    resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
+                    resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x00 });
                     if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 1 !!! ");
                     //Clear SR1 (Locks) on die1
                     response = _api.SetFeature(readSrAddress, (byte)0x00);
@@ -120,7 +120,7 @@ namespace ObroRel.W25M
 
                     Logger.Info($"Status Register 1 Die 1: 0x{readSr:X2}");
                     //Select die 2
-                    resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x01 });
+                    resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x01 });
                     if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 2 !!! ");
                     //Clear SR1 (Locks) on die2
                     response = _api.SetFeature(readSrAddress, (byte)0x00);

@@ -46,11 +46,11 @@ namespace ObroRel.W25M
             var EccEnable = 0x10;
 
             // Disable ECC only mode
-            SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
+            SQspiCommandParameters selectDieCommand = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
 
 
             //Select Die 1 for Status Registers
-            spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
+            spiApiResponse resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x00 });
             if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 1 !!! ");
             //Get SR2 (0xB0)
             spiApiResponse response = _api.GetFeature(0xB0u, out var statusReg2);
@@ -78,7 +78,7 @@ namespace ObroRel.W25M
                 throw new ViperException(ErrorCodes.InternalCheckFailed, $"Failed to verify disabling ECC at address 0xB0 (bit 4)- Expected: 0x00 - Actual: {statusReg2 & EccEnable:X2} !!! ");
 
             //Select Die 2 for Status Registers
-            resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x01 });
+            resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x01 });
             if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 2 !!! ");
             //Get SR2 (0xB0)
             response = _api.GetFeature(0xB0u, out statusReg2);

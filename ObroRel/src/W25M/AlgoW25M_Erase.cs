@@ -61,10 +61,10 @@ namespace ObroRel.W25M
             SQspiCommandParameters sqsc = new SQspiCommandParameters("Erase Blocks", 0xD8u, 0x13u, Cmd0.OneByte1BitAddr3Bytes1Bit, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x08000100u, 0xc00Fu, 0u);
             // Die Select Command, opcode 0xC2
             // data byte 0x00 selects Die 1, 0x01 selects Die 2, No DataToggle
-            SQspiCommandParameters selDie1 = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
+            SQspiCommandParameters selectDieCommand = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
             // Die Select Command, data byte 0x00 for Die 1
             // No Data toggle
-            spiApiResponse resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x00 });
+            spiApiResponse resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x00 });
             if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 1 !!! ");
             // set feature Command for WEL
             // 8 bit command
@@ -115,7 +115,7 @@ namespace ObroRel.W25M
             // Die 2
             // Die Select Command, data byte 0x01 for Die 2
             // No Data toggle
-            resp = _api.WriteCmdFifoData(selDie1, 0x00u, new byte[] { 0x01 });
+            resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x01 });
             if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 2 !!! ");
             // set feature Command for WEL
             // 8 bit command, 8 bit addr, 8 bit data, No data Toggle
