@@ -107,8 +107,8 @@ namespace ObroRel.W25M
         /// </summary>
         public void BeginWrite(IMultiSlice slice)
         {
-            var retenSectorMap = Convert.ToUInt32(_parms.Ref.NandLayout);
-            var response = _api.BeginVerifyData(_readCommand, _parms.OtpBlockMap, 0, (uint)_otpPages, 1, retenSectorMap);
+            var nandLayout = Convert.ToUInt32(_parms.Ref.NandLayout);
+            var response = _api.BeginVerifyData(_readCommand, _parms.OtpBlockMap, 0, (uint)_otpPages, 1, nandLayout);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.Verify, $"OTP Blank Check - Page: {slice.SliceOffset} - {response.ResponseString}");

@@ -108,10 +108,10 @@ namespace ObroRel.W25M
 
         public void BeginWrite(IMultiSlice slice)
         {
-            var retenSectorMap = Convert.ToUInt32(_parms.Ref.NandLayout);
+            var nandLayout = Convert.ToUInt32(_parms.Ref.NandLayout);
             // The compare covers all OTP pages from page 0, regardless of the slice. The offset
             // appears only in the error text.
-            var response = _api.BeginVerifyData(_readCommand, _parms.OtpBlockMap, 0, (uint)_otpPages, 1, retenSectorMap);
+            var response = _api.BeginVerifyData(_readCommand, _parms.OtpBlockMap, 0, (uint)_otpPages, 1, nandLayout);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.Verify, $"OTP Blank Check - Page: {slice.SliceOffset} - {response.ResponseString}");

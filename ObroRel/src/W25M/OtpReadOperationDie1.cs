@@ -81,10 +81,10 @@ namespace ObroRel.W25M
 
             Logger.Info("   DUT{0}  ****   {1} Read **** - Length:0x{2:X}, NumOfSlice:0x{3:X}, SliceOffset:{4:X} ", _parms.DutId, _regionName, dataSlice.Length, dataSlice.NumberOfSlices, dataSlice.SliceOffset);
 
-            var retenSectorMap = Convert.ToUInt32(_parms.Ref.NandLayout);
+            var nandLayout = Convert.ToUInt32(_parms.Ref.NandLayout);
             // Reads _otpPages pages, one at a time, from the OTP block map starting at page 0x2.
             // The slice offset does not move the start.
-            response = _api.ReadData(_readCommand, _parms.OtpBlockMap, 0x2, (uint)_otpPages, 1, dataSlice.Data, retenSectorMap);
+            response = _api.ReadData(_readCommand, _parms.OtpBlockMap, 0x2, (uint)_otpPages, 1, dataSlice.Data, nandLayout);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.Read, $"Read: DUT{_parms.DutId} Read Error at SliceOffset: 0x{dataSlice.SliceOffset:X} - {response.ResponseString}");

@@ -79,12 +79,12 @@ namespace ObroRel.W25M
             #endregion Set/Get feature setting Enter OTP Mode
 
             Logger.Info("   DUT{0}  ****   {1} Read **** - Length:0x{2:X}, NumOfSlice:0x{3:X}, SliceOffset:{4:X} ", _parms.DutId, _regionName, dataSlice.Length, dataSlice.NumberOfSlices, dataSlice.SliceOffset);
-            var retenSectorMap = Convert.ToUInt32(_parms.Ref.NandLayout);
+            var nandLayout = Convert.ToUInt32(_parms.Ref.NandLayout);
             // The whole OTP area is read in one call whatever the slice length, so dataSlice.Data
             // must hold at least _size bytes.
             // The start page 0x02 and the page count must match the die 1 read so both dies return
             // the same layout.
-            response = _api.ReadData(_readCommand, _parms.OtpBlockMap, 0x02, (uint)_otpPages, 1, dataSlice.Data, retenSectorMap);
+            response = _api.ReadData(_readCommand, _parms.OtpBlockMap, 0x02, (uint)_otpPages, 1, dataSlice.Data, nandLayout);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.Read, $"Read: DUT{_parms.DutId} Read Error at SliceOffset: 0x{dataSlice.SliceOffset:X} - {response.ResponseString}");

@@ -91,9 +91,9 @@ namespace ObroRel.W25M
 
         public void BeginWrite(IMultiSlice slice)
         {
-            var retenSectorMap = Convert.ToUInt32(_parms.Ref.NandLayout);
+            var nandLayout = Convert.ToUInt32(_parms.Ref.NandLayout);
             // Compares all _otpPages pages from page 0 in one pass.
-            var response = _api.BeginVerifyData(_verifyCommand, _parms.OtpBlockMap, 0, (uint)_otpPages, 1, retenSectorMap);
+            var response = _api.BeginVerifyData(_verifyCommand, _parms.OtpBlockMap, 0, (uint)_otpPages, 1, nandLayout);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.Verify, $"OTP Verify - Page: {slice.SliceOffset} - {response.ResponseString}");

@@ -99,8 +99,8 @@ namespace ObroRel.W25M
             Console.WriteLine("    OtpWriteOperation.BeginWrite()  slice.SliceOffset: 0x{0:X} - slice.NumberofSlices: 0x{1:X} - _otpPages: {2}", slice.SliceOffset, slice.NumberOfSlices, _otpPages);
             Console.WriteLine(" NandLayout Type: {0} ", _parms.Ref.NandLayout.GetType().Name);
 
-            var retenSectorMap = Convert.ToUInt32(_parms.Ref.NandLayout);
-            var response = _api.BeginWriteData(_writeCommand, _parms.OtpBlockMap, 0, (uint)_otpPages, 1, retenSectorMap);
+            var nandLayout = Convert.ToUInt32(_parms.Ref.NandLayout);
+            var response = _api.BeginWriteData(_writeCommand, _parms.OtpBlockMap, 0, (uint)_otpPages, 1, nandLayout);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.Program, $"{_regionName} Program - Address: {slice.SliceOffset} - {response.ResponseString}");

@@ -101,8 +101,8 @@ namespace ObroRel.W25M
             Console.WriteLine(" NandLayout Type: {0} ", _parms.Ref.NandLayout.GetType().Name);
             // The NandLayout value is converted to uint and passed as the sector map. The type
             // name is printed just above.
-            var retenSectorMap = Convert.ToUInt32(_parms.Ref.NandLayout);
-            var response = _api.BeginWriteData(_writeCommand, _parms.OtpBlockMap, 0, (uint)_otpPages, 1, retenSectorMap);
+            var nandLayout = Convert.ToUInt32(_parms.Ref.NandLayout);
+            var response = _api.BeginWriteData(_writeCommand, _parms.OtpBlockMap, 0, (uint)_otpPages, 1, nandLayout);
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.Program, $"{_regionName} Program - Address: {slice.SliceOffset} - {response.ResponseString}");
