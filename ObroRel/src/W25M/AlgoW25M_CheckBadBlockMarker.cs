@@ -103,20 +103,20 @@ namespace ObroRel.W25M
                 // Each die is scanned three times and the results must match exactly in length and
                 // content, so an unstable marker read stops the job instead of giving a wrong
                 // bad-block list.
-                spiApiResponse spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping);
+                spiApiResponse spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] die1BadBlocks);
                 if (spiResponse.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, string.Format("Failed to read BB Marker - {0} !!! ", spiResponse.ResponseString));
-                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping1);
+                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] die1BadBlocks2);
                 if (spiResponse.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, string.Format("Failed to read BB Marker - {0} !!! ", spiResponse.ResponseString));
-                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping2);
+                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] die1BadBlocks3);
                 if (spiResponse.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, string.Format("Failed to read BB Marker - {0} !!! ", spiResponse.ResponseString));
 
-                Logger.Info(Mapping.Length == 0 ? string.Format("Dut:{0} - Die 1 - No Bad Blocks Detected:", _parms.DutId) : string.Format("Dut:{0} - Die 1 - {1}", _parms.DutId, _api.CreateStringFromBuffer("Bad Blocks Detected: ", Mapping)));
+                Logger.Info(die1BadBlocks.Length == 0 ? string.Format("Dut:{0} - Die 1 - No Bad Blocks Detected:", _parms.DutId) : string.Format("Dut:{0} - Die 1 - {1}", _parms.DutId, _api.CreateStringFromBuffer("Bad Blocks Detected: ", die1BadBlocks)));
 
-                if (Mapping.Length != Mapping1.Length || Mapping.Length != Mapping2.Length)
+                if (die1BadBlocks.Length != die1BadBlocks2.Length || die1BadBlocks.Length != die1BadBlocks3.Length)
                     throw new ViperException(ErrorCodes.InternalCheckFailed, "BB Marker reads are inconsistent in length !!! ");
-                for (int i = 0; i < Mapping.Length; i++)
+                for (int i = 0; i < die1BadBlocks.Length; i++)
                 {
-                    if (Mapping[i] != Mapping1[i] || Mapping[i] != Mapping2[i])
+                    if (die1BadBlocks[i] != die1BadBlocks2[i] || die1BadBlocks[i] != die1BadBlocks3[i])
                         throw new ViperException(ErrorCodes.InternalCheckFailed, $"BB Marker reads are inconsistent at Block {i} !!! ");
                 }
 
@@ -125,30 +125,30 @@ namespace ObroRel.W25M
                 resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x01 });
                 if (resp.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, "Failed to Select Die 2 !!! ");
 
-                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping3);
+                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] die2BadBlocks);
                 if (spiResponse.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, string.Format("Failed to read BB Marker - {0} !!! ", spiResponse.ResponseString));
-                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping4);
+                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] die2BadBlocks2);
                 if (spiResponse.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, string.Format("Failed to read BB Marker - {0} !!! ", spiResponse.ResponseString));
-                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] Mapping5);
+                spiResponse = _api.ReadBbMarker(readCommandParams, (uint)_parms.BlockCount, (uint)_parms.PageCount, out uint[] die2BadBlocks3);
                 if (spiResponse.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, string.Format("Failed to read BB Marker - {0} !!! ", spiResponse.ResponseString));
 
-                Logger.Info(Mapping3.Length == 0 ? string.Format("Dut:{0} - Die 2 - No Bad Blocks Detected:", _parms.DutId) : string.Format("Dut:{0} - Die 2 - {1}", _parms.DutId, _api.CreateStringFromBuffer("Bad Blocks Detected: ", Mapping3)));
+                Logger.Info(die2BadBlocks.Length == 0 ? string.Format("Dut:{0} - Die 2 - No Bad Blocks Detected:", _parms.DutId) : string.Format("Dut:{0} - Die 2 - {1}", _parms.DutId, _api.CreateStringFromBuffer("Bad Blocks Detected: ", die2BadBlocks)));
 
-                if (Mapping3.Length != Mapping4.Length || Mapping3.Length != Mapping5.Length)
+                if (die2BadBlocks.Length != die2BadBlocks2.Length || die2BadBlocks.Length != die2BadBlocks3.Length)
                     throw new ViperException(ErrorCodes.InternalCheckFailed, "BB Marker reads are inconsistent in length !!! ");
-                for (int i = 0; i < Mapping3.Length; i++)
+                for (int i = 0; i < die2BadBlocks.Length; i++)
                 {
-                    if (Mapping3[i] != Mapping4[i] || Mapping3[i] != Mapping5[i])
+                    if (die2BadBlocks[i] != die2BadBlocks2[i] || die2BadBlocks[i] != die2BadBlocks3[i])
                         throw new ViperException(ErrorCodes.InternalCheckFailed, $"BB Marker reads are inconsistent at Block {i} !!! ");
                 }
 
                 //Copy bad Block lists
-                _parms.BadBlockList = new uint[Mapping.Length];
+                _parms.BadBlockList = new uint[die1BadBlocks.Length];
                 // Copies are stored so the settings never share arrays with the driver's output
                 // buffers.
-                Array.Copy(Mapping, _parms.BadBlockList, Mapping.Length);
-                _parms.BadBlockList2 = new uint[Mapping3.Length];
-                Array.Copy(Mapping3, _parms.BadBlockList2, Mapping3.Length);
+                Array.Copy(die1BadBlocks, _parms.BadBlockList, die1BadBlocks.Length);
+                _parms.BadBlockList2 = new uint[die2BadBlocks.Length];
+                Array.Copy(die2BadBlocks, _parms.BadBlockList2, die2BadBlocks.Length);
             }
 
             // The plugin runs once per die with the same block count, giving separate mappings for
