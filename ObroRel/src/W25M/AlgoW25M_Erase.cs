@@ -58,7 +58,7 @@ namespace ObroRel.W25M
             // 24 bit (3byte) row address
             // For W25N, it is 16 bit command and 24 bit dummy
             // No Data toggle
-            SQspiCommandParameters sqsc = new SQspiCommandParameters("Erase Blocks", 0xD8u, 0x13u, Cmd0.OneByte1BitAddr3Bytes1Bit, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x08000100u, 0xc00Fu, 0u);
+            SQspiCommandParameters eraseCommand = new SQspiCommandParameters("Erase Blocks", 0xD8u, 0x13u, Cmd0.OneByte1BitAddr3Bytes1Bit, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x08000100u, 0xc00Fu, 0u);
             // Die Select Command, opcode 0xC2
             // data byte 0x00 selects Die 1, 0x01 selects Die 2, No DataToggle
             SQspiCommandParameters selectDieCommand = new SQspiCommandParameters("Select Die", 0xC2u, 0x1u, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x060C0300u, 0xc00Fu, 0u);
@@ -69,10 +69,10 @@ namespace ObroRel.W25M
             // set feature Command for WEL
             // 8 bit command
             // 8 bit addr, 8 bit data, No data Toggle
-            spiApiResponse sar = _api.SetFeature(0xA0u, 0);
+            spiApiResponse unprotectResponse = _api.SetFeature(0xA0u, 0);
             // Register 0xA0 is written to zero for each die after selecting it, because the dies
             // keep separate protection state.
-            if (sar.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to remove write protection !!! ");
+            if (unprotectResponse.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to remove write protection !!! ");
             // The last batch stops at BlockCount: with 1000 blocks the fourth batch covers blocks
             // 768 to 999.
             uint blockid = 0;       // block counter that follows what API is programming to the device
@@ -99,12 +99,12 @@ namespace ObroRel.W25M
                 }
                 // SPI API address to the DO W25Q device  - physical address - incremented by 64 - by 64 pages
                 if (i == 0) continue;   // a batch of bad blocks only
-                spiApiResponse er1 = _api.EraseBlocks(sqsc, eraseArray.Take((int)i).ToArray(), 64u);
+                spiApiResponse eraseResponse = _api.EraseBlocks(eraseCommand, eraseArray.Take((int)i).ToArray(), 64u);
                 // A failed batch stops the erase, so no later step programs unerased blocks.
-                if (er1.Fail)
+                if (eraseResponse.Fail)
                 {
                     Logger.Error(string.Format(" Failed to erase Block {0:X4}", baseAddr));
-                    throw new ViperException(ErrorCodes.Erase, string.Format("Failed to erase Block {0:X4} - {1}", baseAddr, er1.ResponseString));
+                    throw new ViperException(ErrorCodes.Erase, string.Format("Failed to erase Block {0:X4} - {1}", baseAddr, eraseResponse.ResponseString));
                 }
                 else
                 {
@@ -119,8 +119,8 @@ namespace ObroRel.W25M
             if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 2 !!! ");
             // set feature Command for WEL
             // 8 bit command, 8 bit addr, 8 bit data, No data Toggle
-            sar = _api.SetFeature(0xA0u, 0);
-            if (sar.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to remove write protection !!! ");
+            unprotectResponse = _api.SetFeature(0xA0u, 0);
+            if (unprotectResponse.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to remove write protection !!! ");
             // second pass tp erase block in Die 2
 
             blockid = 0;
@@ -145,11 +145,11 @@ namespace ObroRel.W25M
                 // SPI API address to the DO W25Q device  - physical address - incremented by 64 - by 64 pages
 
                 if (i == 0) continue;   // a batch of bad blocks only
-                spiApiResponse er1 = _api.EraseBlocks(sqsc, eraseArray.Take((int)i).ToArray(), 64u);
-                if (er1.Fail)
+                spiApiResponse eraseResponse = _api.EraseBlocks(eraseCommand, eraseArray.Take((int)i).ToArray(), 64u);
+                if (eraseResponse.Fail)
                 {
                     Logger.Error(string.Format(" Failed to erase Block {0:X4}", baseAddr));
-                    throw new ViperException(ErrorCodes.Erase, string.Format("Failed to erase Block {0:X4} - {1}", baseAddr, er1.ResponseString));
+                    throw new ViperException(ErrorCodes.Erase, string.Format("Failed to erase Block {0:X4} - {1}", baseAddr, eraseResponse.ResponseString));
                 }
                 else
                 {
