@@ -50,8 +50,7 @@ namespace ObroRel.W25M
         {
             _api.ResetCommandInterface();
 
-            uint _blockCountToErase = ERASE_COUNT;
-            Logger.Info(string.Format(" ***** Erase the good blocks - DO {0} blocks at a time ", _blockCountToErase));
+            Logger.Info(string.Format(" ***** Erase the good blocks - DO {0} blocks at a time ", ERASE_COUNT));
             //
             //  ERASE_BLOCK_W25Q = 0xD8,
             // 8 bit command
@@ -80,12 +79,12 @@ namespace ObroRel.W25M
             {
                 // A new array is made for each batch; only its first i slots, the good blocks,
                 // are sent.
-                var eraseArray = new uint[_blockCountToErase];
+                var eraseArray = new uint[ERASE_COUNT];
 
                 uint baseAddr = blockid;
                 uint i = 0;
 
-                while (blockid < (baseAddr + _blockCountToErase) && blockid < _parms.BlockCount)
+                while (blockid < (baseAddr + ERASE_COUNT) && blockid < _parms.BlockCount)
                 {
                     // Die 1 is checked against BadBlockList and die 2 against BadBlockList2. A
                     // null list throws here, so bad-block mapping has to run first.
@@ -126,12 +125,12 @@ namespace ObroRel.W25M
             blockid = 0;
             while (blockid < _parms.BlockCount)
             {
-                var eraseArray = new uint[_blockCountToErase];
+                var eraseArray = new uint[ERASE_COUNT];
 
                 uint baseAddr = blockid;
                 uint i = 0;
 
-                while (blockid < (baseAddr + _blockCountToErase) && blockid < _parms.BlockCount)
+                while (blockid < (baseAddr + ERASE_COUNT) && blockid < _parms.BlockCount)
                 {
                     if (_parms.BadBlockList2.Contains(blockid))
                     {
