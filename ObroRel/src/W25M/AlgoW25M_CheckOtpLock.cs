@@ -63,14 +63,14 @@ namespace ObroRel.W25M
 
             resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x01 });
             if (resp.Fail) throw new ViperException(ErrorCodes.SpiDriverFailed, "Failed to Select Die 2 !!! ");
-            response = _api.GetFeature(0xB0u, out byte featureOtpSetting0xB0_1);
+            response = _api.GetFeature(0xB0u, out byte featureOtpSetting0xB0Die2);
 
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.SpiDriverFailed, "Fail to Read Feature Setting 0xB0 - " + response.ResponseString);
             }
 
-            Console.WriteLine($"Otp FileFlags: 0x{lockBits:X2}, Feature Setting 0xB0 Die 1: 0x{featureOtpSetting0xB0:X2} - Die 2: 0x{featureOtpSetting0xB0_1:X2}");
+            Console.WriteLine($"Otp FileFlags: 0x{lockBits:X2}, Feature Setting 0xB0 Die 1: 0x{featureOtpSetting0xB0:X2} - Die 2: 0x{featureOtpSetting0xB0Die2:X2}");
 
             // Bits 0 and 1 of the lock flags belong to die 1 and bits 2 and 3 to die 2; the shift
             // carries on from the first loop into the second. For example, flags 0x04 test only
@@ -95,9 +95,9 @@ namespace ObroRel.W25M
             {
                 if ((lockBits & otpTestBit) != 0)
                 {
-                    if ((featureOtpSetting0xB0_1 & 0x80) != 0)
+                    if ((featureOtpSetting0xB0Die2 & 0x80) != 0)
                     {
-                        throw new ViperException(ErrorCodes.SpiDeviceLocked, $" OTP Region Die 2 is already protected - Feature Setting 0xB0: 0x{featureOtpSetting0xB0_1 & 0x80:X2} ");
+                        throw new ViperException(ErrorCodes.SpiDeviceLocked, $" OTP Region Die 2 is already protected - Feature Setting 0xB0: 0x{featureOtpSetting0xB0Die2 & 0x80:X2} ");
                     }
                 }
                 otpTestBit <<= 1;

@@ -124,16 +124,16 @@ namespace ObroRel.W25M
                     if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 2 !!! ");
                     //Clear SR1 (Locks) on die2
                     response = _api.SetFeature(readSrAddress, (byte)0x00);
-                    response = _api.GetFeature(readSrAddress, out var readSr2);
+                    response = _api.GetFeature(readSrAddress, out var readSrDie2);
 
                     if (response.Fail)
                         throw new ViperException(ErrorCodes.SpiDriverFailed, "Fail to Read Status Register");
 
-                    if ((readSr2 & 0x78) != 0x00u)
-                        throw new ViperException(ErrorCodes.InternalCheckFailed, $"Failed to verify Status Register Die 2 - Expected: 0x00 - Actual: {readSr2 & 0xFF:X2} !!! ");
+                    if ((readSrDie2 & 0x78) != 0x00u)
+                        throw new ViperException(ErrorCodes.InternalCheckFailed, $"Failed to verify Status Register Die 2 - Expected: 0x00 - Actual: {readSrDie2 & 0xFF:X2} !!! ");
 
 
-                    Logger.Info($"Status Register 1 Die 2: 0x{readSr2:X2}");
+                    Logger.Info($"Status Register 1 Die 2: 0x{readSrDie2:X2}");
                     break;
             }
         }
