@@ -61,7 +61,7 @@ namespace ObroRel.W25M
             Logger.Info($"Dut:{_parms.DutId} - Re-Checking Bad Block Marker... Offset:{_parms.Ref.BadBlockMarkerOffset}");
 
             // Bad block check  - MUST READ ALL FOR EACH READ NOW... 
-            var command = new SQspiCommandParameters("Check BB Marker", 0x313, 8, Cmd0.OneByte1BitAddr3Bytes1Bit, Cmd1.OneByte1BitAddr2Bytes1Bit, (DummyBytes)(1 << 24), DataTransferWidth.OneBit, 0x09000100, 0xC00F, _parms.Ref.BadBlockMarkerOffset);
+            var command = new SQspiCommandParameters("Check BB Marker", 0x313, 8, Cmd0.OneByte1BitAddr3Bytes1Bit, Cmd1.OneByte1BitAddr2Bytes1Bit, DummyBytes.Dummy1ByteWidth1Bit, DataTransferWidth.OneBit, 0x09000100, 0xC00F, _parms.Ref.BadBlockMarkerOffset);
             uint[] blocks;
             s = _api.ReadBbMarker(command, (uint)_parms.BlockCount, (uint)_parms.PageCount, out blocks);
             if (s.Fail) throw new ViperException(ErrorCodes.SpiAlgorithmReadError, $"Failed to read BB Marker - {s.ResponseString} !!! ");
