@@ -52,7 +52,7 @@ namespace ObroRel.W25M
         public void BeginRange(IMemoryRegion region, long startSliceIndex)
         {
             //Select die 1
-            SQspiCommandParameters die1CmdParams = new SQspiCommandParameters("Select Die 1", 0xC2, 0x01, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, (uint)0x06120000, 0xC00F, 0);
+            SQspiCommandParameters die1CmdParams = new SQspiCommandParameters("Select Die 1", 0xC2, 0x01, Cmd0.OneByte1BitNoAddr, Cmd1.NotInUse, DummyBytes.NoDummyByte, DataTransferWidth.OneBit, 0x06120000, 0xC00F, 0);
             spiApiResponse die1Resp = _api.WriteCmdFifoData(die1CmdParams, 0, new byte[] {
                 0x00,
             });
