@@ -60,8 +60,6 @@ namespace ObroRel.W25M
         public void Run()
         {
             _api.ResetCommandInterface();
-            uint[] outputMapping;
-            uint[] outputMapping2;
 
             //
             // Get plugin settings.
@@ -153,10 +151,8 @@ namespace ObroRel.W25M
 
             // The plugin runs once per die with the same block count, giving separate mappings for
             // die 1 and die 2.
-            outputMapping = PluginManager.RunPlugin((uint)_parms.BlockCount, _parms.BadBlockList);
-            _parms.BadBlockMapping = outputMapping;
-            outputMapping2 = PluginManager.RunPlugin((uint)_parms.BlockCount, _parms.BadBlockList2);
-            _parms.BadBlockMapping2 = outputMapping2;
+            _parms.BadBlockMapping = PluginManager.RunPlugin((uint)_parms.BlockCount, _parms.BadBlockList);
+            _parms.BadBlockMapping2 = PluginManager.RunPlugin((uint)_parms.BlockCount, _parms.BadBlockList2);
         }
 
         public bool Validate(Collection<DriverValidationError> errors)
