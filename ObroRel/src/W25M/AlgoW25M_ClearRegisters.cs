@@ -56,7 +56,7 @@ namespace ObroRel.W25M
             spiApiResponse resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x00 });
             if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 1 !!! ");
             //Configure ECC and clear BUFF in SR2 (0xB0)
-            spiApiResponse response = _api.SetFeature(0xB0u, (byte)0x18);
+            spiApiResponse response = _api.SetFeature(0xB0u, 0x18);
 
             if (response.Fail)
                 throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Set ECC and BUF at address 0xB0 !!! ");
@@ -78,7 +78,7 @@ namespace ObroRel.W25M
             resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x01 });
             if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 2 !!! ");
             //Configure ECC and clear BUFF in SR2 (0xB0)
-            response = _api.SetFeature(0xB0u, (byte)0x18);
+            response = _api.SetFeature(0xB0u, 0x18);
 
             if (response.Fail)
                 throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Set ECC and BUF at address 0xB0 !!! ");
@@ -105,7 +105,7 @@ namespace ObroRel.W25M
                     resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x00 });
                     if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 1 !!! ");
                     //Clear SR1 (Locks) on die1
-                    response = _api.SetFeature(readSrAddress, (byte)0x00);
+                    response = _api.SetFeature(readSrAddress, 0x00);
                     // The result of the set-feature call is overwritten without being checked;
                     // only the readback decides pass or fail.
                     response = _api.GetFeature(readSrAddress, out var readSr);
@@ -123,7 +123,7 @@ namespace ObroRel.W25M
                     resp = _api.WriteCmdFifoData(selectDieCommand, 0x00u, new byte[] { 0x01 });
                     if (resp.Fail) throw new ViperException(ErrorCodes.SpiWriteFailed, "Failed to Select Die 2 !!! ");
                     //Clear SR1 (Locks) on die2
-                    response = _api.SetFeature(readSrAddress, (byte)0x00);
+                    response = _api.SetFeature(readSrAddress, 0x00);
                     response = _api.GetFeature(readSrAddress, out var readSrDie2);
 
                     if (response.Fail)
