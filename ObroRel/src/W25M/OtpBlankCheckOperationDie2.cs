@@ -95,13 +95,13 @@ namespace ObroRel.W25M
             if (response.Fail)
                 throw new ViperException(ErrorCodes.Timeout, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
 
-            response = _api.GetFeature(0xB0, out byte regvalue1);
+            response = _api.GetFeature(0xB0, out byte regReadback);
             if (response.Fail)
                 throw new ViperException(ErrorCodes.Timeout, "Failed to Get Feature at address 0xB0 !!! ");
 
             // Succeeds only if the readback equals the pre-set value with bit 0x40 added, so any
             // other bit in 0xB0 changing between the write and the read also fails the entry.
-            if (regvalue1 != (regvalue | 0x40))
+            if (regReadback != (regvalue | 0x40))
                 throw new ViperException(ErrorCodes.Timeout, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
             #endregion Set/Get feature setting Enter OTP Mode
         }
@@ -154,11 +154,11 @@ namespace ObroRel.W25M
             if (response.Fail)
                 throw new ViperException(ErrorCodes.Timeout, "Failed to Set Feature: OTP-E at address 0xB0 !!! ");
 
-            response = _api.GetFeature(0xB0, out byte regvalue1);
+            response = _api.GetFeature(0xB0, out byte regReadback);
             if (response.Fail)
                 throw new ViperException(ErrorCodes.Timeout, "Failed to Get Feature at address 0xB0 !!! ");
 
-            if (regvalue1 != (regvalue & 0xBF))
+            if (regReadback != (regvalue & 0xBF))
                 throw new ViperException(ErrorCodes.Timeout, "Failed to Enter OTP Mode - OTP-E bit not set !!! ");
             #endregion Set/Get feature Exit OTP Mode
         }
