@@ -159,9 +159,9 @@ namespace ObroRel.W25M
             // count. The main-only regions use a fixed 16777216, which is 16 MiB.
             string maxDmaTransferSize = GetMaxDmaTransferSize(PageSize, SpareSize, PageCount);
 
-            var options1 = new Dictionary<string, string> { { MemoryRegionV4Features.MaxDmaTransferSize, maxDmaTransferSize } };
+            var die1FullOptions = new Dictionary<string, string> { { MemoryRegionV4Features.MaxDmaTransferSize, maxDmaTransferSize } };
             FlashDie1All = new AlgoW25M_FlashDie1(
-                $"Flash Die 1 - Full Memory - Spare {SpareSize} (ECC Disabled)", options1,
+                $"Flash Die 1 - Full Memory - Spare {SpareSize} (ECC Disabled)", die1FullOptions,
                 SpiNandApi, Parameters, SpareSize, readQuadOp, programQuadOp);
             // The order of these four Add calls fixes the region indices 0 to 3 that
             // ConstructOperationQueue and ErrorCheckImageSelectionAndMemoryRegion test for.
@@ -170,21 +170,21 @@ namespace ObroRel.W25M
             MemoryRegions.Add(FlashDie1All);
 
             // The main-only regions pass a spare size of 0, in line with their region names.
-            var options2 = new Dictionary<string, string> { { MemoryRegionV4Features.MaxDmaTransferSize, "16777216" } };
+            var die1MainOptions = new Dictionary<string, string> { { MemoryRegionV4Features.MaxDmaTransferSize, "16777216" } };
             FlashDie1MainOnly = new AlgoW25M_FlashDie1(
-                "Flash Die 1 - Main Only (ECC Enabled)", options2, SpiNandApi,
+                "Flash Die 1 - Main Only (ECC Enabled)", die1MainOptions, SpiNandApi,
                 Parameters, 0, readQuadOp, programQuadOp);
             MemoryRegions.Add(FlashDie1MainOnly);
 
-            var options3 = new Dictionary<string, string> { { MemoryRegionV4Features.MaxDmaTransferSize, maxDmaTransferSize } };
+            var die2FullOptions = new Dictionary<string, string> { { MemoryRegionV4Features.MaxDmaTransferSize, maxDmaTransferSize } };
             FlashDie2All = new AlgoW25M_FlashDie2(
-                $"Flash Die 2 - Full Memory - Spare {SpareSize} (ECC Disabled)", options3,
+                $"Flash Die 2 - Full Memory - Spare {SpareSize} (ECC Disabled)", die2FullOptions,
                 SpiNandApi, Parameters, SpareSize, readQuadOp, programQuadOp);
             MemoryRegions.Add(FlashDie2All);
 
-            var options4 = new Dictionary<string, string> { { MemoryRegionV4Features.MaxDmaTransferSize, "16777216" } };
+            var die2MainOptions = new Dictionary<string, string> { { MemoryRegionV4Features.MaxDmaTransferSize, "16777216" } };
             FlashDie2MainOnly = new AlgoW25M_FlashDie2(
-                "Flash Die 2 - Main Only (ECC Enabled)", options4, SpiNandApi,
+                "Flash Die 2 - Main Only (ECC Enabled)", die2MainOptions, SpiNandApi,
                 Parameters, 0, readQuadOp, programQuadOp);
             MemoryRegions.Add(FlashDie2MainOnly);
 
@@ -192,19 +192,19 @@ namespace ObroRel.W25M
             // AlgoW25M_CheckOtpLock expect: 4 and 6 are die 1, 5 and 7 are die 2. Each spans the
             // OtpBlockMap pages and uses the same DMA limits as the flash regions above.
             OtpDie1All = new AlgoW25M_OtpRegionDie1(
-                $"OTP Die 1 - Full Memory - Spare {SpareSize}", options1, SpiNandApi,
+                $"OTP Die 1 - Full Memory - Spare {SpareSize}", die1FullOptions, SpiNandApi,
                 Parameters, Parameters.OtpBlockMap.Length, SpareSize, readQuadOp, programQuadOp);
             MemoryRegions.Add(OtpDie1All);
             OtpDie2All = new AlgoW25M_OtpRegionDie2(
-                $"OTP Die 2 - Full Memory - Spare {SpareSize}", options3, SpiNandApi,
+                $"OTP Die 2 - Full Memory - Spare {SpareSize}", die2FullOptions, SpiNandApi,
                 Parameters, Parameters.OtpBlockMap.Length, SpareSize, readQuadOp, programQuadOp);
             MemoryRegions.Add(OtpDie2All);
             OtpDie1Main = new AlgoW25M_OtpRegionDie1(
-                "OTP Die 1 - Main Only", options2, SpiNandApi,
+                "OTP Die 1 - Main Only", die1MainOptions, SpiNandApi,
                 Parameters, Parameters.OtpBlockMap.Length, 0, readQuadOp, programQuadOp);
             MemoryRegions.Add(OtpDie1Main);
             OtpDie2Main = new AlgoW25M_OtpRegionDie2(
-                "OTP Die 2 - Main Only", options4, SpiNandApi,
+                "OTP Die 2 - Main Only", die2MainOptions, SpiNandApi,
                 Parameters, Parameters.OtpBlockMap.Length, 0, readQuadOp, programQuadOp);
             MemoryRegions.Add(OtpDie2Main);
 
