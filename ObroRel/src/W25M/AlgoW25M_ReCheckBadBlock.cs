@@ -46,7 +46,7 @@ namespace ObroRel.W25M
 
         public void Run()
         {
-            // The check is skipped when bad blocks are managed with the Bbe method.
+            // The check is skipped when no bad-block mapping is selected.
             if (_parms.Ref.BbMappingSelection == BadBlockMethodTypes.None)
                 return;
             _api.ResetCommandInterface();

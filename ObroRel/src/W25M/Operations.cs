@@ -892,12 +892,12 @@ namespace ObroRel.W25M
 
 
     /// <summary>
-    /// An VeldeZo flash memory region for NAND flash memory Die 1
+    /// An VeldeZo flash memory region for NAND flash memory Die 2
     /// </summary>
     public class AlgoW25M_FlashDie2 : MemoryRegionV4
     {
         /// <summary>
-        /// Creates a flash memory region for NAND flash devices Die 1
+        /// Creates a flash memory region for NAND flash devices Die 2
         /// </summary>
         /// <param name="name">The name of the memory device</param>
         /// <param name="regionFeature">The attributes of the memory device</param>
