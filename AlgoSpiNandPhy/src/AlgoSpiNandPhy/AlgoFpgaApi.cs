@@ -572,7 +572,7 @@ namespace AlgoSpiNandPhy
 
         public spiApiResponse ReadBbMarker(SQspiCommandParameters command, uint blockCount, uint pageCount, out uint[] badBlockList)
         {
-            uint[] BadBlockList = Array.Empty<uint>();
+            uint[] badBlocks = Array.Empty<uint>();
             ResetCommandInterface();                // reset State Machine and registers
 
             ColumnAddressReg.Write(command.Cmd1Address);
@@ -620,11 +620,11 @@ namespace AlgoSpiNandPhy
                 // check if table is empty
                 if (value == 0x0)
                 {
-                    badBlockList = BadBlockList;
+                    badBlockList = badBlocks;
                     return response;
                 }
                 // allocate array based on size from index number - top 16 bits are size
-                BadBlockList = new uint[(value & 0xFFFF) + 1];
+                badBlocks = new uint[(value & 0xFFFF) + 1];
 
                 var readMore = true;
                 uint badBlockCnt = 0;
@@ -636,7 +636,7 @@ namespace AlgoSpiNandPhy
                     // half flags an invalid marker, and the low 16 bits of the word say how many
                     // entries remain.
                     var data = value >> 16;
-                    BadBlockList[badBlockCnt++] = (data & 0x7FFF);                    // BadBlockListArray
+                    badBlocks[badBlockCnt++] = (data & 0x7FFF);                    // BadBlockListArray
                     if ((data & 0x8000) == 0x8000)
                     {
                         // Any invalid marker fails the whole call, but scanning continues so that
@@ -658,10 +658,10 @@ namespace AlgoSpiNandPhy
 
                 } while (readMore == true);
                 ControlReg.WriteBitMask(BitReset, _smBBEnBit_17, _BitCntOfOne);
-                badBlockList = BadBlockList;
+                badBlockList = badBlocks;
                 return response;
             }
-            badBlockList = BadBlockList;
+            badBlockList = badBlocks;
             return response;
         }
 
