@@ -10,13 +10,11 @@ using ViperExceptions;
 
 namespace ObroRel.W25M
 {
-    using MemoryRegion = MemoryRegionV4;
-
     /// <summary>
     /// Region for the OTP pages of die 2; the operations it registers all select die 2. It derives
     /// from MemoryRegionV4, as the die 1 region does.
     /// </summary>
-    public class AlgoW25M_OtpRegionDie2 : MemoryRegion
+    public class AlgoW25M_OtpRegionDie2 : MemoryRegionV4
     {
         /// <summary>
         /// Size is otpPages * (PageSize + spareSize), which is one slice covering the whole OTP
